@@ -1,0 +1,23 @@
+namespace Circuit {
+    /// <summary>
+    /// Double-precision counterpart of CircuitPoint, for positions between grid points.
+    /// </summary>
+    public struct CircuitPointD {
+        public double X;
+        public double Y;
+
+        public CircuitPointD(double x, double y) {
+            X = x;
+            Y = y;
+        }
+
+        public CircuitPointD(CircuitPoint p) {
+            X = p.X;
+            Y = p.Y;
+        }
+
+        public override string ToString() {
+            return string.Format("[{0}, {1}]", X, Y);
+        }
+    }
+}

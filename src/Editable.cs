@@ -1,0 +1,10 @@
+namespace Circuit
+{
+  /// <summary>
+  /// Empty base type.
+  /// </summary>
+  public class Editable
+  {
+    public Editable() { }
+  }
+}

@@ -1,0 +1,36 @@
+namespace Circuit.Elements
+{
+	/// <summary>
+	/// Built on the OR gate and differs only by isInverting, its name and its type id.
+	/// </summary>
+	public class NorGateElm : OrGateElm
+	{
+		public NorGateElm (CirSim sim, int xa, int ya, int xb, int yb, int f, StringTokenizer st)
+			: base (sim, xa, ya, xb, yb, f, st)
+		{
+		}
+
+		public override string DescriptionText {
+			get { return "Logic gate which is the opposite of the digital OR gate."; }
+		}
+
+		public override string WikipediaUrl {
+			get { return "http://en.wikipedia.org/wiki/Nor_gate"; }
+		}
+
+		protected override string getGateName ()
+		{
+			return "NOR Gate";
+		}
+
+		protected override bool isInverting ()
+		{
+			return true;
+		}
+
+		public override int GetTypeId ()
+		{
+			return 153;
+		}
+	}
+}

@@ -1,0 +1,23 @@
+using CrossGraphics;
+
+namespace Circuit
+{
+    /// <summary>
+    /// The explicit values may be stored, so existing numbers must not change.
+    /// </summary>
+    public enum ScopeTrackRetentionPolicy
+    {
+        Deactivated = 0,
+        AutoAdded = 1,
+        Permanent = 2
+    }
+
+    public enum ScopeTriggerEvent
+    {
+        /// <summary>
+        /// Starts at 1, so a zero value matches no event.
+        /// </summary>
+        RisingEdge = 1,
+        FallingEdge = 2
+    }
+}
