@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.Linq;
 using CrossGraphics;
+using Color = CrossGraphics.Color;
 
 namespace Circuit
 {
@@ -116,6 +117,8 @@ namespace Circuit
 		public bool FullRowSelect { get; set; }
 
 		public bool RoundedBackground { get; set; }
+
+		public bool DrawBackground { get; set; } = true;
 
 		float FontHeight (Font font)
 		{

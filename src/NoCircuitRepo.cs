@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using System.Collections.Generic;
 using Circuit;
-using Colusa;
 
 namespace Circuit
 {

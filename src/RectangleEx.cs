@@ -27,11 +27,16 @@ namespace Circuit
             }
         }
 
+        public static Point GetCenter(this Rectangle r)
+        {
+            return new Point (r.X + r.Width / 2, r.Y + r.Height / 2);
+        }
+
         /// <summary>
         /// The first point seeds a zero-sized box; an empty sequence returns an empty rectangle at
         /// the origin.
         /// </summary>
-        public static Rectangle GetBoundingBox(IEnumerable<CircuitPoint> pts)
+        public static Rectangle GetBoundingBox(this IEnumerable<CircuitPoint> pts)
         {
             bool first = true;
             Rectangle box = new Rectangle ();

@@ -9,7 +9,9 @@ namespace Circuit
     {
         Deactivated = 0,
         AutoAdded = 1,
-        Permanent = 2
+        Permanent = 2,
+        // An auto-added track kept, drawn grey, until its delay after DeactivationTime passes.
+        ReleaseAfterDelay = 3
     }
 
     public enum ScopeTriggerEvent

@@ -110,20 +110,20 @@ namespace Circuit
         /// <returns></returns>
         public double nextDouble()
         {
-            // Throws on an empty or invalid token. NextDouble returns def instead. Either way the
-            // token is consumed.
+            // Throws on an empty or invalid token. NextDouble returns defaultValue instead. Either way
+            // the token is consumed.
             string s = nextToken();
             return double.Parse(s, _format);
         }
 
-        public double NextDouble(double def)
+        public double NextDouble(double defaultValue)
         {
             string s = nextToken();
             double x;
             return double.TryParse(s,
                 System.Globalization.NumberStyles.AllowExponent |
                     System.Globalization.NumberStyles.Float,
-                    _format, out x) ? x : def;
+                    _format, out x) ? x : defaultValue;
         }
         #endregion
 
@@ -134,13 +134,13 @@ namespace Circuit
         /// <returns></returns>
         public int nextInt()
         {
-            // Throws on an empty or invalid token. NextInt returns def instead. Either way the
-            // token is consumed.
+            // Throws on an empty or invalid token. NextInt returns defaultValue instead. Either way
+            // the token is consumed.
             string s = nextToken();
             return int.Parse(s, _format);
         }
 
-        public int NextInt(int def)
+        public int NextInt(int defaultValue)
         {
             string s = nextToken();
             int i;
@@ -149,7 +149,7 @@ namespace Circuit
                     System.Globalization.NumberStyles.Integer |
                     System.Globalization.NumberStyles.AllowLeadingWhite |
                     System.Globalization.NumberStyles.AllowTrailingWhite,
-                    _format, out i) ? i : def;
+                    _format, out i) ? i : defaultValue;
         }
         #endregion
 

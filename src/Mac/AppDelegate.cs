@@ -263,6 +263,17 @@ namespace Circuit.Mac
         #endregion
 
         #region Icons
+        /// <summary>
+        /// The element at its own size, with the hot spot at point1, where InsertElementClone puts
+        /// the new element.
+        /// </summary>
+        public static NSImage MakeDragImage(CircuitElm elm, out CGPoint hotSpot)
+        {
+            var r = elm.boundingBox;
+            hotSpot = new CGPoint(elm.point1.X - r.X, elm.point1.Y - r.Y);
+            return MakeIcon(elm, Math.Max(r.Width, r.Height), r.Width, r.Height, 0);
+        }
+
         public static NSImage MakeIcon(CircuitElm elm, int maxDim, int width, int height, int halign)
         {
             var r = elm.boundingBox;

@@ -11,6 +11,7 @@ using AppKit;
 using Circuit;
 using Circuit.Touch;
 using CrossGraphics;
+using CrossGraphics.AppKit;
 using System.Drawing;
 using System.ComponentModel;
 
@@ -466,6 +467,9 @@ namespace Circuit.Mac
 					File.Copy (pngPath, path, true);
 					File.Delete (pngPath);
 				} else if (uti == "public.html") {
+					using (var file = new FileStream (path, FileMode.Create)) {
+						new HtmlExporter ().ExportAsync (Circuit, file).Wait ();
+					}
 				} else if (uti == "public.svg-image") {
 					using (var file = new StreamWriter (path)) {
 						var size = Circuit.CircuitBoundingBox;

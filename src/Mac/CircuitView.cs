@@ -536,7 +536,7 @@ namespace Circuit.Mac
             var context = currentContext.GraphicsPort;
 
             // Flipping is passed to CrossGraphics, as this view is already flipped.
-            var g = new CrossGraphics.CoreGraphics.CoreGraphicsGraphics (context, flipCoordinates: true);
+            var g = new CrossGraphics.CoreGraphics.CoreGraphicsGraphics (context, flipped: true);
 
             Action<IEnumerable<CircuitElm>, CGPoint, float> drawGhostElms = delegate (IEnumerable<CircuitElm> elms, CGPoint pos, float a) {
                 context.SaveState ();
@@ -556,7 +556,7 @@ namespace Circuit.Mac
             
             if (_circuit != null) {
 
-                _circuit.DrawBackground(g, drawGrid: false, dark: true);
+                _circuit.DrawBackground(g, drawGrid: false);
                 
                 var oldShowVoltage = _circuit.ShowVoltage;
                 // Voltages are hidden while the simulation is stopped, and the user's setting is

@@ -1,0 +1,74 @@
+using System;
+using AppKit;
+using CoreGraphics;
+using CrossGraphics;
+using CrossGraphics.AppKit;
+using Foundation;
+
+namespace Circuit.Mac
+{
+    /// <summary>
+    /// The inspector's meter: shows the Multimeter of the selected element, or a title when none is.
+    /// </summary>
+    public class MultimeterView : NSView
+    {
+        NSTimer _drawTimer;
+
+        public MultimeterView ()
+        {
+            Meter = new Multimeter ();
+            Meter.NeedsDisplay += delegate {
+                SetNeedsDisplayInRect (Bounds);
+            };
+            _drawTimer = NSTimer.CreateRepeatingScheduledTimer (0.25, delegate {
+                if (Meter.Element != null)
+                    SetNeedsDisplayInRect (Bounds);
+            });
+        }
+
+        public Multimeter Meter { get; private set; }
+
+        public CircuitElm Element {
+            get { return Meter.Element; }
+            set {
+                Meter.Element = value;
+                SetNeedsDisplayInRect (Bounds);
+            }
+        }
+
+        public string Title { get; set; }
+
+        public override bool IsFlipped {
+            get { return true; }
+        }
+
+        public override void MouseDown (NSEvent theEvent)
+        {
+            var touch = new AppKitTouch ();
+            touch.TapCount = (int)theEvent.ClickCount;
+            touch.CanvasLocation = ConvertPointFromView (theEvent.LocationInWindow, null).ToPointF ();
+            touch.CanvasPreviousLocation = touch.CanvasLocation;
+            Meter.TouchesBegan (new CanvasTouch[] { touch }, AppDelegate.GetActiveKeys (theEvent));
+        }
+
+        public override void DrawRect (CGRect dirtyRect)
+        {
+            try {
+                var context = NSGraphicsContext.CurrentContext;
+                if (context == null)
+                    return;
+                var g = new CrossGraphics.CoreGraphics.CoreGraphicsGraphics (context.GraphicsPort, flipped: true);
+                Meter.Frame = Bounds.ToRectangleF ();
+                if (Meter.Element != null) {
+                    Meter.Draw (g);
+                } else if (!string.IsNullOrEmpty (Title)) {
+                    g.SetFont (Font.BoldSystemFontOfSize (14));
+                    g.SetColor (Meter.TextColor);
+                    g.DrawString (Title, 8, 8);
+                }
+            } catch (Exception ex) {
+                Log.Error (ex);
+            }
+        }
+    }
+}
