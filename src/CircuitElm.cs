@@ -938,10 +938,7 @@ namespace Circuit
 		/// </summary>
 		protected void updateDotCount ()
 		{
-			double max = Circuit.MaxCurrent;
-			if (Circuit.IsStopped || max <= 0)
-				return;
-			curcount = (curcount + current / max * DotSpeed * Circuit.TimeElapsedSinceDotsUpdated) % DotSpacing;
+			curcount = updateDotCount (current, curcount);
 		}
 
 		/// <summary>

@@ -13,10 +13,6 @@ namespace Circuit.Elements
 		double _curSourceValue;
 		double _current;
 
-		public double Current { get { return _current; } }
-
-		public double VoltageDiff { get { return _voltDiff; } }
-
 		public void Setup (double capacitance, bool useBackEuler)
 		{
 			_capacitance = capacitance;

@@ -14,7 +14,7 @@ namespace Circuit.Elements
 
 		readonly Inductor _ind = new Inductor ();
 		double _resistance, _inductance, _emfConstant, _inertia, _friction;
-		double _speed, _angle;
+		double _speed;
 		CircuitPoint _center;
 
 		public DCMotorElm (CirSim sim, int xa, int ya, int xb, int yb, int f, StringTokenizer st)
@@ -60,7 +60,7 @@ namespace Circuit.Elements
 		{
 			base.reset ();
 			_ind.reset ();
-			_speed = _angle = 0;
+			_speed = 0;
 		}
 
 		public override void stamp ()
@@ -78,7 +78,6 @@ namespace Circuit.Elements
 		{
 			double dt = Circuit.SimTimeStep;
 			_speed = (_speed + dt * _emfConstant * _ind.Current / _inertia) / (1 + dt * _friction / _inertia);
-			_angle = (_angle + _speed * dt) % (2 * pi);
 			_ind.startIteration (volts [2] - volts [3]);
 		}
 
@@ -116,11 +115,7 @@ namespace Circuit.Elements
 			setVoltageColor (g, (volts [0] + volts [1]) / 2);
 			setPowerColor (g, true);
 			drawThickCircle (g, _center.X, _center.Y, Radius);
-			// The shaft turns with the motor.
-			int r = Radius - 5;
-			int ax = (int)(r * Math.Cos (_angle)), ay = (int)(r * Math.Sin (_angle));
 			SetElementColor (g);
-			g.DrawLine (_center.X - ax, _center.Y - ay, _center.X + ax, _center.Y + ay, 2);
 			g.SetFont (unitsFont);
 			var fm = g.GetFontMetrics ();
 			g.DrawString ("M", _center.X - fm.StringWidth ("M") / 2, _center.Y - fm.Height / 2);

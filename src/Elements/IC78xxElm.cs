@@ -3,9 +3,9 @@ using System;
 namespace Circuit.Elements
 {
 	/// <summary>
-	/// Three-terminal linear regulator. Its pass element carries current from IN to OUT: enough
-	/// to hold OUT at the set voltage above GND, but never more than the input allows with the
-	/// dropout voltage lost across it, and never backward.
+	/// Three-terminal linear regulator. Its pass element carries current from IN to OUT: what
+	/// holds OUT at the set voltage above GND, but never more than the input allows with the
+	/// dropout voltage lost across it.
 	/// </summary>
 	public class IC78xxElm : ChipElm
 	{
@@ -91,19 +91,20 @@ namespace Circuit.Elements
 
 		/// <summary>
 		/// The pass current the regulating loop asks for and the one the input allows; the
-		/// smaller one flows.
+		/// smaller one flows. Only the input's limit cuts the pass element off, so that the loop
+		/// takes over again when the output overshoots.
 		/// </summary>
 		Mode PassCurrent (out double i)
 		{
 			double vout = volts [PinOut] - volts [PinGnd];
 			double reg = RegulationConductance * (_voltage - vout);
 			double drop = DropoutConductance * (volts [PinIn] - volts [PinOut] - DropoutVoltage);
-			i = Math.Min (reg, drop);
-			if (i <= 0) {
-				i = 0;
-				return Mode.Off;
+			if (reg <= drop) {
+				i = reg;
+				return Mode.Regulating;
 			}
-			return reg <= drop ? Mode.Regulating : Mode.Dropout;
+			i = Math.Max (0, drop);
+			return drop > 0 ? Mode.Dropout : Mode.Off;
 		}
 
 		public override void doStep ()

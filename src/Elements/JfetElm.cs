@@ -92,8 +92,8 @@ namespace Circuit.Elements
 			_channel = newPointArray (2);
 			interpPoint2 (point1, point2, _channel [0], _channel [1], fc, HalfChannel + 4);
 			_leads = newPointArray (2);
-			interpPoint (point1, point2, _leads [0], fc, -HalfChannel);
-			interpPoint (point1, point2, _leads [1], fc, HalfChannel);
+			interpPoint (point1, point2, _leads [0], fc, HalfChannel);
+			interpPoint (point1, point2, _leads [1], fc, -HalfChannel);
 			// The gate arrow points into an n-channel and out of a p-channel.
 			var gp = interpPoint (point1, point2, fc - 12 / dn);
 			_gateArrow = _pnp == 1 ? calcArrow (point1, _channelCenter, 8, 4) : calcArrow (_channelCenter, gp, 8, 4);

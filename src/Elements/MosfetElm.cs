@@ -257,17 +257,17 @@ namespace Circuit.Elements
 			base.UpdatePoints ();
 			// The drain sits on the left of the direction point1 to point2, the source on the
 			// right; their leads run in from point2's column to the channel.
-			_drain = interpPoint (point1, point2, 1, -PostOffset);
-			_source = interpPoint (point1, point2, 1, PostOffset);
-			_drnInner = interpPoint (point1, point2, 1, -HalfChannel);
-			_srcInner = interpPoint (point1, point2, 1, HalfChannel);
+			_drain = interpPoint (point1, point2, 1, PostOffset);
+			_source = interpPoint (point1, point2, 1, -PostOffset);
+			_drnInner = interpPoint (point1, point2, 1, HalfChannel);
+			_srcInner = interpPoint (point1, point2, 1, -HalfChannel);
 			double fc = 1 - 14 / dn;
 			double fg = 1 - 20 / dn;
 			_gateEnd = interpPoint (point1, point2, fg);
 			_gatePlate = newPointArray (2);
 			interpPoint2 (point1, point2, _gatePlate [0], _gatePlate [1], fg, HalfChannel);
-			_drnLead = interpPoint (point1, point2, fc, -HalfChannel);
-			_srcLead = interpPoint (point1, point2, fc, HalfChannel);
+			_drnLead = interpPoint (point1, point2, fc, HalfChannel);
+			_srcLead = interpPoint (point1, point2, fc, -HalfChannel);
 			// Three channel segments: the channel is off until the gate turns it on.
 			_channel = newPointArray (6);
 			for (int i = 0; i < 3; i++) {

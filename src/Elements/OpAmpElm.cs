@@ -220,10 +220,10 @@ namespace Circuit.Elements
 			// column, the inverting one on the left of the direction point1 to point2.
 			double fb = PostOffset / dn;
 			double ft = 1 - PostOffset / dn;
-			_in1 = interpPoint (point1, point2, 0, -PostOffset);
-			_in2 = interpPoint (point1, point2, 0, PostOffset);
-			_in1End = interpPoint (point1, point2, fb, -PostOffset);
-			_in2End = interpPoint (point1, point2, fb, PostOffset);
+			_in1 = interpPoint (point1, point2, 0, PostOffset);
+			_in2 = interpPoint (point1, point2, 0, -PostOffset);
+			_in1End = interpPoint (point1, point2, fb, PostOffset);
+			_in2End = interpPoint (point1, point2, fb, -PostOffset);
 			_tip = interpPoint (point1, point2, ft);
 			var b1 = interpPoint (point1, point2, fb, -HalfHeight);
 			var b2 = interpPoint (point1, point2, fb, HalfHeight);
@@ -231,13 +231,13 @@ namespace Circuit.Elements
 			// A minus sign and a plus sign just inside the base.
 			double fs = (PostOffset + 12) / dn;
 			_minus = newPointArray (2);
-			interpPoint (point1, point2, _minus [0], fs - 5 / dn, -PostOffset);
-			interpPoint (point1, point2, _minus [1], fs + 5 / dn, -PostOffset);
+			interpPoint (point1, point2, _minus [0], fs - 5 / dn, PostOffset);
+			interpPoint (point1, point2, _minus [1], fs + 5 / dn, PostOffset);
 			_plus = newPointArray (4);
-			interpPoint (point1, point2, _plus [0], fs - 5 / dn, PostOffset);
-			interpPoint (point1, point2, _plus [1], fs + 5 / dn, PostOffset);
-			interpPoint (point1, point2, _plus [2], fs, PostOffset - 5);
-			interpPoint (point1, point2, _plus [3], fs, PostOffset + 5);
+			interpPoint (point1, point2, _plus [0], fs - 5 / dn, -PostOffset);
+			interpPoint (point1, point2, _plus [1], fs + 5 / dn, -PostOffset);
+			interpPoint (point1, point2, _plus [2], fs, -PostOffset - 5);
+			interpPoint (point1, point2, _plus [3], fs, -PostOffset + 5);
 			setBbox (point1, point2, HalfHeight);
 		}
 

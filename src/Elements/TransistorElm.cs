@@ -22,6 +22,8 @@ namespace Circuit.Elements
 		double _beta;
 		double _vcrit;
 		double _lastVbe, _lastVbc;
+		// The collector and base currents of the last linearisation and their derivatives.
+		double _ic0, _icBe, _icBc, _ib0, _ibBe, _ibBc;
 		double _ic, _ib, _ie;
 		double _curcountB, _curcountC, _curcountE;
 
@@ -76,6 +78,7 @@ namespace Circuit.Elements
 		{
 			base.reset ();
 			_lastVbe = _lastVbc = 0;
+			_ic0 = _icBe = _icBc = _ib0 = _ibBe = _ibBc = 0;
 			_ic = _ib = _ie = 0;
 			_curcountB = _curcountC = _curcountE = 0;
 		}
@@ -127,9 +130,15 @@ namespace Circuit.Elements
 
 			// Currents into the collector, base and emitter of an NPN transistor and their
 			// derivatives with respect to vbe and vbc.
-			StampTerminal (nodes [1], it - ibc, gbe, -gbc - gbc / ReverseBeta, vbe, vbc);
-			StampTerminal (nodes [0], ibe + ibc, gbe / _beta, gbc / ReverseBeta, vbe, vbc);
-			StampTerminal (nodes [2], -it - ibe, -gbe - gbe / _beta, gbc, vbe, vbc);
+			_ic0 = it - ibc;
+			_icBe = gbe;
+			_icBc = -gbc - gbc / ReverseBeta;
+			_ib0 = ibe + ibc;
+			_ibBe = gbe / _beta;
+			_ibBc = gbc / ReverseBeta;
+			StampTerminal (nodes [1], _ic0, _icBe, _icBc, vbe, vbc);
+			StampTerminal (nodes [0], _ib0, _ibBe, _ibBc, vbe, vbc);
+			StampTerminal (nodes [2], -_ic0 - _ib0, -_icBe - _ibBe, -_icBc - _ibBc, vbe, vbc);
 		}
 
 		/// <summary>
@@ -144,21 +153,18 @@ namespace Circuit.Elements
 			Circuit.stampRightSide (n, _pnp * (dbe * vbe + dbc * vbc - i0));
 		}
 
+		/// <summary>
+		/// The currents of the linearised model, which the solved voltages satisfy exactly; the
+		/// exponentials themselves are steep enough that the last small voltage change would
+		/// still show.
+		/// </summary>
 		public override void calculateCurrent ()
 		{
-			double vbe = _pnp * (volts [0] - volts [2]);
-			double vbc = _pnp * (volts [0] - volts [1]);
-			// Past the limited point the exponential would only overflow; the solver is not there.
-			vbe = Math.Min (vbe, _lastVbe + 1);
-			vbc = Math.Min (vbc, _lastVbc + 1);
-			double ebe = Math.Exp (vbe / VThermal);
-			double ebc = Math.Exp (vbc / VThermal);
-			double it = LeakageCurrent * (ebe - ebc);
-			double ibe = LeakageCurrent / _beta * (ebe - 1);
-			double ibc = LeakageCurrent / ReverseBeta * (ebc - 1);
-			_ic = _pnp * (it - ibc);
-			_ib = _pnp * (ibe + ibc);
-			_ie = _pnp * (-it - ibe);
+			double dbe = _pnp * (volts [0] - volts [2]) - _lastVbe;
+			double dbc = _pnp * (volts [0] - volts [1]) - _lastVbc;
+			_ic = _pnp * (_ic0 + _icBe * dbe + _icBc * dbc);
+			_ib = _pnp * (_ib0 + _ibBe * dbe + _ibBc * dbc);
+			_ie = -_ic - _ib;
 			current = _ic;
 		}
 
@@ -229,17 +235,17 @@ namespace Circuit.Elements
 			// The bar stands HalfBar before point2; the collector and emitter leads leave it
 			// slanting out to point2's column and then run to their posts.
 			double f = 1 - HalfBar / dn;
-			_collector = interpPoint (point1, point2, 1, -PostOffset);
-			_emitter = interpPoint (point1, point2, 1, PostOffset);
-			_colInner = interpPoint (point1, point2, 1, -HalfBar);
-			_emInner = interpPoint (point1, point2, 1, HalfBar);
+			_collector = interpPoint (point1, point2, 1, PostOffset);
+			_emitter = interpPoint (point1, point2, 1, -PostOffset);
+			_colInner = interpPoint (point1, point2, 1, HalfBar);
+			_emInner = interpPoint (point1, point2, 1, -HalfBar);
 			_barCenter = interpPoint (point1, point2, f);
 			_bar = newPointArray (2);
 			_colBar = newPointArray (2);
 			_emBar = newPointArray (2);
 			interpPoint2 (point1, point2, _bar [0], _bar [1], f, HalfBar);
-			interpPoint (point1, point2, _colBar [0], f, -HalfBar / 2);
-			interpPoint (point1, point2, _emBar [0], f, HalfBar / 2);
+			interpPoint (point1, point2, _colBar [0], f, HalfBar / 2);
+			interpPoint (point1, point2, _emBar [0], f, -HalfBar / 2);
 			// The arrow on the emitter points out of an NPN transistor and into a PNP one.
 			_arrow = _pnp == 1 ? calcArrow (_emBar [0], _emInner, 8, 4) : calcArrow (_emInner, _emBar [0], 8, 4);
 			setBbox (point1, point2, PostOffset);

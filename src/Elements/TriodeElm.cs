@@ -215,12 +215,12 @@ namespace Circuit.Elements
 			// side of the dashed grid, with the plate on the left of the direction point1 to
 			// point2.
 			double fa = 10 / dn;
-			_plate = interpPoint (point1, point2, 1, -PostOffset);
-			_cathode = interpPoint (point1, point2, 1, PostOffset);
-			_plateInner = interpPoint (point1, point2, 1, -12);
-			_cathodeInner = interpPoint (point1, point2, 1, 12);
-			_plateBar = new [] { interpPoint (point1, point2, 1 - fa, -12), interpPoint (point1, point2, 1 + fa, -12) };
-			_cathodeBar = new [] { interpPoint (point1, point2, 1 - fa, 12), interpPoint (point1, point2, 1 + fa, 12) };
+			_plate = interpPoint (point1, point2, 1, PostOffset);
+			_cathode = interpPoint (point1, point2, 1, -PostOffset);
+			_plateInner = interpPoint (point1, point2, 1, 12);
+			_cathodeInner = interpPoint (point1, point2, 1, -12);
+			_plateBar = new [] { interpPoint (point1, point2, 1 - fa, 12), interpPoint (point1, point2, 1 + fa, 12) };
+			_cathodeBar = new [] { interpPoint (point1, point2, 1 - fa, -12), interpPoint (point1, point2, 1 + fa, -12) };
 			_gridEnd = interpPoint (point1, point2, 1 - fa);
 			_gridDashes = new [] {
 				interpPoint (point1, point2, 1 - fa / 3), interpPoint (point1, point2, 1 + fa / 3),
