@@ -50,9 +50,9 @@ namespace Circuit.Elements
 
 		public override void getInfo (string[] arr)
 		{
-			arr [0] = "Analog Switch (" + (_on ? "to 2" : "to 1") + ")";
-			arr [1] = "I = " + getCurrentText (current);
-			arr [2] = "Vc = " + getVoltageText (volts [ControlPost]);
+			base.getInfo (arr);
+			arr [0] = "SPDT Analog Switch";
+			arr [4] = _on ? "to 2" : "to 1";
 		}
 
 		public override void UpdatePoints ()

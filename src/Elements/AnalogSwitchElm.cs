@@ -98,9 +98,10 @@ namespace Circuit.Elements
 
 		public override void getInfo (string[] arr)
 		{
-			arr [0] = "Analog Switch (" + (_on ? "closed" : "open") + ")";
+			arr [0] = "Analog Switch";
 			getBasicInfo (arr);
 			arr [3] = "Vc = " + getVoltageText (volts [ControlPost]);
+			arr [4] = _on ? "closed" : "open";
 		}
 
 		public override EditInfo getEditInfo (int n)

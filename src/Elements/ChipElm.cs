@@ -23,7 +23,10 @@ namespace Circuit.Elements
 		/// Pin pitch in pixels, one step of the default grid, so every post lands on the grid.
 		/// </summary>
 		protected const int cspc = 32;
-		protected const int cspc2 = cspc / 2;
+		/// <summary>
+		/// Length of the pin lines from the posts to the box.
+		/// </summary>
+		const int stubLength = 12;
 
 		protected int bits;
 		protected int sizeX;
@@ -31,6 +34,7 @@ namespace Circuit.Elements
 		protected Pin[] pins = new Pin[0];
 
 		CircuitPoint[] _rectPoints;
+		int _labelY;
 
 		protected ChipElm (CirSim sim, int xa, int ya, int xb, int yb, int f, StringTokenizer st)
 			: base (sim, xa, ya, xb, yb, f)
@@ -216,10 +220,10 @@ namespace Circuit.Elements
 			bool flipY = IsFlagSet (FLAG_FLIP_Y);
 			int x0 = point1.X;
 			int y0 = point1.Y;
-			int left = x0 + cspc2;
-			int right = x0 + sizeX * cspc - cspc2;
-			int top = y0 - cspc2;
-			int bottom = y0 + (sizeY - 1) * cspc + cspc2;
+			int left = x0 + stubLength;
+			int right = x0 + sizeX * cspc - stubLength;
+			int top = y0 - cspc + stubLength;
+			int bottom = y0 + sizeY * cspc - stubLength;
 			_rectPoints = new [] {
 				new CircuitPoint (left, top), new CircuitPoint (right, top),
 				new CircuitPoint (right, bottom), new CircuitPoint (left, bottom)
@@ -248,7 +252,7 @@ namespace Circuit.Elements
 						pos = sizeY - 1 - pos;
 				}
 				p.drawSide = side;
-				int bl = p.bubble ? 10 : 0;
+				int bl = p.bubble ? 8 : 0;
 				switch (side) {
 				case SIDE_W:
 					p.post = new CircuitPoint (x0, y0 + pos * cspc);
@@ -276,7 +280,8 @@ namespace Circuit.Elements
 				minY = Math.Min (minY, p.post.Y);
 				maxY = Math.Max (maxY, p.post.Y);
 			}
-			// Room below the box for the chip label.
+			// The chip label goes below the box and any pins under it.
+			_labelY = maxY + 4;
 			boundingBox = new Rectangle (minX, minY, maxX - minX + 1, maxY - minY + 1 + 16);
 		}
 
@@ -320,7 +325,7 @@ namespace Circuit.Elements
 					break;
 				}
 				if (p.bubble)
-					g.DrawOval (p.edge.X - dx * 5 - 5, p.edge.Y - dy * 5 - 5, 10, 10, 2);
+					g.DrawOval (p.edge.X - dx * 4 - 4, p.edge.Y - dy * 4 - 4, 8, 8, 2);
 				int inset = 4;
 				if (p.clock) {
 					// The clock mark is a small wedge pointing into the box.
@@ -361,7 +366,7 @@ namespace Circuit.Elements
 			var label = ChipLabel;
 			if (!string.IsNullOrEmpty (label)) {
 				int w = fm.StringWidth (label);
-				g.DrawString (label, (_rectPoints [0].X + _rectPoints [1].X - w) / 2, _rectPoints [2].Y + 2);
+				g.DrawString (label, (_rectPoints [0].X + _rectPoints [1].X - w) / 2, _labelY);
 			}
 			// Each pin's dots run on its own current; the element's current and dot position
 			// serve as the working values of the base helpers.

@@ -36,7 +36,7 @@ namespace Circuit.Elements
 
 		protected override void CreatePins ()
 		{
-			sizeX = 2;
+			sizeX = 3;
 			sizeY = bits > 2 ? bits : 2;
 			pins = new Pin[bits + 2];
 			for (var i = 0; i != bits; i++)

@@ -37,6 +37,7 @@ namespace Circuit.Elements
             // Pins are built only after the chip is final, because their count and layout come
             // from it.
             SetupPins();
+            SetLabels();
         }
 
         protected abstract Dictionary<string, Type> ICTypes { get; }

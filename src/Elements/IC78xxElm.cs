@@ -50,17 +50,17 @@ namespace Circuit.Elements
 
 		public override string getChipName ()
 		{
-			return "Regulator (" + getVoltageText (_voltage) + ")";
+			return "78xx Regulator";
 		}
 
 		protected override void CreatePins ()
 		{
-			sizeX = 2;
+			sizeX = 4;
 			sizeY = 2;
 			pins = new Pin[3];
 			pins [PinIn] = new Pin (0, SIDE_W, "IN");
 			pins [PinOut] = new Pin (0, SIDE_E, "OUT");
-			pins [PinGnd] = new Pin (0, SIDE_S, "GND");
+			pins [PinGnd] = new Pin (1, SIDE_S, "GND");
 		}
 
 		/// <summary>

@@ -228,7 +228,7 @@ namespace Circuit.Elements
 
 		public override void getInfo (string[] arr)
 		{
-			arr [0] = GetTitle () + " (Vt=" + getVoltageText (_pnp * _threshold) + ")";
+			arr [0] = GetTitle ();
 			arr [1] = "Ids = " + getCurrentText (_ids);
 			arr [2] = "Vgs = " + getVoltageText (volts [0] - volts [1]);
 			arr [3] = "Vds = " + getVoltageText (volts [2] - volts [1]);

@@ -26,6 +26,7 @@ namespace Circuit.Elements
 		{
 			_maxResistance = st.NextDouble (1000);
 			_position = st.NextDouble (.5);
+			SetResistances ();
 		}
 
 		public override string DescriptionText {
@@ -63,10 +64,14 @@ namespace Circuit.Elements
 			return base.GetPostDirection (n);
 		}
 
-		public override void stamp ()
+		void SetResistances ()
 		{
 			_resistance1 = Math.Max (MinResistance, _maxResistance * _position);
 			_resistance2 = Math.Max (MinResistance, _maxResistance * (1 - _position));
+		}
+
+		public override void stamp ()
+		{
 			Circuit.stampResistor (nodes [0], nodes [2], _resistance1);
 			Circuit.stampResistor (nodes [2], nodes [1], _resistance2);
 		}
@@ -170,6 +175,7 @@ namespace Circuit.Elements
 				_position = ei.Value;
 				UpdatePoints ();
 			}
+			SetResistances ();
 		}
 	}
 }

@@ -156,12 +156,13 @@ namespace Circuit.Elements
 
 		public override void getInfo (string[] arr)
 		{
-			arr [0] = "SCR (" + (_on ? "on" : "off") + ")";
+			arr [0] = "SCR";
 			arr [1] = "Ia = " + getCurrentText (_ia);
 			arr [2] = "Ig = " + getCurrentText (_ig);
 			arr [3] = "Vak = " + getVoltageText (volts [0] - volts [1]);
 			arr [4] = "Vgk = " + getVoltageText (volts [2] - volts [1]);
 			arr [5] = "P = " + getUnitText (getPower (), "W");
+			arr [6] = _on ? "on" : "off";
 		}
 
 		public override EditInfo getEditInfo (int n)

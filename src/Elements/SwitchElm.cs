@@ -100,6 +100,9 @@ namespace Circuit.Elements
 				doDots (g);
 			SetElementColor (g);
 			drawThickLine (g, lead1, position == 0 ? lead2 : _openEnd);
+			// Small rings mark the two contacts, so a closed switch does not look like a wire.
+			FillCircle (g, lead1.X, lead1.Y, 3);
+			g.DrawOval (lead2.X - 3, lead2.Y - 3, 6, 6, 2);
 			drawPosts (g);
 		}
 

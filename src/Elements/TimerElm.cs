@@ -58,16 +58,16 @@ namespace Circuit.Elements
 
 		protected override void CreatePins ()
 		{
-			sizeX = 2;
+			sizeX = 4;
 			sizeY = 3;
 			pins = new Pin[HasReset ? 8 : 7];
 			pins [N_DIS] = new Pin (0, SIDE_W, "dis");
 			pins [N_TRIG] = new Pin (2, SIDE_W, "tr");
 			pins [N_THRES] = new Pin (1, SIDE_W, "th");
-			pins [N_VIN] = new Pin (0, SIDE_N, "Vin");
+			pins [N_VIN] = new Pin (1, SIDE_N, "Vin");
 			pins [N_CTL] = new Pin (2, SIDE_E, "ctl");
 			pins [N_OUT] = new Pin (0, SIDE_E, "out") { output = true };
-			pins [N_GND] = new Pin (0, SIDE_S, "gnd");
+			pins [N_GND] = new Pin (1, SIDE_S, "gnd");
 			if (HasReset)
 				pins [N_RST] = new Pin (1, SIDE_E, "rst") { lineOver = true };
 		}

@@ -199,14 +199,6 @@ namespace Circuit.Elements
 			js = _currents [0];
 		}
 
-		/// <summary>
-		/// Current into winding w at its first post.
-		/// </summary>
-		protected double GetWindingCurrent (int w)
-		{
-			return _currents [w];
-		}
-
 		public override double getVoltageDiff ()
 		{
 			return WindingVoltage (0);

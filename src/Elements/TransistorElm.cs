@@ -122,8 +122,8 @@ namespace Circuit.Elements
 
 			double ebe = Math.Exp (vbe / VThermal);
 			double ebc = Math.Exp (vbc / VThermal);
-			double gbe = LeakageCurrent / VThermal * ebe + GMin;
-			double gbc = LeakageCurrent / VThermal * ebc + GMin;
+			double gbe = LeakageCurrent / VThermal * ebe;
+			double gbc = LeakageCurrent / VThermal * ebc;
 			double it = LeakageCurrent * (ebe - ebc);
 			double ibe = LeakageCurrent / _beta * (ebe - 1) + GMin * vbe;
 			double ibc = LeakageCurrent / ReverseBeta * (ebc - 1) + GMin * vbc;
@@ -132,10 +132,10 @@ namespace Circuit.Elements
 			// derivatives with respect to vbe and vbc.
 			_ic0 = it - ibc;
 			_icBe = gbe;
-			_icBc = -gbc - gbc / ReverseBeta;
+			_icBc = -gbc - gbc / ReverseBeta - GMin;
 			_ib0 = ibe + ibc;
-			_ibBe = gbe / _beta;
-			_ibBc = gbc / ReverseBeta;
+			_ibBe = gbe / _beta + GMin;
+			_ibBc = gbc / ReverseBeta + GMin;
 			StampTerminal (nodes [1], _ic0, _icBe, _icBc, vbe, vbc);
 			StampTerminal (nodes [0], _ib0, _ibBe, _ibBc, vbe, vbc);
 			StampTerminal (nodes [2], -_ic0 - _ib0, -_icBe - _ibBe, -_icBc - _ibBc, vbe, vbc);
@@ -208,7 +208,7 @@ namespace Circuit.Elements
 
 		public override void getInfo (string[] arr)
 		{
-			arr [0] = "Transistor (" + (_pnp == -1 ? "PNP" : "NPN") + ", β=" + DV (_beta) + ")";
+			arr [0] = (_pnp == -1 ? "PNP" : "NPN") + " Transistor";
 			arr [1] = "Ic = " + getCurrentText (_ic);
 			arr [2] = "Ib = " + getCurrentText (_ib);
 			arr [3] = "Vbe = " + getVoltageText (volts [0] - volts [2]);

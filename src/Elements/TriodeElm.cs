@@ -181,7 +181,7 @@ namespace Circuit.Elements
 
 		public override void getInfo (string[] arr)
 		{
-			arr [0] = "Triode (μ=" + DV (_mu) + ")";
+			arr [0] = "Triode";
 			arr [1] = "Ip = " + getCurrentText (_ip);
 			arr [2] = "Ig = " + getCurrentText (_ig);
 			arr [3] = "Vpk = " + getVoltageText (volts [0] - volts [2]);

@@ -65,7 +65,7 @@ namespace Circuit.Elements
 		/// The value at the present sim time. The square wave and the pulse are high for the first
 		/// dutyCycle of each period.
 		/// </summary>
-		public double GetWaveformValue ()
+		protected double GetWaveformValue ()
 		{
 			double t = Circuit.SimTime;
 			double w = 2 * Math.PI * t * frequency + phaseShift;
@@ -202,16 +202,12 @@ namespace Circuit.Elements
 		}
 
 		/// <summary>
-		/// Index 0 is the value (or the expression), 1 the waveform; the periodic waveforms add
-		/// frequency, offset and phase, and the square wave and pulse the duty cycle.
+		/// Index 0, the value or the expression, is given by the subclass; 1 is the waveform. The
+		/// periodic waveforms add frequency, offset and phase, and the square wave and pulse the
+		/// duty cycle.
 		/// </summary>
 		public override EditInfo getEditInfo (int n)
 		{
-			if (n == 0) {
-				if (waveform == (int)WaveType.EXPRESSION)
-					return new EditInfo ("f(t)", _customExpressionText);
-				return new EditInfo ("Max Value", maxValue);
-			}
 			if (n == 1) {
 				var ei = new EditInfo ("Waveform");
 				ei.Choice = new Choice ("DC", "AC", "Square Wave", "Triangle", "Sawtooth", "Pulse", "Expression");

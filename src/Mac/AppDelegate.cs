@@ -218,6 +218,7 @@ namespace Circuit.Mac
                 newCircuitFrame.Height);
 
             editor.AutoresizingMask = NSViewResizingMask.WidthSizable | NSViewResizingMask.HeightSizable;
+            editor.PerformLayout();
             NewCircuitView.AddSubview(editor);
         }
 

@@ -1,3 +1,5 @@
+using System;
+using System.Threading;
 using CrossGraphics;
 
 namespace Circuit.Mac
@@ -7,5 +9,12 @@ namespace Circuit.Mac
     /// </summary>
     public class AppKitTouch : CanvasTouch
     {
+        static int lastHandle;
+
+        // Each mouse gesture gets its own non-zero handle; the modes use zero for "no touch".
+        public AppKitTouch ()
+        {
+            Handle = (IntPtr)Interlocked.Increment (ref lastHandle);
+        }
     }
 }

@@ -17,12 +17,15 @@ namespace Circuit.Mac
         public MultimeterView ()
         {
             Meter = new Multimeter ();
+            // The meter's light text and track colours need a dark ground.
+            Meter.BackColor = new BlackTheme ().BackgroundColor;
             Meter.NeedsDisplay += delegate {
                 SetNeedsDisplayInRect (Bounds);
             };
             _drawTimer = NSTimer.CreateRepeatingScheduledTimer (0.25, delegate {
+                // Reads the element's values again; the meter then asks for a redraw.
                 if (Meter.Element != null)
-                    SetNeedsDisplayInRect (Bounds);
+                    Meter.Update ();
             });
         }
 
@@ -36,7 +39,10 @@ namespace Circuit.Mac
             }
         }
 
-        public string Title { get; set; }
+        public string Title {
+            get { return Meter.ElementTitle; }
+            set { Meter.ElementTitle = value; }
+        }
 
         public override bool IsFlipped {
             get { return true; }
@@ -59,13 +65,7 @@ namespace Circuit.Mac
                     return;
                 var g = new CrossGraphics.CoreGraphics.CoreGraphicsGraphics (context.GraphicsPort, flipped: true);
                 Meter.Frame = Bounds.ToRectangleF ();
-                if (Meter.Element != null) {
-                    Meter.Draw (g);
-                } else if (!string.IsNullOrEmpty (Title)) {
-                    g.SetFont (Font.BoldSystemFontOfSize (14));
-                    g.SetColor (Meter.TextColor);
-                    g.DrawString (Title, 8, 8);
-                }
+                Meter.Draw (g);
             } catch (Exception ex) {
                 Log.Error (ex);
             }

@@ -9,8 +9,6 @@ namespace AppKit
 		NotSizable = 0,
 		MinXMargin = 1,
 		WidthSizable = 2,
-		MaxXMargin = 4,
-		MinYMargin = 8,
 		HeightSizable = 16,
 		MaxYMargin = 32,
 	}
@@ -39,7 +37,6 @@ namespace AppKit
 
 	public enum NSBorderType : ulong
 	{
-		NoBorder = 0,
 		LineBorder = 1,
 		BezelBorder = 2,
 	}
@@ -64,7 +61,6 @@ namespace AppKit
 
 	public enum NSButtonType : ulong
 	{
-		MomentaryPushIn = 7,
 		Switch = 3,
 	}
 

@@ -3,10 +3,14 @@
 // standard input:
 //   SELECTOR:                      an action (toggleSimulator:, zoomIn:, copy:, undo:, ...) sent
 //                                  along the responder chain
-//   menu TITLE/TITLE/...           clicks a main menu item
+//   menu TITLE/TITLE/...           clicks a main menu item (a menu: lists its items)
 //   mouse down|drag|up X Y [CLICKS] [shift] [command]
 //                                  a mouse event at (X, Y) of the "display" picture
 //   type TEXT                      types TEXT and Return into the focused text field
+//   drop X Y FILE                  drags the text of FILE in from another program and drops it
+//                                  at (X, Y) of the "display" picture
+//   pasteboard TYPE FILE           another program pastes the general pasteboard's data of that
+//                                  type (public.utf8-plain-text, com.adobe.pdf) into FILE
 //   OUTLET VALUE                   while a sheet is up: sets the sheet's control of that outlet
 //   ok | cancel                    the sheet's OK or Cancel button (ends it with that return code)
 //   display FILE.png               draws the key window to a PNG file
@@ -32,7 +36,7 @@ namespace AppKit
 		NSView mouseView;
 
 		/// <summary>The next line of input goes to the handler (null at the end of input).</summary>
-		internal void TakeNextLine (string prompt, Action<string> handler)
+		internal void TakeNextLine (Action<string> handler)
 		{
 			nextLineHandler = handler;
 		}
@@ -114,6 +118,12 @@ namespace AppKit
 			case "type":
 				TypeCommand (rest);
 				return;
+			case "drop":
+				DropCommand (rest.Split (new [] { ' ' }, 3, StringSplitOptions.RemoveEmptyEntries));
+				return;
+			case "pasteboard":
+				PasteboardCommand (rest.Split (new [] { ' ' }, 2, StringSplitOptions.RemoveEmptyEntries));
+				return;
 			}
 			if (sp < 0 && word.EndsWith (":", StringComparison.Ordinal)) {
 				if (!SendAction (new Selector (word), null, null))
@@ -166,7 +176,13 @@ namespace AppKit
 				}
 				menu = item.Submenu;
 			}
-			if (item.Submenu != null || !item.Enabled) {
+			// Opening a menu shows its items.
+			if (item.Submenu != null) {
+				foreach (var i in item.Submenu.Items)
+					Console.WriteLine (path + "/" + i.Title);
+				return;
+			}
+			if (!item.Enabled) {
 				Console.Error.WriteLine ("Menu item " + path + " cannot be chosen");
 				return;
 			}
@@ -222,6 +238,41 @@ namespace AppKit
 				mouseView = null;
 				break;
 			}
+		}
+
+		void DropCommand (string[] a)
+		{
+			var w = KeyWindow;
+			if (w == null || a.Length < 3) {
+				Console.Error.WriteLine ("drop X Y FILE");
+				return;
+			}
+			var loc = new CGPoint (double.Parse (a [0], CultureInfo.InvariantCulture),
+				ViewDrawing.WindowSize (w).Height - double.Parse (a [1], CultureInfo.InvariantCulture));
+			// The drag pasteboard holds the text; the drop goes to the view under the point that
+			// registered for text, as AppKit's drag session does.
+			var pb = new NSPasteboard ();
+			pb.SetStringForType (System.IO.File.ReadAllText (a [2]), NSPasteboard.NSStringType);
+			var info = new NSDraggingInfo { DraggingPasteboard = pb, DraggingLocation = loc };
+			for (var v = w.ContentView.HitTest (loc); v != null; v = v.Superview) {
+				if (!v.DraggedTypes.Contains (NSPasteboard.NSStringType))
+					continue;
+				if (v.DraggingEntered (info) != NSDragOperation.None && v.DraggingUpdated (info) != NSDragOperation.None)
+					v.PerformDragOperation (info);
+				else
+					v.DraggingExited (info);
+				return;
+			}
+			Console.Error.WriteLine ("drop: no view there takes text");
+		}
+
+		void PasteboardCommand (string[] a)
+		{
+			var data = a.Length == 2 ? NSPasteboard.GeneralPasteboard.GetDataForType (a [0]) : null;
+			if (data == null)
+				Console.Error.WriteLine ("pasteboard: nothing of that type");
+			else
+				System.IO.File.WriteAllBytes (a [1], data.Bytes);
 		}
 
 		void TypeCommand (string text)

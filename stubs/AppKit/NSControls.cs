@@ -13,6 +13,8 @@ namespace AppKit
 {
 	public class NSCell : NSObject
 	{
+		internal NSCell () { }
+
 		public NSControlSize ControlSize { get; set; }
 	}
 
@@ -20,7 +22,7 @@ namespace AppKit
 	{
 		string stringValue = "";
 
-		public NSControl () { }
+		internal NSControl () { }
 
 		public virtual string StringValue {
 			get { return stringValue; }
@@ -104,7 +106,7 @@ namespace AppKit
 
 	public class NSButton : NSControl
 	{
-		NSButtonType type = NSButtonType.MomentaryPushIn;
+		NSButtonType type;
 
 		public NSButton () { }
 
@@ -284,6 +286,8 @@ namespace AppKit
 
 	public class NSTextContainer : NSObject
 	{
+		internal NSTextContainer () { }
+
 		public CGSize ContainerSize { get; set; }
 		public bool WidthTracksTextView { get; set; } = true;
 	}
@@ -346,7 +350,7 @@ namespace AppKit
 		public override void DrawRect (CGRect dirtyRect)
 		{
 			var ctx = NSGraphicsContext.CurrentContext?.GraphicsPort;
-			if (ctx == null || BorderType == NSBorderType.NoBorder)
+			if (ctx == null || BorderType == 0)
 				return;
 			ctx.SetFillColor (BorderColor.Color);
 			ctx.FillRect (Bounds);

@@ -139,7 +139,7 @@ namespace AppKit
 		[Export ("saveDocumentAs:")]
 		void SaveDocumentAs (NSObject sender)
 		{
-			NSSavePanel.RunForPath ("Save", path => {
+			NSSavePanel.RunForPath (path => {
 				path = SavePath (path, NSSaveOperationType.SaveAs);
 				if (WriteTo (path)) {
 					FileUrl = NSUrl.FromFilename (path);
@@ -154,13 +154,13 @@ namespace AppKit
 		[Export ("saveDocumentTo:")]
 		public virtual void SaveDocumentTo (NSObject sender)
 		{
-			NSSavePanel.RunForPath ("Save To", path => WriteTo (SavePath (path, NSSaveOperationType.SaveTo)));
+			NSSavePanel.RunForPath (path => WriteTo (SavePath (path, NSSaveOperationType.SaveTo)));
 		}
 
 		[Export ("renameDocument:")]
 		public virtual void RenameDocument (NSObject sender)
 		{
-			NSSavePanel.RunForPath ("Rename", path => {
+			NSSavePanel.RunForPath (path => {
 				path = SavePath (path, NSSaveOperationType.SaveAs);
 				var old = FileUrl?.Path;
 				if (WriteTo (path)) {
@@ -205,7 +205,7 @@ namespace AppKit
 		/// <summary>The print panel prints to the PDF file whose path is on the next line.</summary>
 		public void RunModalPrintOperation (NSPrintOperation printOperation, NSObject delegateObject, Selector didRunSelector, IntPtr contextInfo)
 		{
-			NSSavePanel.RunForPath ("Print to PDF", path => {
+			NSSavePanel.RunForPath (path => {
 				var ok = printOperation.RunToFile (path);
 				if (didRunSelector != null)
 					Messaging.Send (delegateObject, didRunSelector.Name, printOperation, ok, contextInfo);
@@ -297,7 +297,7 @@ namespace AppKit
 		[Export ("openDocument:")]
 		void OpenDocument (NSObject sender)
 		{
-			NSSavePanel.RunForPath ("Open", path => OpenDocument (path));
+			NSSavePanel.RunForPath (path => OpenDocument (path));
 		}
 	}
 }

@@ -50,7 +50,7 @@ namespace AppKit
 			Activated += handler;
 		}
 
-		public event EventHandler Activated;
+		event EventHandler Activated;
 
 		public string Title { get; set; } = "";
 		public NSImage Image { get; set; }

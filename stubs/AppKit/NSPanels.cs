@@ -22,16 +22,16 @@ namespace AppKit
 
 		public void BeginSheet (NSWindow window, Action<nint> onComplete)
 		{
-			RunForPath (NameFieldLabel ?? GetType ().Name, path => {
+			RunForPath (path => {
 				Url = NSUrl.FromFilename (path);
 				onComplete (1);
 			}, () => onComplete (0));
 		}
 
 		/// <summary>Hands the next line of input to the panel.</summary>
-		internal static void RunForPath (string prompt, Action<string> ok, Action cancel = null)
+		internal static void RunForPath (Action<string> ok, Action cancel = null)
 		{
-			NSApplication.SharedApplication.TakeNextLine (prompt, line => {
+			NSApplication.SharedApplication.TakeNextLine (line => {
 				line = line?.Trim ();
 				if (string.IsNullOrEmpty (line) || line == "cancel")
 					cancel?.Invoke ();

@@ -11,7 +11,7 @@ namespace AppKit
 	{
 		readonly Dictionary<string, NSData> contents = new Dictionary<string, NSData> ();
 
-		NSPasteboard () { }
+		internal NSPasteboard () { }
 
 		public static NSPasteboard GeneralPasteboard { get; } = new NSPasteboard ();
 
@@ -39,6 +39,11 @@ namespace AppKit
 		public string GetStringForType (string dataType)
 		{
 			return contents.TryGetValue (dataType, out var d) ? d.ToString () : null;
+		}
+
+		internal NSData GetDataForType (string dataType)
+		{
+			return contents.TryGetValue (dataType, out var d) ? d : null;
 		}
 	}
 

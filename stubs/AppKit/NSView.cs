@@ -10,8 +10,8 @@ namespace AppKit
 {
 	public class NSResponder : NSObject
 	{
-		public NSResponder () { }
-		public NSResponder (IntPtr handle) : base (handle) { }
+		internal NSResponder () { }
+		internal NSResponder (IntPtr handle) : base (handle) { }
 
 		internal virtual NSResponder NextResponder { get; set; }
 
@@ -119,8 +119,11 @@ namespace AppKit
 			NeedsDisplay = true;
 		}
 
+		internal string[] DraggedTypes { get; private set; } = new string[0];
+
 		public void RegisterForDraggedTypes (string[] newTypes)
 		{
+			DraggedTypes = newTypes;
 		}
 
 		public virtual NSDragOperation DraggingEntered (NSDraggingInfo sender) => NSDragOperation.None;
@@ -216,18 +219,15 @@ namespace AppKit
 			foreach (var v in subviews.ToArray ()) {
 				var m = v.AutoresizingMask;
 				var f = v.frame;
-				var nx = Count (m, NSViewResizingMask.MinXMargin, NSViewResizingMask.WidthSizable, NSViewResizingMask.MaxXMargin);
+				var nx = Count (m, NSViewResizingMask.MinXMargin, NSViewResizingMask.WidthSizable);
 				if (nx > 0) {
 					var share = dw / nx;
 					if (m.HasFlag (NSViewResizingMask.MinXMargin)) f.X += share;
 					if (m.HasFlag (NSViewResizingMask.WidthSizable)) f.Width += share;
 				}
-				var ny = Count (m, NSViewResizingMask.MinYMargin, NSViewResizingMask.HeightSizable, NSViewResizingMask.MaxYMargin);
-				if (ny > 0) {
-					var share = dh / ny;
-					if (m.HasFlag (NSViewResizingMask.MinYMargin)) f.Y += share;
-					if (m.HasFlag (NSViewResizingMask.HeightSizable)) f.Height += share;
-				}
+				var ny = Count (m, NSViewResizingMask.HeightSizable, NSViewResizingMask.MaxYMargin);
+				if (ny > 0 && m.HasFlag (NSViewResizingMask.HeightSizable))
+					f.Height += dh / ny;
 				if (f != v.frame)
 					v.Frame = f;
 			}

@@ -22,7 +22,7 @@ namespace AppKit
 
 		internal CGRect Frame { get; set; }
 
-		public NSView ContentView {
+		internal NSView ContentView {
 			get { return contentView; }
 			set {
 				if (contentView != null)
@@ -203,6 +203,8 @@ namespace AppKit
 
 	public class NSToolbar : NSObject
 	{
+		NSToolbar () { }
+
 		internal readonly List<NSToolbarItem> ItemList = new List<NSToolbarItem> ();
 
 		public NSToolbarItem[] Items => ItemList.ToArray ();

@@ -13,10 +13,10 @@ namespace AudioToolbox
 	/// <summary>Linear PCM, signed integer samples, interleaved channels.</summary>
 	public struct AudioStreamBasicDescription
 	{
-		public double SampleRate;
-		public int BytesPerFrame;
-		public int ChannelsPerFrame;
-		public int BitsPerChannel;
+		internal double SampleRate;
+		internal int BytesPerFrame;
+		internal int ChannelsPerFrame;
+		internal int BitsPerChannel;
 
 		public static AudioStreamBasicDescription CreateLinearPCM (double sampleRate = 44100, uint channelsPerFrame = 2, uint bitsPerChannel = 16, bool bigEndian = false)
 		{
@@ -32,7 +32,7 @@ namespace AudioToolbox
 	[StructLayout (LayoutKind.Sequential)]
 	public struct AudioQueueBuffer
 	{
-		public uint AudioDataBytesCapacity;
+		internal uint AudioDataBytesCapacity;
 		public IntPtr AudioData;
 		public uint AudioDataByteSize;
 	}

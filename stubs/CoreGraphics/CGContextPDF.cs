@@ -9,6 +9,7 @@ namespace CoreGraphics
 {
 	public class CGPDFPageInfo
 	{
+		CGPDFPageInfo () { }
 	}
 
 	public class CGContextPDF : CGContext

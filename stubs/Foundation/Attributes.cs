@@ -8,7 +8,6 @@ namespace Foundation
 	[AttributeUsage (AttributeTargets.Class | AttributeTargets.Interface)]
 	public class RegisterAttribute : Attribute
 	{
-		public RegisterAttribute () { }
 		public RegisterAttribute (string name) { Name = name; }
 		public string Name { get; set; }
 	}
@@ -16,7 +15,6 @@ namespace Foundation
 	[AttributeUsage (AttributeTargets.Method | AttributeTargets.Property | AttributeTargets.Constructor)]
 	public class ExportAttribute : Attribute
 	{
-		public ExportAttribute () { }
 		public ExportAttribute (string selector) { Selector = selector; }
 		public string Selector { get; set; }
 	}
@@ -24,15 +22,10 @@ namespace Foundation
 	[AttributeUsage (AttributeTargets.Property)]
 	public class OutletAttribute : Attribute
 	{
-		public OutletAttribute () { }
-		public OutletAttribute (string name) { Name = name; }
-		public string Name { get; set; }
 	}
 
 	[AttributeUsage (AttributeTargets.All)]
 	public sealed class PreserveAttribute : Attribute
 	{
-		public bool AllMembers;
-		public bool Conditional;
 	}
 }

@@ -8,6 +8,8 @@ namespace Foundation
 {
 	public class NSUndoManager : NSObject
 	{
+		internal NSUndoManager () { }
+
 		class Group
 		{
 			public int Event;

@@ -176,7 +176,7 @@ namespace Circuit.Tests
 		public void ConvertersAndDecoderCarryANumber ()
 		{
 			var dac = "166 96 96 96 160 0 4\n";
-			var adc = "167 160 96 160 160 0 4\n";
+			var adc = "167 192 96 192 160 0 4\n";
 			var bcd = "197 320 96 320 160 0\n";
 			var seg = "157 416 96 416 160 0\n";
 			var da = Posts (dac);

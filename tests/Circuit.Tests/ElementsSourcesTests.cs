@@ -42,6 +42,8 @@ namespace Circuit.Tests
 				"v 96 224 96 96 0 2 1 2.5 2.5 0 0.5",
 				"v 96 224 96 96 0 6 40 5 0 0 0.5 R1.Vd",
 				"R 96 224 96 96 0 1 60 5 0 0 0.5",
+				// An antenna's values follow the rail's.
+				"A 96 224 96 96 0 0 1 5 0 0 0.5 1 10 2000 1 100",
 				"170 96 224 96 96 1 20 4000 5 0.1",
 				"s 96 96 96 160 0 1 true",
 				"S 96 96 160 96 0 1 false",
@@ -109,12 +111,9 @@ namespace Circuit.Tests
 		{
 			// 1 Hz to 100 Hz over 1 s, linear.
 			var sim = Load (
-				"170 96 224 96 96 0 1 100 5 1
-" +
-				"r 96 224 96 352 0 1000
-" +
-				"g 96 352 96 384 0
-");
+				"170 96 224 96 96 0 1 100 5 1\n" +
+				"r 96 224 96 352 0 1000\n" +
+				"g 96 352 96 384 0\n");
 			var sweep = Get<SweepElm> (sim);
 			Func<double, int> crossings = (end) => {
 				int n = 0;
@@ -167,8 +166,10 @@ namespace Circuit.Tests
 				"S 96 96 96 32 0 0 false\n" +
 				"r 64 32 64 224 0 1000\n" +
 				"r 128 32 128 224 0 1000\n" +
-				"w 64 224 224 224 0\n");
-			var spst = Get<SwitchElm> (sim);
+				"w 64 224 96 224 0\n" +
+				"w 96 224 128 224 0\n" +
+				"w 128 224 224 224 0\n");
+			var spst = sim.GetAllElements ().OfType<SwitchElm> ().First ();
 			var spdt = Get<Switch2Elm> (sim);
 			var rs = sim.GetAllElements ().OfType<ResistorElm> ().ToList ();
 			Func<double[]> currents = () => {

@@ -46,8 +46,10 @@ namespace Circuit.Tests
 			var groups = svg.Root.Elements (ns + "g").ToList ();
 			Assert.Equal (sim.GetAllElements ().Count, groups.Count);
 			Assert.All (groups, g => Assert.Contains (g.Elements (), s => s.Name.LocalName != "text"));
-			// The resistor's value label.
-			Assert.Contains (svg.Descendants (ns + "text"), t => t.Value.Contains ("1 kΩ") || t.Value.Contains ("1kΩ"));
+			// Value labels are text.
+			var texts = svg.Descendants (ns + "text").Select (t => t.Value).ToList ();
+			Assert.Contains ("1k", texts);
+			Assert.Contains ("1uF", texts);
 		}
 
 		[Fact]

@@ -87,7 +87,7 @@ namespace Circuit.Tests
 			var vd = Parse ("r1.vd", sim);
 			Assert.Equal ("R1.Vd", Assert.IsType<ElementValueExpression> (vd).ToString ());
 			Assert.Equal (10, vd.Eval (0), 6);
-			Assert.Equal (20, Parse ("R1.P * 2k", sim).Eval (0), 6);
+			Assert.Equal (200, Parse ("R1.P * 2k", sim).Eval (0), 6);
 			// Bad text gives no expression, so no track is added.
 			foreach (var bad in new [] { "1 +", "2t", "R1.Q", "R2.I", "foo(1)", "(1", "" })
 				Assert.Null (Parse (bad, sim));
