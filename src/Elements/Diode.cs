@@ -57,10 +57,15 @@ namespace Circuit.Elements
 		/// </summary>
 		double LimitJunction (double vnew, double vold)
 		{
-			if (vnew > _vcrit && Math.Abs (vnew - vold) > 2 * VThermal) {
+			return LimitJunction (vnew, vold, _vcrit);
+		}
+
+		internal static double LimitJunction (double vnew, double vold, double vcrit)
+		{
+			if (vnew > vcrit && Math.Abs (vnew - vold) > 2 * VThermal) {
 				if (vold > 0) {
 					double arg = 1 + (vnew - vold) / VThermal;
-					vnew = arg > 0 ? vold + VThermal * Math.Log (arg) : _vcrit;
+					vnew = arg > 0 ? vold + VThermal * Math.Log (arg) : vcrit;
 				} else {
 					vnew = VThermal * Math.Log (vnew / VThermal);
 				}

@@ -90,31 +90,14 @@ namespace Circuit.Elements
 			Circuit.stampNonLinear (nodes [2]);
 		}
 
-		/// <summary>
-		/// SPICE-style junction limiting: above the critical voltage a step grows only
-		/// logarithmically, so the exponential cannot run away between iterations.
-		/// </summary>
-		double LimitJunction (double vnew, double vold)
-		{
-			if (vnew > _vcrit && Math.Abs (vnew - vold) > 2 * VThermal) {
-				if (vold > 0) {
-					double arg = 1 + (vnew - vold) / VThermal;
-					vnew = arg > 0 ? vold + VThermal * Math.Log (arg) : _vcrit;
-				} else {
-					vnew = VThermal * Math.Log (vnew / VThermal);
-				}
-			}
-			return vnew;
-		}
-
 		public override void doStep ()
 		{
 			double vbe = _pnp * (volts [0] - volts [2]);
 			double vbc = _pnp * (volts [0] - volts [1]);
 			if (Math.Abs (vbe - _lastVbe) > .01 || Math.Abs (vbc - _lastVbc) > .01)
 				Circuit.converged = false;
-			double lbe = LimitJunction (vbe, _lastVbe);
-			double lbc = LimitJunction (vbc, _lastVbc);
+			double lbe = Diode.LimitJunction (vbe, _lastVbe, _vcrit);
+			double lbc = Diode.LimitJunction (vbc, _lastVbc, _vcrit);
 			if (lbe != vbe || lbc != vbc)
 				Circuit.converged = false;
 			_lastVbe = vbe = lbe;
