@@ -22,6 +22,13 @@ namespace Circuit.Mac
             Meter.NeedsDisplay += delegate {
                 SetNeedsDisplayInRect (Bounds);
             };
+            // A click on a line's circle shows that value on the scope, or takes it off again.
+            Meter.ToggleScopeValue += (elm, i) => {
+                var scope = elm.Circuit.EnsureScope ();
+                var track = scope.GetTrack (elm, i);
+                var on = track != null && track.RetentionPolicy == ScopeTrackRetentionPolicy.Permanent;
+                scope.AddTrack (elm, i, on ? ScopeTrackRetentionPolicy.Deactivated : ScopeTrackRetentionPolicy.Permanent);
+            };
             _drawTimer = NSTimer.CreateRepeatingScheduledTimer (0.25, delegate {
                 // Reads the element's values again; the meter then asks for a redraw.
                 if (Meter.Element != null)

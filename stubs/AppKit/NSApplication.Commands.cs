@@ -15,7 +15,8 @@
 //   ok | cancel                    the sheet's OK or Cancel button (ends it with that return code)
 //   display FILE.png               draws the key window to a PNG file
 //   quit                           (or the end of input) ends the program
-// A panel (save, open, print) takes its file path from the next line.
+// A panel (save, open, print) takes its file path from the next line, a clicked pop-up button
+// the title of the item chosen.
 using System;
 using System.Collections.Concurrent;
 using System.Globalization;

@@ -222,6 +222,19 @@ namespace AppKit
 			}
 		}
 
+		/// <summary>A click opens the menu: its items are listed, the next line of input is the one chosen.</summary>
+		public override void MouseDown (NSEvent theEvent)
+		{
+			if (!Enabled)
+				return;
+			foreach (var item in menu.Items)
+				Console.WriteLine (item.Title);
+			NSApplication.SharedApplication.TakeNextLine (line => {
+				if (line != null)
+					SetValueFromUser (line);
+			});
+		}
+
 		public override string StringValue {
 			get { return SelectedItem?.Title ?? ""; }
 			set { }
@@ -320,6 +333,14 @@ namespace AppKit
 		internal void SetValueFromUser (string value)
 		{
 			Value = value.Replace ("\\n", "\n");
+			TextDidChange?.Invoke (this, EventArgs.Empty);
+		}
+
+		/// <summary>Edit ▸ Paste: the pasteboard's text goes in at the end of the text.</summary>
+		[Export ("paste:")]
+		void Paste (NSObject sender)
+		{
+			Value = text + NSPasteboard.GeneralPasteboard.GetStringForType (NSPasteboard.NSStringType);
 			TextDidChange?.Invoke (this, EventArgs.Empty);
 		}
 

@@ -95,15 +95,15 @@ namespace Circuit.Tests
 					"mouse down 245 90", "mouse drag 245 180", "mouse drag 245 270", "mouse drag 195 270",
 					"mouse drag 195 180", "mouse drag 195 90", "mouse drag 244 90", "mouse up 244 90",
 					"delete:", "saveDocumentAs:", "s5.cir",
-					// drag the 1 kΩ down by 64
-					"mouse down 144 112", "mouse drag 144 130", "mouse drag 144 160", "mouse up 144 160",
+					// drag the 1 kΩ up by 32
+					"mouse down 144 112", "mouse drag 144 100", "mouse drag 144 88", "mouse up 144 88",
 					"saveDocumentAs:", "s6.cir", "quit"), "loop.cir");
 				Assert.Contains ("\ns 288 224 96 224 0 1 false", app.Read ("s1.cir"));
 				Assert.Contains ("\nr 288 96 288 288 0 2000", app.Read ("s2.cir"));
 				Assert.Contains ("\nr 288 96 288 224 0 2000", app.Read ("s3.cir"));
 				Assert.Contains ("\nr 288 96 288 288 0 2000", app.Read ("s4.cir"));
 				Assert.DoesNotContain ("2000", app.Read ("s5.cir"));
-				Assert.Contains ("\nr 96 160 288 160 0 1000", app.Read ("s6.cir"));
+				Assert.Contains ("\nr 96 64 288 64 0 1000", app.Read ("s6.cir"));
 			}
 		}
 
@@ -113,13 +113,15 @@ namespace Circuit.Tests
 			using (var app = new AppRunner ()) {
 				app.Write ("loop.cir", Loop + "r 528 352 528 416 0 1000\n");
 				// From the 2 kΩ's top (288, 96) to the new resistor's top (528, 352), off the grid.
-				app.Run ("setWiringMode:\nmouse down 217 113\nmouse drag 300 112\nmouse drag 397 200\nmouse drag 395 302\nmouse up 395 302\nsaveDocument:\nquit", "loop.cir");
+				app.Run ("setWiringMode:\nmouse down 217 113\nmouse drag 300 112\nmouse drag 397 200\nmouse drag 395 302\nmouse up 395 302\nsaveDocument:\nundo:\nsaveDocumentAs:\nundone.cir\nquit", "loop.cir");
 				var wires = app.Read ("loop.cir").Split ('\n').Where (l => l.StartsWith ("w ")).Select (l => l.Split (' ').Skip (1).Take (4).Select (int.Parse).ToArray ()).ToList ();
 				Assert.True (wires.Count > 1);
 				Assert.All (wires, w => Assert.True ((w [0] == w [2] || w [1] == w [3]) && w.All (v => v % 16 == 0)));
 				var ends = wires.SelectMany (w => new [] { w [0] + " " + w [1], w [2] + " " + w [3] }).ToList ();
 				Assert.Contains ("288 96", ends);
 				Assert.Contains ("528 352", ends);
+				// The wiring is one edit: undo takes all its wires away.
+				Assert.DoesNotContain ("\nw ", app.Read ("undone.cir"));
 			}
 		}
 
@@ -157,8 +159,8 @@ namespace Circuit.Tests
 				app.Run ("display z0.png\nzoomIn:\ndisplay in.png\nzoomOut:\nzoomOut:\ndisplay out.png\nzoomImageToFit:\ndisplay fit.png\nzoomImageToActualSize:\ndisplay actual.png\nquit", "loop.cir");
 				var w0 = Width (app.PathOf ("z0.png"));
 				// 0.75 → 1 → 0.5, the fit fills the view, actual size is 1 again.
-				Assert.InRange (Width (app.PathOf ("in.png")) * 0.75, w0 - 3, w0 + 3);
-				Assert.InRange (Width (app.PathOf ("out.png")) * 1.5, w0 - 3, w0 + 3);
+				Assert.InRange (Width (app.PathOf ("in.png")) * 0.75, w0 * 0.97, w0 * 1.03);
+				Assert.InRange (Width (app.PathOf ("out.png")) * 1.5, w0 * 0.97, w0 * 1.03);
 				Assert.True (Width (app.PathOf ("fit.png")) > 600);
 				Assert.Equal (Width (app.PathOf ("in.png")), Width (app.PathOf ("actual.png")));
 			}

@@ -14,6 +14,8 @@ namespace Circuit.Tests
 		public readonly string Dir = Directory.CreateTempSubdirectory ("circuit-app-").FullName;
 		public int ExitCode;
 		public string Output, Errors;
+		/// <summary>More environment settings for the program (e.g. CIRCUIT_SOUND_OUT).</summary>
+		public readonly System.Collections.Generic.Dictionary<string, string> Settings = new System.Collections.Generic.Dictionary<string, string> ();
 
 		public string PathOf (string name) => Path.Combine (Dir, name);
 
@@ -43,6 +45,8 @@ namespace Circuit.Tests
 				psi.ArgumentList.Add (a);
 			psi.Environment ["HOME"] = Dir;
 			psi.Environment ["XDG_DATA_HOME"] = PathOf ("data");
+			foreach (var kv in Settings)
+				psi.Environment [kv.Key] = kv.Value;
 			using (var p = Process.Start (psi)) {
 				var output = p.StandardOutput.ReadToEndAsync ();
 				var errors = p.StandardError.ReadToEndAsync ();
