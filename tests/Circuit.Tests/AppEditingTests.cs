@@ -11,6 +11,8 @@ namespace Circuit.Tests
 	/// on standard input. The circuit view shows the canvas at 0.75 below a 40 point toolbar, so
 	/// canvas (x, y) is at (0.75 x, 40 + 0.75 y) of the "display" picture.
 	/// </summary>
+	// The program runs in real time: one at a time, so the runs do not slow each other down.
+	[Collection ("App")]
 	public class AppEditingTests
 	{
 		// 10 V, 1 kΩ on top, 2 kΩ on the right, a closed switch along the bottom.
@@ -64,6 +66,7 @@ namespace Circuit.Tests
 		public void NewCircuitFromTemplateInsertSaveAndReopen ()
 		{
 			using (var app = new AppRunner ()) {
+				app.Run ("quit");
 				app.Write (app.SupportPath ("NewCircuit.cir"), "$ 1 16 5e-6 10 5 50\nr 96 96 288 96 0 1000\n");
 				// Insert/Analog/Capacitor, placed with a click at canvas (533, 347): point 1 snaps to (528, 352).
 				app.Run ("menu Insert/Analog/Capacitor\nmouse down 400 300\nmouse up 400 300\nsaveDocument:\n" + app.PathOf ("saved.cir") + "\nquit");

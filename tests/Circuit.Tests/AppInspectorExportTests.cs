@@ -11,6 +11,8 @@ namespace Circuit.Tests
 	/// The program run as a user runs it: the inspector and its meter, the scope, the export sheet,
 	/// printing and the sound devices. The inspector is at x 760 to 1000 of the "display" picture.
 	/// </summary>
+	// The program runs in real time: one at a time, so the runs do not slow each other down.
+	[Collection ("App")]
 	public class AppInspectorExportTests
 	{
 		// 10 V over two 1 kΩ resistors, and a text note.
@@ -38,7 +40,7 @@ namespace Circuit.Tests
 					"mouse down 930 440\nBlack\nmouse up 930 440\n" +
 					// The scope's time window, a track from an expression, its data saved and copied.
 					"addScope:\n" + Click (930, 108) + "type 0.5\n" +
-					"addScopeTrack:\nExpressionField R1.I*1k\nok\n# wait 1000\n" +
+					"addScopeTrack:\nExpressionField R1.I*1k\nok\n# wait 2000\n" +
 					"saveScopeTo:\nscope.csv\ncopyScope:\n" +
 					// Pasted into the note's text and saved.
 					Click (300, 111) + Click (830, 145) + "paste:\n" + Click (950, 208) + "saveDocument:\n" +
@@ -116,7 +118,7 @@ namespace Circuit.Tests
 					"w 96 96 224 96 0\nw 96 224 224 224 0\n");
 				app.Settings ["CIRCUIT_SOUND_IN"] = app.PathOf ("in.wav");
 				app.Settings ["CIRCUIT_SOUND_OUT"] = app.PathOf ("out.wav");
-				app.Run ("# wait 1500\n", "mic.cir");
+				app.Run ("# wait 3000\n", "mic.cir");
 
 				var b = File.ReadAllBytes (app.PathOf ("out.wav"));
 				Assert.Equal (b.Length - 44, BitConverter.ToInt32 (b, 40));

@@ -29,8 +29,11 @@ namespace Circuit.Tests
 
 		public string Read (string name) => File.ReadAllText (PathOf (name));
 
-		/// <summary>The Application Support folder of the program (the new-circuit template is there).</summary>
-		public string SupportPath (string name) => Path.Combine ("data", "iCircuit", name);
+		/// <summary>
+		/// A file in the program's own folder under Application Support (the new-circuit template is
+		/// there), which its first run makes.
+		/// </summary>
+		public string SupportPath (string name) => Path.Combine (Directory.GetDirectories (PathOf ("data")) [0], name);
 
 		public AppRunner Run (string commands, params string[] args)
 		{
