@@ -6,27 +6,12 @@ using Circuit;
 using Circuit.Elements;
 using CrossGraphics;
 using Xunit;
+using static Circuit.Tests.Circuits;
 
 namespace Circuit.Tests
 {
 	public class ElementsActiveTests
 	{
-		static CirSim Load (string dump)
-		{
-			var sim = new CirSim (new NoCircuitRepo ());
-			sim.ReadDump (dump, false);
-			return sim;
-		}
-
-		/// <summary>
-		/// The posts of an element as the program places them.
-		/// </summary>
-		static CircuitPoint[] Posts (string line)
-		{
-			var e = Load (line).GetAllElements () [0];
-			return Enumerable.Range (0, e.getPostCount ()).Select (e.getPost).ToArray ();
-		}
-
 		static string Rail (CircuitPoint p, double v)
 		{
 			return Wave (p, 0, 40, v, 0, .5);
@@ -49,22 +34,6 @@ namespace Circuit.Tests
 		{
 			q = new CircuitPoint (p.X + dx, p.Y + dy);
 			return $"r {p.X} {p.Y} {q.X} {q.Y} 0 {r}\n";
-		}
-
-		static string Wire (CircuitPoint a, CircuitPoint b)
-		{
-			return $"w {a.X} {a.Y} {b.X} {b.Y} 0\n";
-		}
-
-		static void RunTo (CirSim sim, double t)
-		{
-			while (sim.SimTime <= t)
-				sim.Update (true);
-		}
-
-		static T Get<T> (CirSim sim) where T : CircuitElm
-		{
-			return sim.GetAllElements ().OfType<T> ().Single ();
 		}
 
 		[Fact]

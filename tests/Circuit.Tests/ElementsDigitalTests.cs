@@ -5,27 +5,12 @@ using System.Text;
 using Circuit;
 using Circuit.Elements;
 using Xunit;
+using static Circuit.Tests.Circuits;
 
 namespace Circuit.Tests
 {
 	public class ElementsDigitalTests
 	{
-		static CirSim Load (string dump)
-		{
-			var sim = new CirSim (new NoCircuitRepo ());
-			sim.ReadDump (dump, false);
-			return sim;
-		}
-
-		/// <summary>
-		/// The posts of an element as the program places them.
-		/// </summary>
-		static CircuitPoint[] Posts (string line)
-		{
-			var e = Load (line).GetAllElements () [0];
-			return Enumerable.Range (0, e.getPostCount ()).Select (e.getPost).ToArray ();
-		}
-
 		static string Rail (CircuitPoint p, double v)
 		{
 			return $"R {p.X} {p.Y} {p.X - 32} {p.Y} 0 0 40 {v} 0 0 0.5\n";
@@ -37,11 +22,6 @@ namespace Circuit.Tests
 		static string Clock (CircuitPoint p)
 		{
 			return $"R {p.X} {p.Y} {p.X - 32} {p.Y} 0 2 125 2.5 2.5 4 0.5\n";
-		}
-
-		static string Wire (CircuitPoint a, CircuitPoint b)
-		{
-			return $"w {a.X} {a.Y} {b.X} {b.Y} 0\n";
 		}
 
 		/// <summary>

@@ -4,6 +4,7 @@ using System.Linq;
 using Circuit;
 using Circuit.Elements;
 using Xunit;
+using static Circuit.Tests.Circuits;
 
 namespace Circuit.Tests
 {
@@ -11,13 +12,6 @@ namespace Circuit.Tests
 	{
 		// Options line: automatic bandwidth off, 10 µs steps.
 		const string Header = "$ 128 32 1e-5 0 5 50\n";
-
-		static CirSim Load (string dump)
-		{
-			var sim = new CirSim (new NoCircuitRepo ());
-			sim.ReadDump (dump, false);
-			return sim;
-		}
 
 		static void Run (CirSim sim, double t)
 		{

@@ -6,32 +6,12 @@ using Circuit;
 using Circuit.Elements;
 using CrossGraphics;
 using Xunit;
+using static Circuit.Tests.Circuits;
 
 namespace Circuit.Tests
 {
 	public class ElementsSourcesTests
 	{
-		static CirSim Load (string dump)
-		{
-			var sim = new CirSim (new NoCircuitRepo ());
-			sim.ReadDump (dump, false);
-			return sim;
-		}
-
-		/// <summary>
-		/// Steps until the last solved step is the one at time t.
-		/// </summary>
-		static void RunTo (CirSim sim, double t)
-		{
-			while (sim.SimTime <= t)
-				sim.Update (true);
-		}
-
-		static T Get<T> (CirSim sim) where T : CircuitElm
-		{
-			return sim.GetAllElements ().OfType<T> ().Single ();
-		}
-
 		[Fact]
 		public void EachElementReadsDumpsBackAndDraws ()
 		{

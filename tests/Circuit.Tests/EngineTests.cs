@@ -4,6 +4,7 @@ using System.Linq;
 using Circuit;
 using Circuit.Elements;
 using Xunit;
+using static Circuit.Tests.Circuits;
 
 namespace Circuit.Tests
 {
@@ -19,15 +20,6 @@ namespace Circuit.Tests
 			"r 416 96 416 224 0 2000\n" +
 			"w 96 224 288 224 0\n" +
 			"w 288 224 416 224 0\n";
-
-		static CirSim Load (string dump, List<string> errors = null)
-		{
-			var sim = new CirSim (new NoCircuitRepo ());
-			if (errors != null)
-				sim.Error += (s, e) => errors.Add (e.Message);
-			sim.ReadDump (dump, false);
-			return sim;
-		}
 
 		[Fact]
 		public void ResistorNetworkFollowsOhmsLaw ()

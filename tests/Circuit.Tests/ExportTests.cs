@@ -3,6 +3,7 @@ using System.Linq;
 using System.Xml.Linq;
 using Circuit;
 using Xunit;
+using static Circuit.Tests.Circuits;
 
 namespace Circuit.Tests
 {
@@ -25,17 +26,10 @@ namespace Circuit.Tests
 			return new StreamReader (stream).ReadToEnd ();
 		}
 
-		static CirSim Load ()
-		{
-			var sim = new CirSim (new NoCircuitRepo ());
-			sim.ReadDump (Dump, false);
-			return sim;
-		}
-
 		[Fact]
 		public void SvgDrawsEachPartInItsOwnGroup ()
 		{
-			var sim = Load ();
+			var sim = Load (Dump);
 			var svg = XDocument.Parse (Export (sim, "SVG"));
 			XNamespace ns = "http://www.w3.org/2000/svg";
 
@@ -55,7 +49,7 @@ namespace Circuit.Tests
 		[Fact]
 		public void HtmlEmbedsTheSvgAndListsTheParts ()
 		{
-			var html = Export (Load (), "HTML");
+			var html = Export (Load (Dump), "HTML");
 
 			Assert.DoesNotContain ("<?xml", html);
 			var svgStart = html.IndexOf ("<svg");

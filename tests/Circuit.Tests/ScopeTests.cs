@@ -7,6 +7,7 @@ using Circuit;
 using Circuit.Elements;
 using CrossGraphics;
 using Xunit;
+using static Circuit.Tests.Circuits;
 
 namespace Circuit.Tests
 {
@@ -19,13 +20,6 @@ namespace Circuit.Tests
 			"> R1\n" +
 			"w 288 96 288 224 0\n" +
 			"w 96 224 288 224 0\n";
-
-		static CirSim Load (string dump)
-		{
-			var sim = new CirSim (new NoCircuitRepo ());
-			sim.ReadDump (dump, false);
-			return sim;
-		}
 
 		static Expression Parse (string text, CirSim sim = null)
 		{
