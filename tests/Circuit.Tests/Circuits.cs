@@ -1,6 +1,10 @@
 using System.Collections.Generic;
+using System.Drawing;
+using System.IO;
 using System.Linq;
 using Circuit;
+using CrossGraphics;
+using Xunit;
 
 namespace Circuit.Tests
 {
@@ -39,6 +43,21 @@ namespace Circuit.Tests
 		public static T Get<T> (CirSim sim) where T : CircuitElm
 		{
 			return sim.GetAllElements ().OfType<T> ().Single ();
+		}
+
+		/// <summary>
+		/// The element of a one-line dump writes the same line back and draws shapes.
+		/// </summary>
+		public static void AssertDumpsBackAndDraws (string line)
+		{
+			var elm = Load (line + "\n").GetAllElements ().Single ();
+			Assert.Equal (line, elm.dump ());
+			var text = new StringWriter ();
+			var g = new SvgGraphics (text, new RectangleF (0, 0, 400, 400));
+			g.BeginDrawing ();
+			elm.Draw (g, 0, false, false, false);
+			g.EndDrawing ();
+			Assert.Matches ("<(path|line|text|circle|ellipse)", text.ToString ());
 		}
 
 		public static string Wire (CircuitPoint a, CircuitPoint b)

@@ -1,10 +1,7 @@
 using System;
-using System.Drawing;
-using System.IO;
 using System.Linq;
 using Circuit;
 using Circuit.Elements;
-using CrossGraphics;
 using Xunit;
 using static Circuit.Tests.Circuits;
 
@@ -54,17 +51,8 @@ namespace Circuit.Tests
 				"159 96 96 96 160 0 10 1000000000",
 				"160 96 192 160 192 0 20 10000000000",
 			};
-			foreach (var line in lines) {
-				var sim = Load (line + "\n");
-				var elm = sim.GetAllElements ().Single ();
-				Assert.Equal (line, elm.dump ());
-				var text = new StringWriter ();
-				var g = new SvgGraphics (text, new RectangleF (0, 0, 400, 400));
-				g.BeginDrawing ();
-				elm.Draw (g, 0, false, false, false);
-				g.EndDrawing ();
-				Assert.Matches ("<(path|line|text|circle|ellipse)", text.ToString ());
-			}
+			foreach (var line in lines)
+				AssertDumpsBackAndDraws (line);
 		}
 
 		/// <summary>
