@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using Circuit;
 using Circuit.Elements;
+using CrossGraphics;
 using Xunit;
 using static Circuit.Tests.Circuits;
 
