@@ -43,10 +43,6 @@ namespace Circuit
 		public CircuitPoint point1, point2, lead1, lead2;
 		protected int dx, dy;
 		protected double dn;
-		/// <summary>
-		/// Unit vector perpendicular to point1-point2.
-		/// </summary>
-		protected double dpx1, dpy1;
 		protected int[] nodes;
 		protected double[] volts;
 		public int voltSource;
@@ -519,8 +515,6 @@ namespace Circuit
 			dx = x2 - x;
 			dy = y2 - y;
 			dn = Math.Sqrt (dx * dx + dy * dy);
-			dpx1 = dn == 0 ? 0 : dy / dn;
-			dpy1 = dn == 0 ? 0 : -dx / dn;
 			lead1 = point1;
 			lead2 = point2;
 			setBbox (point1, point2, 0);
@@ -643,12 +637,11 @@ namespace Circuit
 
 		protected static void interpPoint (CircuitPoint a, CircuitPoint b, CircuitPoint c, double f, double g = 0)
 		{
-			double gx = b.Y - a.Y;
-			double gy = a.X - b.X;
-			double len = Math.Sqrt (gx * gx + gy * gy);
-			g = len == 0 ? 0 : g / len;
-			c.X = Round (a.X * (1 - f) + b.X * f + g * gx);
-			c.Y = Round (a.Y * (1 - f) + b.Y * f + g * gy);
+			var pa = new CircuitPointD (a);
+			var pb = new CircuitPointD (b);
+			CircuitPointD.InterpPoint (ref pa, ref pb, out var p, f, g);
+			c.X = Round (p.X);
+			c.Y = Round (p.Y);
 		}
 
 		/// <summary>
@@ -909,8 +902,8 @@ namespace Circuit
 				g.SetColor (Circuit.Theme.ElementTextColor);
 			int xc = (x2 + x) / 2;
 			int yc = (y2 + y) / 2;
-			int dpx = (int)(dpx1 * hs);
-			int dpy = (int)(dpy1 * hs);
+			int dpx = dn == 0 ? 0 : (int)(dy / dn * hs);
+			int dpy = dn == 0 ? 0 : (int)(-dx / dn * hs);
 			if (dpx == 0)
 				g.DrawString (s, xc - w / 2, yc - Math.Abs (dpy) - h - 2);
 			else

@@ -10,7 +10,7 @@ namespace Circuit
 		{
 			Element = element;
 			Category = category;
-			var info = new string[10];
+			var info = new string[100];
 			element.getInfo (info);
 			Name = info [0] ?? "";
 			UpperName = Name.ToUpperInvariant ();

@@ -36,10 +36,6 @@ namespace Circuit
 		double _sweepStart = -1, _pendingSweep = -1;
 		double _displayDuration = 1;
 
-		public Scope()
-		{
-		}
-
 		public string Name { get { return "Scope"; } }
 
 		/// <summary>
@@ -68,7 +64,12 @@ namespace Circuit
 
 		public ScopeTrack GetTrack(CircuitElm elm, int valueIndex)
 		{
-			return _tracks.FirstOrDefault(t => {
+			return FindTrack(_tracks, elm, valueIndex);
+		}
+
+		static ScopeTrack FindTrack(IEnumerable<ScopeTrack> tracks, CircuitElm elm, int valueIndex)
+		{
+			return tracks.FirstOrDefault(t => {
 				var e = t.Expression as ElementValueExpression;
 				return e != null && e.Element == elm && e.ValueIndex == valueIndex;
 			});
@@ -220,11 +221,11 @@ namespace Circuit
 			}
 			var numDisplaySamples = Math.Min(_numRecords, SamplesPerDisplay);
 			var triggered = false;
-			var releasing = false;
+			var released = false;
 			foreach (var track in tracks) {
 				if (track.RetentionPolicy == ScopeTrackRetentionPolicy.Deactivated)
 					continue;
-				releasing |= track.RetentionPolicy == ScopeTrackRetentionPolicy.ReleaseAfterDelay;
+				released |= track.RetentionPolicy == ScopeTrackRetentionPolicy.ReleaseAfterDelay && DateTime.UtcNow - track.DeactivationTime > ReleaseDelay;
 				triggered |= track.Sample(t, syncdNowIndex, numDisplaySamples, record);
 			}
 			// A trigger starts a sweep unless one is under way; a sweep is shown once complete.
@@ -234,7 +235,7 @@ namespace Circuit
 				_sweepStart = _pendingSweep;
 				_pendingSweep = -1;
 			}
-			if (releasing)
+			if (released)
 				RemoveReleased(DateTime.UtcNow);
 		}
 
@@ -259,17 +260,12 @@ namespace Circuit
 
 		/// <summary>
 		/// Stacks the tracks in frame, below the time bar when showTimeAxis. crosshairs draws
-		/// each track's gridlines, showMenu a label with its name and value. automatic fits the
-		/// time window to about three periods of the first track with a frequency. While a track
-		/// has a trigger, the last completed sweep is shown.
+		/// each track's gridlines, showMenu a label with its name and value; every caller passes
+		/// automatic false, so the time window stays as set. While a track has a trigger, the last
+		/// completed sweep is shown.
 		/// </summary>
 		public void Draw(IGraphics g, ScopeTrack[] tracks, RectangleF frame, bool showTimeAxis, bool showMenu, bool crosshairs, bool automatic)
 		{
-			if (automatic) {
-				var ft = tracks.FirstOrDefault(t => t.Frequency > 0);
-				if (ft != null)
-					DisplayDuration = NiceDuration(3 / ft.Frequency);
-			}
 			var offset = 0.0;
 			if (_sweepStart >= 0 && tracks.Any(t => t.UserTrigger != null))
 				offset = _sweepStart + DisplayDuration - Time;
@@ -297,16 +293,6 @@ namespace Circuit
 					g.DrawString(s, f.Right - sw - 6, f.Top + 4);
 				}
 			}
-		}
-
-		/// <summary>
-		/// Rounds up to 1, 2 or 5 times a power of ten: 0.03 gives 0.05.
-		/// </summary>
-		static double NiceDuration(double d)
-		{
-			var pw = Math.Pow(10, Math.Floor(Math.Log10(d)));
-			var m = d / pw;
-			return (m <= 1 ? 1 : m <= 2 ? 2 : m <= 5 ? 5 : 10) * pw;
 		}
 
 		#region Dump
@@ -366,10 +352,7 @@ namespace Circuit
 					var vi = st.nextInt();
 					if (i >= 0 && i < elmList.Count) {
 						expr = new ElementValueExpression(elmList[i], vi);
-						track = old.FirstOrDefault(t => {
-							var e = t.Expression as ElementValueExpression;
-							return e != null && e.Element == elmList[i] && e.ValueIndex == vi;
-						});
+						track = FindTrack(old, elmList[i], vi);
 					}
 				}
 				else if (kind == "x") {

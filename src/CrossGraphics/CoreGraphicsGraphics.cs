@@ -40,8 +40,7 @@ namespace CrossGraphics.CoreGraphics
         public void Clear(Color color)
         {
             SetColor(color);
-            _c.AddRect(_c.GetClipBoundingBox());
-            _c.FillPath();
+            _c.FillRect(_c.GetClipBoundingBox());
         }
 
         public void SetColor(Color color)
@@ -81,8 +80,7 @@ namespace CrossGraphics.CoreGraphics
 
         public void FillRect(float x, float y, float width, float height)
         {
-            _c.AddRect(new CGRect(x, y, width, height));
-            _c.FillPath();
+            _c.FillRect(new CGRect(x, y, width, height));
         }
 
         public void DrawRect(float x, float y, float width, float height, float w)

@@ -13,7 +13,6 @@ namespace Circuit.Elements
 
 		CircuitPoint _throwA, _throwB, _pivot, _contactA, _contactB;
 		double _currentA, _currentB;
-		double _curcount;
 
 		public AnalogSwitch2Elm (CirSim sim, int xa, int ya, int xb, int yb, int f, StringTokenizer st)
 			: base (sim, xa, ya, xb, yb, f, st)
@@ -63,7 +62,6 @@ namespace Circuit.Elements
 			_pivot = interpPoint (point1, point2, ContactInset / dn);
 			_contactA = interpPoint (point1, point2, 1 - ContactInset / dn, -ControlOffset);
 			_contactB = interpPoint (point1, point2, 1 - ContactInset / dn, ControlOffset);
-			setBbox (point1, point2, ControlOffset);
 		}
 
 		protected override void draw (IGraphics g)
@@ -81,10 +79,10 @@ namespace Circuit.Elements
 			drawThickLine (g, _control, interpPoint (_pivot, contact, .5));
 
 			double i = _on ? _currentB : _currentA;
-			_curcount = updateDotCount (i, _curcount);
-			drawDots (g, point1, _pivot, _curcount);
-			drawDots (g, _pivot, contact, _curcount);
-			drawDots (g, contact, _on ? _throwB : _throwA, _curcount);
+			curcount = updateDotCount (i, curcount);
+			drawDots (g, point1, _pivot, curcount);
+			drawDots (g, _pivot, contact, curcount);
+			drawDots (g, contact, _on ? _throwB : _throwA, curcount);
 			drawPosts (g);
 		}
 	}

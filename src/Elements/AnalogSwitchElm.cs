@@ -121,21 +121,14 @@ namespace Circuit.Elements
 				_offResistance = ei.Value;
 		}
 
-		/// <summary>
-		/// The control post sits beside the grid point nearest the middle of the element.
-		/// </summary>
-		protected void UpdateControl ()
-		{
-			double fc = Math.Max (1, Math.Floor (dn / (2 * ControlOffset))) * ControlOffset / dn;
-			_control = interpPoint (point1, point2, fc, ControlOffset);
-		}
-
 		public override void UpdatePoints ()
 		{
 			base.UpdatePoints ();
 			calcLeads (ControlOffset);
 			_blade = interpPoint (lead1, lead2, 1, OpenOffset);
-			UpdateControl ();
+			// The control post sits beside the grid point nearest the middle of the element.
+			double fc = Math.Max (1, Math.Floor (dn / (2 * ControlOffset))) * ControlOffset / dn;
+			_control = interpPoint (point1, point2, fc, ControlOffset);
 			setBbox (point1, point2, ControlOffset);
 		}
 

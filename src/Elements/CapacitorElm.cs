@@ -46,12 +46,6 @@ namespace Circuit.Elements
 			_cap.Reset ();
 		}
 
-		public override void setNodeVoltage (int n, double c)
-		{
-			base.setNodeVoltage (n, c);
-			_cap.SetNodeVoltages (volts [0], volts [1]);
-		}
-
 		public override void stamp ()
 		{
 			_cap.Stamp (Circuit, nodes [0], nodes [1]);

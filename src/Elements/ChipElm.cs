@@ -1,5 +1,4 @@
 using System;
-using System.Drawing;
 using CrossGraphics;
 
 namespace Circuit.Elements
@@ -282,15 +281,10 @@ namespace Circuit.Elements
 			}
 			// The chip label goes below the box and any pins under it.
 			_labelY = maxY + 4;
-			boundingBox = new Rectangle (minX, minY, maxX - minX + 1, maxY - minY + 1 + 16);
+			setBbox (minX, minY, maxX + 1, maxY + 1 + 16);
 		}
 
 		protected override void draw (IGraphics g)
-		{
-			drawChip (g);
-		}
-
-		protected void drawChip (IGraphics g)
 		{
 			int i;
 			for (i = 0; i != getPostCount (); i++) {
@@ -368,18 +362,17 @@ namespace Circuit.Elements
 				int w = fm.StringWidth (label);
 				g.DrawString (label, (_rectPoints [0].X + _rectPoints [1].X - w) / 2, _labelY);
 			}
-			// Each pin's dots run on its own current; the element's current and dot position
-			// serve as the working values of the base helpers.
+			// Each pin's dots run on its own current, which drawDots reads from the element's.
+			var elementCurrent = current;
 			for (i = 0; i != getPostCount (); i++) {
 				var p = pins [i];
 				if (p == null || p.current == 0)
 					continue;
 				current = p.current;
-				curcount = p.curcount;
-				updateDotCount ();
-				p.curcount = curcount;
-				drawDots (g, p.post, p.stub, curcount);
+				p.curcount = updateDotCount (current, p.curcount);
+				drawDots (g, p.post, p.stub, p.curcount);
 			}
+			current = elementCurrent;
 			drawPosts (g);
 		}
 

@@ -55,11 +55,6 @@ namespace Circuit.Elements
 		/// Limits a junction voltage step the way SPICE does: above the critical voltage the new
 		/// value moves only logarithmically from the old one, so exp() cannot overflow.
 		/// </summary>
-		double LimitJunction (double vnew, double vold)
-		{
-			return LimitJunction (vnew, vold, _vcrit);
-		}
-
 		internal static double LimitJunction (double vnew, double vold, double vcrit)
 		{
 			if (vnew > vcrit && Math.Abs (vnew - vold) > 2 * VThermal) {
@@ -75,10 +70,10 @@ namespace Circuit.Elements
 
 		double LimitStep (CirSim sim, double vnew, double vold)
 		{
-			double v = LimitJunction (vnew, vold);
+			double v = LimitJunction (vnew, vold, _vcrit);
 			// The breakdown junction sees -(v + zoffset).
 			if (v == vnew && _zvoltage > 0)
-				v = -(LimitJunction (-(vnew + _zoffset), -(vold + _zoffset)) + _zoffset);
+				v = -(LimitJunction (-(vnew + _zoffset), -(vold + _zoffset), _vcrit) + _zoffset);
 			if (v != vnew)
 				sim.converged = false;
 			return v;

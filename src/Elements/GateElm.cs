@@ -48,6 +48,18 @@ namespace Circuit.Elements
 			return volts [x] > 2.5;
 		}
 
+		/// <summary>
+		/// Offset of input i from the element's line, in whole grid steps; an even count leaves
+		/// the middle (the output's line) free.
+		/// </summary>
+		protected int inputOffset (int i)
+		{
+			int i0 = i - inputCount / 2;
+			if ((inputCount & 1) == 0 && i0 >= 0)
+				i0++;
+			return i0 * Circuit.GridSize;
+		}
+
 		public override void UpdatePoints ()
 		{
 			base.UpdatePoints ();
@@ -60,14 +72,9 @@ namespace Circuit.Elements
 			lead2 = interpPoint (point1, point2, .5 + ww / dn);
 			inPosts = new CircuitPoint[inputCount];
 			inGates = new CircuitPoint[inputCount];
-			// Offsets are whole grid steps; an even count leaves the middle (the output's line)
-			// free.
-			int i0 = -inputCount / 2;
-			for (var i = 0; i != inputCount; i++, i0++) {
-				if (i0 == 0 && (inputCount & 1) == 0)
-					i0++;
-				inPosts [i] = interpPoint (point1, point2, 0, i0 * gs);
-				inGates [i] = interpPoint (lead1, lead2, 0, i0 * gs);
+			for (var i = 0; i != inputCount; i++) {
+				inPosts [i] = interpPoint (point1, point2, 0, inputOffset (i));
+				inGates [i] = interpPoint (lead1, lead2, 0, inputOffset (i));
 			}
 			pcircle = null;
 			setBbox (point1, point2, hs2);

@@ -22,7 +22,6 @@ namespace Circuit.Elements
 
 		double _voltage;
 		Mode _mode;
-		double _current;
 
 		public IC78xxElm (CirSim sim, int xa, int ya, int xb, int yb, int f, StringTokenizer st)
 			: base (sim, xa, ya, xb, yb, f, st)
@@ -80,7 +79,6 @@ namespace Circuit.Elements
 		{
 			base.reset ();
 			_mode = Mode.Off;
-			_current = 0;
 		}
 
 		public override void stamp ()
@@ -117,12 +115,8 @@ namespace Circuit.Elements
 			int nin = nodes [PinIn], nout = nodes [PinOut], ngnd = nodes [PinGnd];
 			if (mode == Mode.Regulating) {
 				// i = G (V - vout + vgnd) leaves IN and enters OUT.
-				double g = RegulationConductance;
-				Circuit.stampMatrix (nin, nout, -g);
-				Circuit.stampMatrix (nin, ngnd, g);
-				Circuit.stampMatrix (nout, nout, g);
-				Circuit.stampMatrix (nout, ngnd, -g);
-				Circuit.stampCurrentSource (nin, nout, g * _voltage);
+				Circuit.stampVCCurrentSource (nin, nout, ngnd, nout, RegulationConductance);
+				Circuit.stampCurrentSource (nin, nout, RegulationConductance * _voltage);
 			} else if (mode == Mode.Dropout) {
 				Circuit.stampConductance (nin, nout, DropoutConductance);
 				Circuit.stampCurrentSource (nin, nout, -DropoutConductance * DropoutVoltage);
@@ -131,10 +125,9 @@ namespace Circuit.Elements
 
 		public override void calculateCurrent ()
 		{
-			PassCurrent (out _current);
-			pins [PinIn].current = _current;
-			pins [PinOut].current = -_current;
-			current = _current;
+			PassCurrent (out current);
+			pins [PinIn].current = current;
+			pins [PinOut].current = -current;
 		}
 
 		public override EditInfo getEditInfo (int n)

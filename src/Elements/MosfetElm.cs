@@ -28,7 +28,7 @@ namespace Circuit.Elements
 		double _curcountD, _curcountS;
 
 		protected CircuitPoint _source, _drain, _srcInner, _drnInner, _gateEnd;
-		CircuitPoint _body, _bodyEnd, _srcLead, _drnLead;
+		CircuitPoint _bodyEnd, _srcLead, _drnLead;
 		CircuitPoint[] _gatePlate, _channel;
 		Polygon _arrow;
 
@@ -107,15 +107,6 @@ namespace Circuit.Elements
 			Circuit.stampNonLinear (nodes [2]);
 		}
 
-		static double Limit (double vnew, double vold, double max)
-		{
-			if (vnew > vold + max)
-				return vold + max;
-			if (vnew < vold - max)
-				return vold - max;
-			return vnew;
-		}
-
 		/// <summary>
 		/// Channel current from drain to source for vds ≥ 0 and its derivatives: none below the
 		/// threshold, the triode law below vds = vgs - vt and the square law above it.
@@ -145,8 +136,8 @@ namespace Circuit.Elements
 			double vds = _pnp * (volts [2] - volts [1]);
 			if (Math.Abs (vgs - _lastVgs) > .01 || Math.Abs (vds - _lastVds) > .01)
 				Circuit.converged = false;
-			vgs = Limit (vgs, _lastVgs, MaxGateStep);
-			vds = Limit (vds, _lastVds, MaxDrainStep);
+			vgs = Math.Clamp (vgs, _lastVgs - MaxGateStep, _lastVgs + MaxGateStep);
+			vds = Math.Clamp (vds, _lastVds - MaxDrainStep, _lastVds + MaxDrainStep);
 			_lastVgs = vgs;
 			_lastVds = vds;
 
@@ -162,14 +153,9 @@ namespace Circuit.Elements
 			double gm, gds;
 			double ids = ChannelCurrent (vgs, vds, out gm, out gds);
 			double rs = _pnp * (ids - gm * vgs - gds * vds);
-			Circuit.stampMatrix (d, d, gds);
-			Circuit.stampMatrix (d, s, -gds - gm);
-			Circuit.stampMatrix (d, nodes [0], gm);
-			Circuit.stampMatrix (s, d, -gds);
-			Circuit.stampMatrix (s, s, gds + gm);
-			Circuit.stampMatrix (s, nodes [0], -gm);
-			Circuit.stampRightSide (d, -rs);
-			Circuit.stampRightSide (s, rs);
+			Circuit.stampConductance (d, s, gds);
+			Circuit.stampVCCurrentSource (d, s, nodes [0], s, gm);
+			Circuit.stampCurrentSource (d, s, rs);
 		}
 
 		public override void calculateCurrent ()
@@ -274,10 +260,10 @@ namespace Circuit.Elements
 				interpPoint (point1, point2, _channel [i * 2], fc, -HalfChannel + i * 12);
 				interpPoint (point1, point2, _channel [i * 2 + 1], fc, -HalfChannel + i * 12 + 8);
 			}
-			// The body arrow points into an n-channel device and out of a p-channel one.
-			_body = interpPoint (point1, point2, 1);
+			// The body runs from point2 to the channel; its arrow points into an n-channel device
+			// and out of a p-channel one.
 			_bodyEnd = interpPoint (point1, point2, fc);
-			_arrow = _pnp == 1 ? calcArrow (_body, _bodyEnd, 8, 4) : calcArrow (_bodyEnd, _body, 8, 4);
+			_arrow = _pnp == 1 ? calcArrow (point2, _bodyEnd, 8, 4) : calcArrow (_bodyEnd, point2, 8, 4);
 			setBbox (point1, point2, PostOffset);
 		}
 
@@ -292,8 +278,8 @@ namespace Circuit.Elements
 			setVoltageColor (g, volts [1]);
 			drawThickLine (g, _source, _srcInner);
 			drawThickLine (g, _srcInner, _srcLead);
-			drawThickLine (g, _srcInner, _body);
-			drawThickLine (g, _body, _bodyEnd);
+			drawThickLine (g, _srcInner, point2);
+			drawThickLine (g, point2, _bodyEnd);
 			g.FillPolygon (_arrow);
 			setVoltageColor (g, (volts [1] + volts [2]) / 2);
 			setPowerColor (g, true);

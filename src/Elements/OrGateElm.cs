@@ -52,13 +52,8 @@ namespace Circuit.Elements
 				ps1 [20 + i] = interpPoint (lead1, lead2, BackCurve (y), y);
 			}
 			// The inputs end on the back curve.
-			int gs = Circuit.GridSize;
-			int i0 = -inputCount / 2;
-			for (i = 0; i != inputCount; i++, i0++) {
-				if (i0 == 0 && (inputCount & 1) == 0)
-					i0++;
-				inGates [i] = interpPoint (lead1, lead2, BackCurve (i0 * gs), i0 * gs);
-			}
+			for (i = 0; i != inputCount; i++)
+				inGates [i] = interpPoint (lead1, lead2, BackCurve (inputOffset (i)), inputOffset (i));
 			if (this is XorGateElm) {
 				linePoints = new CircuitPoint[11];
 				for (i = 0; i <= 10; i++) {

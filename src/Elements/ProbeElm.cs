@@ -52,11 +52,6 @@ namespace Circuit.Elements
 			return false;
 		}
 
-		public override double getVoltageDiff ()
-		{
-			return volts [0] - volts [1];
-		}
-
 		public override void getInfo (string[] arr)
 		{
 			arr [0] = "Voltmeter";

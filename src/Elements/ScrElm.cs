@@ -93,8 +93,6 @@ namespace Circuit.Elements
 			_diode.stamp (Circuit, nodes [0], nodes [3]);
 			_gateDiode.stamp (Circuit, nodes [2], nodes [1]);
 			Circuit.stampResistor (nodes [2], nodes [1], _gateResistance);
-			Circuit.stampNonLinear (nodes [3]);
-			Circuit.stampNonLinear (nodes [1]);
 		}
 
 		/// <summary>

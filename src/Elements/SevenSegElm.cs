@@ -41,7 +41,7 @@ namespace Circuit.Elements
 
 		protected override void draw (IGraphics g)
 		{
-			drawChip (g);
+			base.draw (g);
 			// The digit sits right of the pin labels, centred on the box's height; segments are
 			// shortened at their ends so they do not touch.
 			int xl = point1.X + cspc + 16;

@@ -13,7 +13,6 @@ namespace Circuit.Elements
 		protected const int OpenHeight = 16;
 
 		protected int position;
-		protected int posCount = 2;
 		protected bool momentary;
 		CircuitPoint _openEnd;
 
@@ -51,7 +50,7 @@ namespace Circuit.Elements
 		public void toggle (List<CircuitElm> elms)
 		{
 			position++;
-			if (position >= posCount)
+			if (position >= 2)
 				position = 0;
 		}
 
@@ -59,29 +58,23 @@ namespace Circuit.Elements
 			get { return momentary; }
 		}
 
-		public override void TouchesBegan (CanvasTouch[] touches)
-		{
-			Press ();
-		}
-
-		public override void TouchesEnded (CanvasTouch[] touches)
-		{
-			Press ();
-		}
-
-		public override void TouchesCancelled (CanvasTouch[] touches)
-		{
-			Press ();
-		}
-
 		/// <summary>
 		/// Pressing and releasing each flip the switch, so a push button returns to its rest
 		/// position when let go.
 		/// </summary>
-		void Press ()
+		public override void TouchesBegan (CanvasTouch[] touches)
 		{
-			toggle (null);
-			Circuit.SetNeedsAnalysis ();
+			Circuit.DoSwitchDown (this);
+		}
+
+		public override void TouchesEnded (CanvasTouch[] touches)
+		{
+			Circuit.DoSwitchDown (this);
+		}
+
+		public override void TouchesCancelled (CanvasTouch[] touches)
+		{
+			Circuit.DoSwitchDown (this);
 		}
 
 		public override void UpdatePoints ()

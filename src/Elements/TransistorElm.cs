@@ -17,18 +17,18 @@ namespace Circuit.Elements
 		const double GMin = 1e-12;
 		const int PostOffset = 32;
 		const int HalfBar = 16;
+		static readonly double VCrit = VThermal * Math.Log (VThermal / (Math.Sqrt (2) * LeakageCurrent));
 
 		int _pnp;
 		double _beta;
-		double _vcrit;
 		double _lastVbe, _lastVbc;
 		// The collector and base currents of the last linearisation and their derivatives.
 		double _ic0, _icBe, _icBc, _ib0, _ibBe, _ibBc;
 		double _ic, _ib, _ie;
 		double _curcountB, _curcountC, _curcountE;
 
-		CircuitPoint _collector, _emitter, _barCenter, _colInner, _emInner;
-		CircuitPoint[] _bar, _colBar, _emBar;
+		CircuitPoint _collector, _emitter, _barCenter, _colInner, _emInner, _colBar, _emBar;
+		CircuitPoint[] _bar;
 		Polygon _arrow;
 
 		public TransistorElm (CirSim sim, int xa, int ya, int xb, int yb, int f, StringTokenizer st)
@@ -37,7 +37,6 @@ namespace Circuit.Elements
 			// 1 for NPN, -1 for PNP, then the current gain.
 			_pnp = st.NextInt (1) < 0 ? -1 : 1;
 			_beta = Math.Max (1, st.NextDouble (100));
-			_vcrit = VThermal * Math.Log (VThermal / (Math.Sqrt (2) * LeakageCurrent));
 			noDiagonal = true;
 		}
 
@@ -96,8 +95,8 @@ namespace Circuit.Elements
 			double vbc = _pnp * (volts [0] - volts [1]);
 			if (Math.Abs (vbe - _lastVbe) > .01 || Math.Abs (vbc - _lastVbc) > .01)
 				Circuit.converged = false;
-			double lbe = Diode.LimitJunction (vbe, _lastVbe, _vcrit);
-			double lbc = Diode.LimitJunction (vbc, _lastVbc, _vcrit);
+			double lbe = Diode.LimitJunction (vbe, _lastVbe, VCrit);
+			double lbc = Diode.LimitJunction (vbc, _lastVbc, VCrit);
 			if (lbe != vbe || lbc != vbc)
 				Circuit.converged = false;
 			_lastVbe = vbe = lbe;
@@ -224,13 +223,11 @@ namespace Circuit.Elements
 			_emInner = interpPoint (point1, point2, 1, -HalfBar);
 			_barCenter = interpPoint (point1, point2, f);
 			_bar = newPointArray (2);
-			_colBar = newPointArray (2);
-			_emBar = newPointArray (2);
 			interpPoint2 (point1, point2, _bar [0], _bar [1], f, HalfBar);
-			interpPoint (point1, point2, _colBar [0], f, HalfBar / 2);
-			interpPoint (point1, point2, _emBar [0], f, -HalfBar / 2);
+			_colBar = interpPoint (point1, point2, f, HalfBar / 2);
+			_emBar = interpPoint (point1, point2, f, -HalfBar / 2);
 			// The arrow on the emitter points out of an NPN transistor and into a PNP one.
-			_arrow = _pnp == 1 ? calcArrow (_emBar [0], _emInner, 8, 4) : calcArrow (_emInner, _emBar [0], 8, 4);
+			_arrow = _pnp == 1 ? calcArrow (_emBar, _emInner, 8, 4) : calcArrow (_emInner, _emBar, 8, 4);
 			setBbox (point1, point2, PostOffset);
 		}
 
@@ -240,10 +237,10 @@ namespace Circuit.Elements
 			drawThickLine (g, point1, _barCenter);
 			setVoltageColor (g, volts [1]);
 			drawThickLine (g, _collector, _colInner);
-			drawThickLine (g, _colInner, _colBar [0]);
+			drawThickLine (g, _colInner, _colBar);
 			setVoltageColor (g, volts [2]);
 			drawThickLine (g, _emitter, _emInner);
-			drawThickLine (g, _emInner, _emBar [0]);
+			drawThickLine (g, _emInner, _emBar);
 			g.FillPolygon (_arrow);
 			setVoltageColor (g, volts [0]);
 			setPowerColor (g, true);
@@ -255,9 +252,9 @@ namespace Circuit.Elements
 			_curcountE = updateDotCount (_ie, _curcountE);
 			drawDots (g, point1, _barCenter, _curcountB);
 			drawDots (g, _collector, _colInner, _curcountC);
-			drawDots (g, _colInner, _colBar [0], _curcountC);
+			drawDots (g, _colInner, _colBar, _curcountC);
 			drawDots (g, _emitter, _emInner, _curcountE);
-			drawDots (g, _emInner, _emBar [0], _curcountE);
+			drawDots (g, _emInner, _emBar, _curcountE);
 			drawPosts (g);
 		}
 	}

@@ -83,11 +83,6 @@ namespace Circuit.Elements
 			Circuit.stampNonLinear (nodes [2]);
 		}
 
-		static double Limit (double vnew, double vold, double max)
-		{
-			return Math.Max (vold - max, Math.Min (vold + max, vnew));
-		}
-
 		/// <summary>
 		/// k · v^1.5 for v > 0, else nothing, and its derivative.
 		/// </summary>
@@ -108,8 +103,8 @@ namespace Circuit.Elements
 			double vpk = volts [0] - volts [2];
 			if (Math.Abs (vgk - _lastVgk) > .01 || Math.Abs (vpk - _lastVpk) > .01)
 				Circuit.converged = false;
-			vgk = Limit (vgk, _lastVgk, MaxGridStep);
-			vpk = Limit (vpk, _lastVpk, MaxPlateStep);
+			vgk = Math.Clamp (vgk, _lastVgk - MaxGridStep, _lastVgk + MaxGridStep);
+			vpk = Math.Clamp (vpk, _lastVpk - MaxPlateStep, _lastVpk + MaxPlateStep);
 			_lastVgk = vgk;
 			_lastVpk = vpk;
 
@@ -118,12 +113,8 @@ namespace Circuit.Elements
 			double ip = PowerLaw (_kg, vgk + vpk / _mu, out de) + GMin * vpk;
 			double gm = de;
 			double gp = de / _mu + GMin;
-			Circuit.stampMatrix (np, np, gp);
-			Circuit.stampMatrix (np, ng, gm);
-			Circuit.stampMatrix (np, nk, -gp - gm);
-			Circuit.stampMatrix (nk, np, -gp);
-			Circuit.stampMatrix (nk, ng, -gm);
-			Circuit.stampMatrix (nk, nk, gp + gm);
+			Circuit.stampConductance (np, nk, gp);
+			Circuit.stampVCCurrentSource (np, nk, ng, nk, gm);
 			Circuit.stampCurrentSource (np, nk, ip - gm * vgk - gp * vpk);
 
 			double gg;

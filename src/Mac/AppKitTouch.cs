@@ -5,7 +5,8 @@ using CrossGraphics;
 namespace Circuit.Mac
 {
     /// <summary>
-    /// The mouse as a CanvasTouch: CircuitView sets its locations and tap count from each event.
+    /// The mouse as a CanvasTouch: the view that takes the mouse sets its locations and tap
+    /// count from each event.
     /// </summary>
     public class AppKitTouch : CanvasTouch
     {

@@ -40,10 +40,7 @@ namespace Circuit.Mac
 
         public CircuitElm Element {
             get { return Meter.Element; }
-            set {
-                Meter.Element = value;
-                SetNeedsDisplayInRect (Bounds);
-            }
+            set { Meter.Element = value; }
         }
 
         public string Title {

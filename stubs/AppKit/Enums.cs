@@ -21,13 +21,6 @@ namespace AppKit
 		CommandKeyMask = 1 << 20,
 	}
 
-	enum NSEventType : ulong
-	{
-		LeftMouseDown = 1,
-		LeftMouseUp = 2,
-		LeftMouseDragged = 6,
-	}
-
 	[Flags]
 	public enum NSDragOperation : ulong
 	{
@@ -83,7 +76,6 @@ namespace AppKit
 	public enum NSDocumentChangeType : ulong
 	{
 		Done = 0,
-		Cleared = 2,
 	}
 
 	public enum NSSaveOperationType : ulong

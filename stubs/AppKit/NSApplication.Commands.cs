@@ -183,10 +183,6 @@ namespace AppKit
 					Console.WriteLine (path + "/" + i.Title);
 				return;
 			}
-			if (!item.Enabled) {
-				Console.Error.WriteLine ("Menu item " + path + " cannot be chosen");
-				return;
-			}
 			item.Click ();
 		}
 
@@ -229,13 +225,13 @@ namespace AppKit
 					return;
 				if (mouseView.AcceptsFirstResponder ())
 					w.MakeFirstResponder (mouseView);
-				mouseView.MouseDown (new NSEvent (NSEventType.LeftMouseDown, loc, mods, clicks, w));
+				mouseView.MouseDown (new NSEvent (loc, mods, clicks));
 				break;
 			case "drag":
-				mouseView?.MouseDragged (new NSEvent (NSEventType.LeftMouseDragged, loc, mods, clicks, w));
+				mouseView?.MouseDragged (new NSEvent (loc, mods, clicks));
 				break;
 			case "up":
-				mouseView?.MouseUp (new NSEvent (NSEventType.LeftMouseUp, loc, mods, clicks, w));
+				mouseView?.MouseUp (new NSEvent (loc, mods, clicks));
 				mouseView = null;
 				break;
 			}

@@ -3,10 +3,7 @@
 // one) and runs the main loop; see NSApplication.Commands.cs for the commands it reads.
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
-using System.Threading;
-using CoreGraphics;
 using Foundation;
 using ObjCRuntime;
 
@@ -31,16 +28,14 @@ namespace AppKit
 
 		public static void Init ()
 		{
-			MainLoop.MainThread = Thread.CurrentThread;
 		}
 
 		public static void Main (string[] args)
 		{
 			var app = SharedApplication;
-			MainLoop.MainThread = Thread.CurrentThread;
 			Nib.Load ("MainMenu", app);
 			try {
-				app.Delegate?.DidFinishLaunching (new NSNotification ("NSApplicationDidFinishLaunchingNotification", app));
+				app.Delegate?.DidFinishLaunching (new NSNotification ());
 			} catch (Exception ex) {
 				Console.Error.WriteLine (ex);
 			}
@@ -64,7 +59,6 @@ namespace AppKit
 		{
 			windows.Remove (w);
 			windows.Add (w);
-			w.IsVisible = true;
 		}
 
 		internal void WindowOrderedOut (NSWindow w)

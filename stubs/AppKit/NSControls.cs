@@ -106,38 +106,32 @@ namespace AppKit
 
 	public class NSButton : NSControl
 	{
-		NSButtonType type;
-
 		public NSButton () { }
 
 		public string Title { get; set; } = "";
 		public NSBezelStyle BezelStyle { get; set; }
 		public NSCellStateValue State { get; set; }
-		internal NSImage Image { get; set; }
+
+		/// <summary>The button type as a nib sets it.</summary>
+		internal NSButtonType ButtonType { get; set; }
 
 		public void SetButtonType (NSButtonType aType)
 		{
-			type = aType;
-		}
-
-		/// <summary>The button type as a nib sets it.</summary>
-		internal NSButtonType ButtonType {
-			get { return type; }
-			set { type = value; }
+			ButtonType = aType;
 		}
 
 		public override void MouseDown (NSEvent theEvent)
 		{
 			if (!Enabled)
 				return;
-			if (type == NSButtonType.Switch)
+			if (ButtonType == NSButtonType.Switch)
 				State = State == NSCellStateValue.On ? NSCellStateValue.Off : NSCellStateValue.On;
 			SendAction ();
 		}
 
 		internal override void SetValueFromUser (string value)
 		{
-			if (type == NSButtonType.Switch) {
+			if (ButtonType == NSButtonType.Switch) {
 				var v = value.Trim ().ToLowerInvariant ();
 				State = v == "on" || v == "1" || v == "yes" || v == "true" ? NSCellStateValue.On : NSCellStateValue.Off;
 			}
@@ -151,7 +145,7 @@ namespace AppKit
 				return;
 			var b = Bounds;
 			var color = Enabled ? SKColors.Black : SKColors.Gray;
-			if (type == NSButtonType.Switch) {
+			if (ButtonType == NSButtonType.Switch) {
 				var s = (nfloat)12;
 				var box = new CGRect (b.X + 2, b.Y + (b.Height - s) / 2, s, s);
 				ctx.SetFillColor (SKColors.White);
@@ -168,10 +162,7 @@ namespace AppKit
 				ctx.FillRect (b);
 				ctx.SetStrokeColor (new SKColor (0xa0, 0xa0, 0xa0));
 				ctx.StrokeRectInternal (b);
-				if (Image != null)
-					ctx.DrawImageCentered (Image, b);
-				else
-					DrawTitle (Title, b, NSTextAlignment.Center, color);
+				DrawTitle (Title, b, NSTextAlignment.Center, color);
 			}
 		}
 	}

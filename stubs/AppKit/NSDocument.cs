@@ -26,8 +26,6 @@ namespace AppKit
 
 		public NSUrl FileUrl { get; set; }
 
-		internal string FileType { get; set; } = DocumentType;
-
 		public string DisplayName {
 			get {
 				if (FileUrl != null)
@@ -43,8 +41,6 @@ namespace AppKit
 		public NSUndoManager UndoManager => undoManager ?? (undoManager = new NSUndoManager ());
 
 		public NSPrintInfo PrintInfo { get; set; } = new NSPrintInfo ();
-
-		internal bool IsDocumentEdited { get; private set; }
 
 		public NSWindow WindowForSheet => windowControllers.Select (c => c.Window).FirstOrDefault (w => w != null);
 
@@ -71,9 +67,9 @@ namespace AppKit
 			return "";
 		}
 
+		/// <summary>The stand-in shows no edited state and asks nothing on closing, so the change is not kept.</summary>
 		public void UpdateChangeCount (NSDocumentChangeType change)
 		{
-			IsDocumentEdited = change != NSDocumentChangeType.Cleared;
 		}
 
 		/// <summary>Loads the window nib with the document as its owner and shows the window.</summary>
@@ -85,7 +81,6 @@ namespace AppKit
 			windowControllers.Add (wc);
 			WindowControllerDidLoadNib (wc);
 			if (window != null) {
-				window.Title = DisplayName;
 				window.MakeKeyAndOrderFront (this);
 				if (window.InitialFirstResponder != null)
 					window.MakeFirstResponder (window.InitialFirstResponder);
@@ -105,7 +100,7 @@ namespace AppKit
 
 		internal bool WriteTo (string path)
 		{
-			var data = GetAsData (FileType, out var err);
+			var data = GetAsData (DocumentType, out var err);
 			if (data == null) {
 				Console.Error.WriteLine ("The document could not be saved: " + err);
 				return false;
@@ -118,7 +113,7 @@ namespace AppKit
 		string SavePath (string path, NSSaveOperationType op)
 		{
 			if (Path.GetExtension (path) == "") {
-				var ext = FileNameExtensionForSaveOperation (FileType, op);
+				var ext = FileNameExtensionForSaveOperation (DocumentType, op);
 				if (!string.IsNullOrEmpty (ext))
 					path += "." + ext;
 			}
@@ -132,8 +127,7 @@ namespace AppKit
 				SaveDocumentAs (sender);
 				return;
 			}
-			if (WriteTo (FileUrl.Path))
-				UpdateChangeCount (NSDocumentChangeType.Cleared);
+			WriteTo (FileUrl.Path);
 		}
 
 		[Export ("saveDocumentAs:")]
@@ -141,13 +135,8 @@ namespace AppKit
 		{
 			NSSavePanel.RunForPath (path => {
 				path = SavePath (path, NSSaveOperationType.SaveAs);
-				if (WriteTo (path)) {
+				if (WriteTo (path))
 					FileUrl = NSUrl.FromFilename (path);
-					UpdateChangeCount (NSDocumentChangeType.Cleared);
-					foreach (var wc in windowControllers)
-						if (wc.Window != null)
-							wc.Window.Title = DisplayName;
-				}
 			});
 		}
 
@@ -167,9 +156,6 @@ namespace AppKit
 					if (old != null && old != path)
 						File.Delete (old);
 					FileUrl = NSUrl.FromFilename (path);
-					foreach (var wc in windowControllers)
-						if (wc.Window != null)
-							wc.Window.Title = DisplayName;
 				}
 			});
 		}
@@ -274,7 +260,7 @@ namespace AppKit
 			}
 			var doc = MakeDocument ();
 			doc.FileUrl = NSUrl.FromFilename (full);
-			if (!doc.ReadFromData (NSData.FromFile (full), doc.FileType, out var err)) {
+			if (!doc.ReadFromData (NSData.FromFile (full), NSDocument.DocumentType, out var err)) {
 				Console.Error.WriteLine ("The document \"" + Path.GetFileName (full) + "\" could not be opened. " + err);
 				return null;
 			}

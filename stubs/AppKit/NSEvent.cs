@@ -7,20 +7,16 @@ namespace AppKit
 {
 	public class NSEvent : NSObject
 	{
-		internal NSEvent (NSEventType type, CGPoint locationInWindow, NSEventModifierMask modifierFlags, nint clickCount, NSWindow window)
+		internal NSEvent (CGPoint locationInWindow, NSEventModifierMask modifierFlags, nint clickCount)
 		{
-			Type = type;
 			LocationInWindow = locationInWindow;
 			ModifierFlags = modifierFlags;
 			ClickCount = clickCount;
-			Window = window;
 		}
 
-		internal NSEventType Type { get; }
 		public CGPoint LocationInWindow { get; }
 		public NSEventModifierMask ModifierFlags { get; }
 		public nint ClickCount { get; }
-		internal NSWindow Window { get; }
 		public nfloat Magnification => 0;
 	}
 }

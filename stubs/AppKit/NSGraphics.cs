@@ -1,7 +1,6 @@
 // Stands in for AppKit.NSColor, NSFont, NSImage, NSCursor, NSGraphicsContext and NSGraphics of
 // Xamarin.Mac, drawn and measured with SkiaSharp.
 using System;
-using System.IO;
 using CoreGraphics;
 using Foundation;
 using SkiaSharp;
@@ -42,22 +41,19 @@ namespace AppKit
 
 	public class NSFont : NSObject
 	{
-		NSFont (nfloat size, bool isBold)
+		NSFont (nfloat size)
 		{
 			PointSize = size;
-			IsBold = isBold;
 		}
 
 		public static nfloat SystemFontSize => 13;
 
-		public static NSFont SystemFontOfSize (nfloat fontSize) => new NSFont (fontSize, false);
+		public static NSFont SystemFontOfSize (nfloat fontSize) => new NSFont (fontSize);
 
 		internal nfloat PointSize { get; }
 
-		internal bool IsBold { get; }
-
 		/// <summary>The system font: DejaVu Sans.</summary>
-		internal SKTypeface Typeface => Fonts.Get (IsBold);
+		internal SKTypeface Typeface => Fonts.Get (false);
 
 		internal SKFont ToSKFont () => new SKFont (Typeface, (float)PointSize);
 
@@ -98,23 +94,14 @@ namespace AppKit
 		internal CGSize Size { get; }
 	}
 
+	/// <summary>The stand-in shows no mouse cursor, so a cursor keeps nothing.</summary>
 	public class NSCursor : NSObject
 	{
-		public NSCursor (NSImage newImage, CGPoint aPoint)
-		{
-			Image = newImage;
-			HotSpot = aPoint;
-		}
+		public NSCursor (NSImage newImage, CGPoint aPoint) { }
 
-		public NSCursor (NSImage newImage, NSColor foregroundColor, NSColor backgroundColor, CGPoint hotSpot)
-			: this (newImage, hotSpot)
-		{
-		}
+		public NSCursor (NSImage newImage, NSColor foregroundColor, NSColor backgroundColor, CGPoint hotSpot) { }
 
 		NSCursor () { }
-
-		internal NSImage Image { get; }
-		internal CGPoint HotSpot { get; }
 
 		public static NSCursor CrosshairCursor { get; } = new NSCursor ();
 		public static NSCursor PointingHandCursor { get; } = new NSCursor ();

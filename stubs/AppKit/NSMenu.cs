@@ -13,12 +13,7 @@ namespace AppKit
 
 		NSMenu () { }
 
-		public NSMenu (string aTitle)
-		{
-			Title = aTitle;
-		}
-
-		internal string Title { get; set; } = "";
+		public NSMenu (string aTitle) { }
 
 		internal NSMenuItem[] Items => items.ToArray ();
 
@@ -27,7 +22,6 @@ namespace AppKit
 		public void AddItem (NSMenuItem newItem)
 		{
 			items.Add (newItem);
-			newItem.Menu = this;
 		}
 
 		public NSMenuItem ItemAt (nint index) => index >= 0 && index < items.Count ? items [(int)index] : null;
@@ -59,8 +53,6 @@ namespace AppKit
 		public Selector Action { get; set; }
 		public NSObject Target { get; set; }
 		public nint Tag { get; set; }
-		internal bool Enabled { get; set; } = true;
-		internal NSMenu Menu { get; set; }
 
 		public NSMenu Submenu { get; set; }
 

@@ -32,7 +32,7 @@ namespace AppKit
 
 		public bool SetDataForType (NSData data, string dataType)
 		{
-			contents [dataType] = new NSData ((byte[])data.Bytes.Clone ());
+			contents [dataType] = data;
 			return true;
 		}
 

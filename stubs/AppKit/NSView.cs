@@ -17,7 +17,6 @@ namespace AppKit
 
 		public virtual bool AcceptsFirstResponder () => false;
 		public virtual bool BecomeFirstResponder () => true;
-		internal virtual bool ResignFirstResponder () => true;
 
 		public virtual void MouseDown (NSEvent theEvent) => NextResponder?.MouseDown (theEvent);
 		public virtual void MouseDragged (NSEvent theEvent) => NextResponder?.MouseDragged (theEvent);
@@ -82,8 +81,6 @@ namespace AppKit
 
 		internal bool AutoresizesSubviews { get; set; } = true;
 
-		internal bool NeedsDisplay { get; set; }
-
 		public virtual void AddSubview (NSView aView)
 		{
 			aView.RemoveFromSuperview ();
@@ -114,9 +111,9 @@ namespace AppKit
 		{
 		}
 
+		/// <summary>The stand-in draws every view whenever it draws a window, so nothing is kept.</summary>
 		public void SetNeedsDisplayInRect (CGRect invalidRect)
 		{
-			NeedsDisplay = true;
 		}
 
 		internal string[] DraggedTypes { get; private set; } = new string[0];
@@ -131,20 +128,13 @@ namespace AppKit
 		public virtual NSDragOperation DraggingUpdated (NSDraggingInfo sender) => NSDragOperation.None;
 		public virtual bool PerformDragOperation (NSDraggingInfo sender) => false;
 
-		internal readonly List<(CGRect rect, NSCursor cursor)> CursorRects = new List<(CGRect, NSCursor)> ();
-
 		public virtual void ResetCursorRects ()
 		{
 		}
 
+		/// <summary>The stand-in shows no mouse cursor, so the rect is not kept.</summary>
 		public void AddCursorRect (CGRect aRect, NSCursor aCursor)
 		{
-			CursorRects.Add ((aRect, aCursor));
-		}
-
-		internal void DiscardCursorRects ()
-		{
-			CursorRects.Clear ();
 		}
 
 		#region Geometry
@@ -260,10 +250,6 @@ namespace AppKit
 		}
 
 		#endregion
-
-		protected override void Dispose (bool disposing)
-		{
-		}
 	}
 
 	public class NSClipView : NSView

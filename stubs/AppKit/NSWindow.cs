@@ -18,8 +18,6 @@ namespace AppKit
 
 		public NSWindow () { }
 
-		internal string Title { get; set; } = "";
-
 		internal CGRect Frame { get; set; }
 
 		internal NSView ContentView {
@@ -56,18 +54,10 @@ namespace AppKit
 			set { base.NextResponder = value; }
 		}
 
-		internal bool MakeFirstResponder (NSResponder aResponder)
+		/// <summary>A responder that refuses leaves the window without one.</summary>
+		internal void MakeFirstResponder (NSResponder aResponder)
 		{
-			if (aResponder == FirstResponder)
-				return true;
-			if (FirstResponder != null && !FirstResponder.ResignFirstResponder ())
-				return false;
-			if (aResponder != null && (!aResponder.AcceptsFirstResponder () || !aResponder.BecomeFirstResponder ())) {
-				FirstResponder = null;
-				return false;
-			}
-			FirstResponder = aResponder;
-			return true;
+			FirstResponder = aResponder != null && aResponder.AcceptsFirstResponder () ? aResponder : null;
 		}
 
 		public void InvalidateCursorRectsForView (NSView aView)
@@ -81,10 +71,8 @@ namespace AppKit
 			var views = invalidCursorRects.ToArray ();
 			invalidCursorRects.Clear ();
 			foreach (var v in views) {
-				if (v.Window != this)
-					continue;
-				v.DiscardCursorRects ();
-				v.ResetCursorRects ();
+				if (v.Window == this)
+					v.ResetCursorRects ();
 			}
 		}
 
@@ -114,7 +102,7 @@ namespace AppKit
 
 		internal void Close ()
 		{
-			Messaging.Send (WeakDelegate, "windowWillClose:", new NSNotification ("NSWindowWillCloseNotification", this));
+			Messaging.Send (WeakDelegate, "windowWillClose:", new NSNotification ());
 			OrderOut (this);
 			NSApplication.SharedApplication.WindowClosed (this);
 		}
@@ -222,7 +210,6 @@ namespace AppKit
 		public string Label { get; set; }
 		public NSImage Image { get; set; }
 		public Selector Action { get; set; }
-		internal NSObject Target { get; set; }
 		public bool Enabled { get; set; } = true;
 		internal NSView View { get; set; }
 	}

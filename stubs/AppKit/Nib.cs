@@ -34,7 +34,7 @@ namespace AppKit
 			var links = new List<Action> ();
 			var top = new List<object> ();
 			foreach (var e in doc.Root.Elements ())
-				top.Add (Build (e, null, ids, all, links));
+				top.Add (Build (e, ids, all, links));
 			foreach (var link in links)
 				link ();
 			foreach (var o in all.OfType<NSWindow> ())
@@ -44,7 +44,7 @@ namespace AppKit
 			return top;
 		}
 
-		static object Build (XElement e, object parent, Dictionary<string, object> ids, List<object> all, List<Action> links)
+		static object Build (XElement e, Dictionary<string, object> ids, List<object> all, List<Action> links)
 		{
 			var o = Create (e.Name.LocalName);
 			all.Add (o);
@@ -68,7 +68,7 @@ namespace AppKit
 				}
 			}
 			foreach (var c in e.Elements ())
-				AddChild (o, Build (c, o, ids, all, links));
+				AddChild (o, Build (c, ids, all, links));
 			return o;
 		}
 
@@ -172,12 +172,8 @@ namespace AppKit
 				var n = v.Split (new [] { ' ', ',' }, StringSplitOptions.RemoveEmptyEntries).Select (x => double.Parse (x, CultureInfo.InvariantCulture)).ToArray ();
 				return new CGRect (n [0], n [1], n [2], n [3]);
 			}
-			if (t == typeof (nfloat))
-				return (nfloat)double.Parse (v, CultureInfo.InvariantCulture);
 			if (t == typeof (Selector))
 				return new Selector (v);
-			if (t == typeof (NSImage))
-				return new NSImage (NSBundle.MainBundle.PathForImageResource (v));
 			if (t.IsEnum)
 				return Enum.ToObject (t, v.Split ('|').Select (x => Convert.ToUInt64 (Enum.Parse (t, x.Trim ()))).Aggregate (0UL, (a, b) => a | b));
 			return Convert.ChangeType (v, t, CultureInfo.InvariantCulture);

@@ -50,7 +50,6 @@ namespace AppKit
 			if (view.AlphaValue < 1)
 				canvas.Restore ();
 			canvas.Restore ();
-			view.NeedsDisplay = false;
 		}
 
 		const int ToolbarHeight = 40;
@@ -160,22 +159,6 @@ namespace AppKit
 		{
 			using (var p = ctx.Stroker ())
 				ctx.Draw (c => c.DrawRect (CGContext.SK (new CGRect (r.X + 0.5, r.Y + 0.5, r.Width - 1, r.Height - 1)), p));
-		}
-
-		public static void DrawImageCentered (this CGContext ctx, NSImage image, CGRect r)
-		{
-			if (image.Image == null)
-				return;
-			var s = image.Size;
-			var down = ctx.Device.yy > 0;
-			ctx.Draw (c => {
-				var x = r.X + (r.Width - s.Width) / 2;
-				var y = r.Y + (r.Height - s.Height) / 2;
-				c.Translate ((float)x, (float)(down ? y : y + s.Height));
-				if (!down)
-					c.Scale (1, -1);
-				c.DrawImage (image.Image, new SKRect (0, 0, (float)s.Width, (float)s.Height));
-			});
 		}
 
 		#endregion

@@ -18,7 +18,7 @@ namespace AudioToolbox
 		internal int ChannelsPerFrame;
 		internal int BitsPerChannel;
 
-		public static AudioStreamBasicDescription CreateLinearPCM (double sampleRate = 44100, uint channelsPerFrame = 2, uint bitsPerChannel = 16, bool bigEndian = false)
+		public static AudioStreamBasicDescription CreateLinearPCM (double sampleRate = 44100, uint channelsPerFrame = 2, uint bitsPerChannel = 16)
 		{
 			return new AudioStreamBasicDescription {
 				SampleRate = sampleRate,
@@ -72,9 +72,9 @@ namespace AudioToolbox
 		protected readonly AudioStreamBasicDescription Description;
 		readonly List<IntPtr> buffers = new List<IntPtr> ();
 		/// <summary>Enqueued buffers with their byte counts, in order.</summary>
-		internal readonly Queue<(IntPtr buffer, int bytes)> Pending = new Queue<(IntPtr, int)> ();
-		internal readonly object Lock = new object ();
-		internal volatile bool Running;
+		readonly Queue<(IntPtr buffer, int bytes)> pending = new Queue<(IntPtr, int)> ();
+		readonly object sync = new object ();
+		bool running;
 		Thread thread;
 
 		protected AudioQueue (AudioStreamBasicDescription desc)
@@ -90,26 +90,26 @@ namespace AudioToolbox
 				AudioDataBytesCapacity = (uint)bufferSize,
 				AudioData = Marshal.AllocHGlobal (Math.Max (1, bufferSize)),
 			};
-			lock (Lock)
+			lock (sync)
 				buffers.Add (audioQueueBuffer);
 			return AudioQueueStatus.Ok;
 		}
 
 		public AudioQueueStatus EnqueueBuffer (IntPtr audioQueueBuffer, int bytes, AudioStreamPacketDescription[] desc)
 		{
-			lock (Lock) {
-				Pending.Enqueue ((audioQueueBuffer, bytes));
-				Monitor.PulseAll (Lock);
+			lock (sync) {
+				pending.Enqueue ((audioQueueBuffer, bytes));
+				Monitor.PulseAll (sync);
 			}
 			return AudioQueueStatus.Ok;
 		}
 
 		public AudioQueueStatus Start ()
 		{
-			lock (Lock) {
-				if (Running)
+			lock (sync) {
+				if (running)
 					return AudioQueueStatus.Ok;
-				Running = true;
+				running = true;
 			}
 			thread = new Thread (Run) { IsBackground = true, Name = GetType ().Name };
 			thread.Start ();
@@ -118,50 +118,61 @@ namespace AudioToolbox
 
 		void Stop ()
 		{
-			lock (Lock) {
-				Running = false;
-				Monitor.PulseAll (Lock);
+			lock (sync) {
+				running = false;
+				Monitor.PulseAll (sync);
 			}
 			if (thread != null && thread != Thread.CurrentThread)
 				thread.Join ();
 			thread = null;
 		}
 
-		/// <summary>Seconds that a buffer of so many bytes plays for.</summary>
-		internal double Duration (int bytes)
-		{
-			var frameBytes = Math.Max (1, Description.BytesPerFrame);
-			return Description.SampleRate > 0 ? bytes / frameBytes / Description.SampleRate : 0;
-		}
-
 		/// <summary>Takes the next enqueued buffer, waiting for one; false once stopped.</summary>
-		internal bool Next (out IntPtr buffer, out int bytes)
+		bool Next (out IntPtr buffer, out int bytes)
 		{
-			lock (Lock) {
-				while (Running && Pending.Count == 0)
-					Monitor.Wait (Lock);
-				if (!Running) {
+			lock (sync) {
+				while (running && pending.Count == 0)
+					Monitor.Wait (sync);
+				if (!running) {
 					buffer = IntPtr.Zero;
 					bytes = 0;
 					return false;
 				}
-				(buffer, bytes) = Pending.Dequeue ();
+				(buffer, bytes) = pending.Dequeue ();
 				return true;
 			}
 		}
 
-		protected abstract void Run ();
+		/// <summary>Each enqueued buffer is played or recorded, and handed back when that would have taken its time.</summary>
+		void Run ()
+		{
+			var clock = System.Diagnostics.Stopwatch.StartNew ();
+			double end = 0;
+			while (Next (out var buffer, out var bytes)) {
+				var frames = Process (buffer, bytes) / Math.Max (1, Description.BytesPerFrame);
+				end = Math.Max (end, clock.Elapsed.TotalSeconds) + (Description.SampleRate > 0 ? frames / Description.SampleRate : 0);
+				var wait = end - clock.Elapsed.TotalSeconds;
+				if (wait > 0)
+					Thread.Sleep (TimeSpan.FromSeconds (wait));
+				Completed (buffer);
+			}
+		}
+
+		/// <summary>Plays or records the buffer; returns its bytes of sound.</summary>
+		protected abstract int Process (IntPtr buffer, int bytes);
+
+		protected abstract void Completed (IntPtr buffer);
 
 		public unsafe void Dispose ()
 		{
 			Stop ();
-			lock (Lock) {
+			lock (sync) {
 				foreach (var b in buffers) {
 					Marshal.FreeHGlobal (((AudioQueueBuffer*)b)->AudioData);
 					Marshal.FreeHGlobal (b);
 				}
 				buffers.Clear ();
-				Pending.Clear ();
+				pending.Clear ();
 			}
 		}
 	}
@@ -174,51 +185,46 @@ namespace AudioToolbox
 
 		public event EventHandler<BufferCompletedEventArgs> BufferCompleted;
 
-		/// <summary>Each buffer goes to the WAV file and comes back when it would have played.</summary>
-		protected override unsafe void Run ()
+		/// <summary>The buffer goes to the WAV file.</summary>
+		protected override unsafe int Process (IntPtr buffer, int bytes)
 		{
-			var clock = System.Diagnostics.Stopwatch.StartNew ();
-			double end = 0;
-			while (Next (out var buffer, out var bytes)) {
-				var b = (AudioQueueBuffer*)buffer;
-				var n = Math.Min (bytes, (int)b->AudioDataBytesCapacity);
-				WavFile.Append (Environment.GetEnvironmentVariable ("CIRCUIT_SOUND_OUT"), Description, b->AudioData, n);
-				end = Math.Max (end, clock.Elapsed.TotalSeconds) + Duration (n);
-				var wait = end - clock.Elapsed.TotalSeconds;
-				if (wait > 0)
-					Thread.Sleep (TimeSpan.FromSeconds (wait));
-				BufferCompleted?.Invoke (this, new BufferCompletedEventArgs (buffer));
-			}
+			var b = (AudioQueueBuffer*)buffer;
+			var n = Math.Min (bytes, (int)b->AudioDataBytesCapacity);
+			WavFile.Append (Environment.GetEnvironmentVariable ("CIRCUIT_SOUND_OUT"), Description, b->AudioData, n);
+			return n;
+		}
+
+		protected override void Completed (IntPtr buffer)
+		{
+			BufferCompleted?.Invoke (this, new BufferCompletedEventArgs (buffer));
 		}
 	}
 
 	public class InputAudioQueue : AudioQueue
 	{
+		readonly WavFile source = WavFile.Open (Environment.GetEnvironmentVariable ("CIRCUIT_SOUND_IN"));
+
 		public InputAudioQueue (AudioStreamBasicDescription desc) : base (desc)
 		{
 		}
 
 		public event EventHandler<InputCompletedEventArgs> InputCompleted;
 
-		/// <summary>Fills each enqueued buffer with the next samples of the WAV file (or silence) as they would be recorded.</summary>
-		protected override unsafe void Run ()
+		/// <summary>The buffer fills with the next samples of the WAV file (or silence).</summary>
+		protected override unsafe int Process (IntPtr buffer, int bytes)
 		{
-			var source = WavFile.Open (Environment.GetEnvironmentVariable ("CIRCUIT_SOUND_IN"));
-			var clock = System.Diagnostics.Stopwatch.StartNew ();
-			double end = 0;
-			while (Next (out var buffer, out var bytes)) {
-				var b = (AudioQueueBuffer*)buffer;
-				var n = (int)b->AudioDataBytesCapacity;
-				var data = new byte[n];
-				source?.Read (Description, data);
-				Marshal.Copy (data, 0, b->AudioData, n);
-				b->AudioDataByteSize = (uint)n;
-				end = Math.Max (end, clock.Elapsed.TotalSeconds) + Duration (n);
-				var wait = end - clock.Elapsed.TotalSeconds;
-				if (wait > 0)
-					Thread.Sleep (TimeSpan.FromSeconds (wait));
-				InputCompleted?.Invoke (this, new InputCompletedEventArgs (buffer));
-			}
+			var b = (AudioQueueBuffer*)buffer;
+			var n = (int)b->AudioDataBytesCapacity;
+			var data = new byte[n];
+			source?.Read (Description, data);
+			Marshal.Copy (data, 0, b->AudioData, n);
+			b->AudioDataByteSize = (uint)n;
+			return n;
+		}
+
+		protected override void Completed (IntPtr buffer)
+		{
+			InputCompleted?.Invoke (this, new InputCompletedEventArgs (buffer));
 		}
 	}
 }

@@ -101,23 +101,17 @@ namespace AudioToolbox
 			}
 		}
 
-		/// <summary>Fills the buffer with the next samples in the queue's format; silence past the end.</summary>
+		/// <summary>Fills the buffer with the next samples in the queue's 16-bit format; silence past the end.</summary>
 		public void Read (AudioStreamBasicDescription d, byte[] buffer)
 		{
 			var frameBytes = Math.Max (1, d.BytesPerFrame);
-			var channelBytes = Math.Max (1, d.BitsPerChannel / 8);
 			var step = rate / d.SampleRate;
 			for (var f = 0; f + frameBytes <= buffer.Length; f += frameBytes) {
 				var i = (int)position;
 				var v = i < samples.Length ? samples [i] : 0;
 				position += step;
-				for (var c = 0; c < d.ChannelsPerFrame; c++) {
-					var o = f + c * channelBytes;
-					if (channelBytes == 2)
-						BitConverter.TryWriteBytes (new Span<byte> (buffer, o, 2), (short)Math.Max (-32768, Math.Min (32767, Math.Round (v * 32767))));
-					else if (channelBytes == 4)
-						BitConverter.TryWriteBytes (new Span<byte> (buffer, o, 4), (int)Math.Max (int.MinValue, Math.Min (int.MaxValue, Math.Round (v * 2147483647.0))));
-				}
+				for (var c = 0; c < d.ChannelsPerFrame; c++)
+					BitConverter.TryWriteBytes (new Span<byte> (buffer, f + c * 2, 2), (short)Math.Max (-32768, Math.Min (32767, Math.Round (v * 32767))));
 			}
 		}
 	}

@@ -39,19 +39,13 @@ namespace CoreGraphics
 			Canvas = null;
 		}
 
-		internal void Close ()
+		protected override void Dispose (bool disposing)
 		{
 			if (Canvas != null)
 				EndPage ();
 			document.Close ();
-			stream.Dispose ();
-		}
-
-		protected override void Dispose (bool disposing)
-		{
-			if (stream.CanWrite)
-				Close ();
 			document.Dispose ();
+			stream.Dispose ();
 			base.Dispose (disposing);
 		}
 	}

@@ -6,7 +6,7 @@ using SkiaSharp;
 
 namespace CoreGraphics
 {
-	public class CGFont : IDisposable
+	public class CGFont
 	{
 		internal readonly SKTypeface Typeface;
 
@@ -33,10 +33,6 @@ namespace CoreGraphics
 		public int Descent => (int)Math.Round (-DesignMetrics.Descent);
 
 		public int Leading => (int)Math.Round (DesignMetrics.Leading);
-
-		public void Dispose ()
-		{
-		}
 	}
 
 	static class Fonts
@@ -63,17 +59,13 @@ namespace CoreGraphics
 		}
 	}
 
-	public class CGDataProvider : IDisposable
+	public class CGDataProvider
 	{
 		internal readonly string File;
 
 		public CGDataProvider (string file)
 		{
 			File = file;
-		}
-
-		public void Dispose ()
-		{
 		}
 	}
 

@@ -19,19 +19,15 @@ namespace CoreGraphics
 			return image == null ? null : new CGImage (image);
 		}
 
+		/// <summary>An NSImage made from the image still holds it, so the collector frees it.</summary>
 		public void Dispose ()
 		{
-			Image.Dispose ();
 		}
 	}
 
-	public class CGColorSpace : IDisposable
+	public class CGColorSpace
 	{
 		public static CGColorSpace CreateDeviceRGB () => new CGColorSpace ();
-
-		public void Dispose ()
-		{
-		}
 	}
 
 	[Flags]

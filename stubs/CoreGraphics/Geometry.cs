@@ -11,7 +11,6 @@ namespace CoreGraphics
 
 		public CGPoint (nfloat x, nfloat y) { X = x; Y = y; }
 		public CGPoint (double x, double y) { X = (nfloat)x; Y = (nfloat)y; }
-		public CGPoint (float x, float y) { X = x; Y = y; }
 
 		public static readonly CGPoint Empty;
 
@@ -32,7 +31,6 @@ namespace CoreGraphics
 
 		public CGSize (nfloat width, nfloat height) { Width = width; Height = height; }
 		public CGSize (double width, double height) { Width = (nfloat)width; Height = (nfloat)height; }
-		public CGSize (float width, float height) { Width = width; Height = height; }
 
 		public static readonly CGSize Empty;
 
@@ -52,7 +50,6 @@ namespace CoreGraphics
 
 		public CGRect (nfloat x, nfloat y, nfloat width, nfloat height) { X = x; Y = y; Width = width; Height = height; }
 		public CGRect (double x, double y, double width, double height) : this ((nfloat)x, (nfloat)y, (nfloat)width, (nfloat)height) { }
-		public CGRect (float x, float y, float width, float height) : this ((nfloat)x, (nfloat)y, (nfloat)width, (nfloat)height) { }
 		public CGRect (CGPoint location, CGSize size) : this (location.X, location.Y, size.Width, size.Height) { }
 
 		public static readonly CGRect Empty;
@@ -89,7 +86,6 @@ namespace CoreGraphics
 			return r < x || bt < y ? Empty : new CGRect (x, y, r - x, bt - y);
 		}
 
-		public static explicit operator CGRect (RectangleF r) => new CGRect (r.X, r.Y, r.Width, r.Height);
 		public static explicit operator CGRect (Rectangle r) => new CGRect (r.X, r.Y, r.Width, r.Height);
 
 		public static bool operator == (CGRect a, CGRect b) => a.X == b.X && a.Y == b.Y && a.Width == b.Width && a.Height == b.Height;

@@ -15,7 +15,6 @@ namespace Foundation
 		static readonly Stopwatch clock = Stopwatch.StartNew ();
 
 		internal static readonly AutoResetEvent Wake = new AutoResetEvent (false);
-		internal static Thread MainThread;
 
 		/// <summary>Counts the passes of the loop; NSUndoManager groups what one pass registers.</summary>
 		internal static int EventNumber;

@@ -5,21 +5,17 @@ namespace Foundation
 {
 	public class NSError : NSObject
 	{
+		readonly string description;
+
 		public NSError (NSString domain, nint code)
 		{
-			Domain = domain?.ToString ();
-			Code = code;
+			description = "The operation couldn't be completed. (" + domain + " error " + code + ".)";
 		}
 
 		public static NSString OsStatusErrorDomain { get; } = new NSString ("NSOSStatusErrorDomain");
 
 		public static NSError FromDomain (NSString domain, nint code) => new NSError (domain, code);
 
-		internal string Domain { get; }
-		internal nint Code { get; }
-
-		internal string LocalizedDescription => "The operation couldn't be completed. (" + Domain + " error " + Code + ".)";
-
-		public override string ToString () => LocalizedDescription;
+		public override string ToString () => description;
 	}
 }

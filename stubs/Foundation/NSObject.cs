@@ -44,15 +44,6 @@ namespace Foundation
 	public class NSNotification : NSObject
 	{
 		public NSNotification () { }
-
-		internal NSNotification (string name, NSObject obj)
-		{
-			Name = name;
-			Object = obj;
-		}
-
-		internal string Name { get; }
-		internal NSObject Object { get; }
 	}
 
 	public class NSAutoreleasePool : NSObject

@@ -13,7 +13,6 @@ namespace Foundation
 		class Group
 		{
 			public int Event;
-			public string Name = "";
 			public readonly List<(NSObject target, string selector, NSObject arg)> Actions = new List<(NSObject, string, NSObject)> ();
 		}
 
@@ -35,10 +34,9 @@ namespace Foundation
 				redoStack.Clear ();
 		}
 
+		/// <summary>The stand-in's menus show no action names, so the name is not kept.</summary>
 		public void SetActionname (string actionName)
 		{
-			if (current != null && !IsUndoing && !IsRedoing)
-				current.Name = actionName ?? "";
 		}
 
 		internal void Undo ()
@@ -64,8 +62,6 @@ namespace Foundation
 					Messaging.Send (g.Actions [i].target, g.Actions [i].selector, g.Actions [i].arg);
 			} finally {
 				end ();
-				if (current != null)
-					current.Name = g.Name;
 				current = null;
 			}
 		}

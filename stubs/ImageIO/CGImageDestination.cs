@@ -1,7 +1,6 @@
-// Stands in for ImageIO.CGImageDestination of Xamarin.Mac: writes the images added to it to a PNG
-// (or JPEG) file when closed.
+// Stands in for ImageIO.CGImageDestination of Xamarin.Mac: writes the image added to it to a PNG
+// file when closed.
 using System;
-using System.Collections.Generic;
 using System.IO;
 using CoreGraphics;
 using Foundation;
@@ -9,41 +8,34 @@ using SkiaSharp;
 
 namespace ImageIO
 {
-	public class CGImageDestination : IDisposable
+	public class CGImageDestination
 	{
 		readonly string path;
-		readonly string typeIdentifier;
-		readonly List<CGImage> images = new List<CGImage> ();
+		CGImage image;
 
-		CGImageDestination (string path, string typeIdentifier)
+		CGImageDestination (string path)
 		{
 			this.path = path;
-			this.typeIdentifier = typeIdentifier;
 		}
 
 		public static CGImageDestination Create (NSUrl url, string typeIdentifier, int imageCount)
 		{
-			return new CGImageDestination (url.Path, typeIdentifier);
+			return new CGImageDestination (url.Path);
 		}
 
 		public void AddImage (CGImage image, NSDictionary properties)
 		{
-			images.Add (image);
+			this.image = image;
 		}
 
 		public bool Close ()
 		{
-			if (images.Count == 0)
+			if (image == null)
 				return false;
-			var format = typeIdentifier == "public.jpeg" ? SKEncodedImageFormat.Jpeg : SKEncodedImageFormat.Png;
-			using (var data = images [0].Image.Encode (format, 100))
+			using (var data = image.Image.Encode (SKEncodedImageFormat.Png, 100))
 			using (var f = File.Create (path))
 				data.SaveTo (f);
 			return true;
-		}
-
-		public void Dispose ()
-		{
 		}
 	}
 }

@@ -11,36 +11,23 @@ namespace System
 		public nfloat (double value) { v = value; }
 		public nfloat (float value) { v = value; }
 
-		public static implicit operator nfloat (sbyte value) => new nfloat (value);
-		public static implicit operator nfloat (byte value) => new nfloat (value);
-		public static implicit operator nfloat (short value) => new nfloat (value);
-		public static implicit operator nfloat (ushort value) => new nfloat (value);
 		public static implicit operator nfloat (int value) => new nfloat (value);
-		public static implicit operator nfloat (uint value) => new nfloat (value);
 		public static implicit operator nfloat (long value) => new nfloat (value);
-		public static implicit operator nfloat (ulong value) => new nfloat (value);
 		public static implicit operator nfloat (nint value) => new nfloat ((long)value);
 		public static implicit operator nfloat (float value) => new nfloat (value);
 		public static explicit operator nfloat (double value) => new nfloat (value);
-		public static explicit operator nfloat (decimal value) => new nfloat ((double)value);
 
 		public static implicit operator double (nfloat value) => value.v;
 		public static explicit operator float (nfloat value) => (float)value.v;
 		public static explicit operator int (nfloat value) => (int)value.v;
 		public static explicit operator long (nfloat value) => (long)value.v;
 		public static explicit operator nint (nfloat value) => (nint)value.v;
-		public static explicit operator short (nfloat value) => (short)value.v;
-		public static explicit operator byte (nfloat value) => (byte)value.v;
-		public static explicit operator uint (nfloat value) => (uint)value.v;
-		public static explicit operator decimal (nfloat value) => (decimal)value.v;
 
-		public static nfloat operator + (nfloat a) => a;
 		public static nfloat operator - (nfloat a) => new nfloat (-a.v);
 		public static nfloat operator + (nfloat a, nfloat b) => new nfloat (a.v + b.v);
 		public static nfloat operator - (nfloat a, nfloat b) => new nfloat (a.v - b.v);
 		public static nfloat operator * (nfloat a, nfloat b) => new nfloat (a.v * b.v);
 		public static nfloat operator / (nfloat a, nfloat b) => new nfloat (a.v / b.v);
-		public static nfloat operator % (nfloat a, nfloat b) => new nfloat (a.v % b.v);
 		public static bool operator == (nfloat a, nfloat b) => a.v == b.v;
 		public static bool operator != (nfloat a, nfloat b) => a.v != b.v;
 		public static bool operator < (nfloat a, nfloat b) => a.v < b.v;
@@ -54,8 +41,6 @@ namespace System
 		public override bool Equals (object obj) => obj is nfloat f && v.Equals (f.v);
 		public override int GetHashCode () => v.GetHashCode ();
 		public override string ToString () => v.ToString ();
-		public string ToString (string format) => v.ToString (format);
-		public string ToString (IFormatProvider provider) => v.ToString (provider);
 		public string ToString (string format, IFormatProvider provider) => v.ToString (format, provider);
 	}
 }
