@@ -71,9 +71,13 @@ namespace Circuit.Elements
 		double LimitStep (CirSim sim, double vnew, double vold)
 		{
 			double v = LimitJunction (vnew, vold, _vcrit);
-			// The breakdown junction sees -(v + zoffset).
-			if (v == vnew && _zvoltage > 0)
-				v = -(LimitJunction (-(vnew + _zoffset), -(vold + _zoffset), _vcrit) + _zoffset);
+			// The breakdown junction sees -(v + zoffset); only a step it limits changes v.
+			if (v == vnew && _zvoltage > 0) {
+				double vz = -(vnew + _zoffset);
+				double limited = LimitJunction (vz, -(vold + _zoffset), _vcrit);
+				if (limited != vz)
+					v = -(limited + _zoffset);
+			}
 			if (v != vnew)
 				sim.converged = false;
 			return v;

@@ -85,6 +85,20 @@ namespace Circuit.Tests
 		}
 
 		[Fact]
+		public void ZenerBelowBreakdownConverges ()
+		{
+			// 1 V through 1 kΩ onto a 5.6 V zener, reverse biased.
+			var sim = Load (Header + "v 96 224 96 96 0 0 40 1 0 0 0.5\nr 96 96 256 96 0 1000\n" +
+				"z 256 224 256 96 0 0.805904783 5.6\nw 96 224 256 224 0\n");
+			for (int i = 0; i < 5; i++)
+				sim.Update (true);
+			var zener = Elm<ZenerElm> (sim);
+			Assert.True (zener.IsConverged);
+			Assert.InRange (sim.subIterations, 0, 3);
+			Assert.InRange (zener.getVoltageDiff (), -1.0001, -0.9999);
+		}
+
+		[Fact]
 		public void TransformersStepTheVoltageByTheirRatio ()
 		{
 			// 10 V at 50 Hz on a 1:3 transformer and a 1:2 centre-tapped one, each loaded by
