@@ -5,7 +5,8 @@
 //                                  along the responder chain
 //   menu TITLE/TITLE/...           clicks a main menu item (a menu: lists its items)
 //   mouse down|drag|up X Y [CLICKS] [shift] [command]
-//                                  a mouse event at (X, Y) of the "display" picture
+//                                  a mouse event at (X, Y) of the "display" picture (on the
+//                                  toolbar: a click on the item drawn there)
 //   type TEXT                      types TEXT and Return into the focused text field
 //   drop X Y FILE                  drags the text of FILE in from another program and drops it
 //                                  at (X, Y) of the "display" picture
@@ -58,6 +59,7 @@ namespace AppKit
 			while (true) {
 				MainLoop.RunPending ();
 				KeyWindow?.ResetInvalidCursorRects ();
+				ViewDrawing.DisplayMarked ();
 				if (lines.TryDequeue (out var line)) {
 					MainLoop.EventNumber++;
 					var h = nextLineHandler;
@@ -220,6 +222,15 @@ namespace AppKit
 			var loc = new CGPoint (x, size.Height - y);
 			switch (a [0]) {
 			case "down":
+				// A toolbar item: a pop-up opens its menu, another item sends its action.
+				var item = parent == null ? ViewDrawing.ToolbarItemAt (w, x, y) : null;
+				if (item != null) {
+					if (item.Enabled && item.View is NSPopUpButton p)
+						p.MouseDown (new NSEvent (loc, mods, clicks));
+					else if (item.Enabled && item.Action != null)
+						SendAction (item.Action, null, item);
+					return;
+				}
 				mouseView = w.ContentView.HitTest (loc);
 				if (mouseView == null)
 					return;

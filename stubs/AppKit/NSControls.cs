@@ -209,7 +209,11 @@ namespace AppKit
 				i = n;
 			if (i >= 0 && i < items.Length) {
 				selected = i;
-				SendAction ();
+				// An item with its own handler or action sends that instead of the button's.
+				if (items [i].HasAction)
+					items [i].Click ();
+				else
+					SendAction ();
 			}
 		}
 

@@ -56,6 +56,8 @@ namespace AppKit
 
 		public NSMenu Submenu { get; set; }
 
+		internal bool HasAction => Activated != null || Action != null;
+
 		/// <summary>What a click on the item does: its handler, else its action.</summary>
 		internal void Click ()
 		{

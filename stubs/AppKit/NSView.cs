@@ -111,9 +111,16 @@ namespace AppKit
 		{
 		}
 
-		/// <summary>The stand-in draws every view whenever it draws a window, so nothing is kept.</summary>
+		/// <summary>The part of the bounds marked as needing display (empty when none is).</summary>
+		internal CGRect NeedsDisplayRect;
+
+		/// <summary>Marks the rect to be drawn before the next event (see ViewDrawing.DisplayMarked).</summary>
 		public void SetNeedsDisplayInRect (CGRect invalidRect)
 		{
+			lock (ViewDrawing.Marked) {
+				NeedsDisplayRect = NeedsDisplayRect.Width > 0 && NeedsDisplayRect.Height > 0 ? CGRect.Union (NeedsDisplayRect, invalidRect) : invalidRect;
+				ViewDrawing.Marked.Add (this);
+			}
 		}
 
 		internal string[] DraggedTypes { get; private set; } = new string[0];

@@ -1,7 +1,9 @@
 // Stands in for the window server's drawing of macOS: a view tree is drawn, each view by its
 // DrawRect with a current graphics context whose user space is the view's bounds, clipped to
-// what its superviews show. The stand-in's "display FILE.png" draws the key window this way.
+// what its superviews show. The stand-in's "display FILE.png" draws the key window this way, and
+// the main loop draws the views marked as needing display before it takes the next command.
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using CoreGraphics;
@@ -52,6 +54,43 @@ namespace AppKit
 			canvas.Restore ();
 		}
 
+		/// <summary>The views that SetNeedsDisplayInRect marked since the last pass of the main loop.</summary>
+		internal static readonly HashSet<NSView> Marked = new HashSet<NSView> ();
+
+		/// <summary>
+		/// Draws what was marked in each shown window, as AppKit does before it handles the next
+		/// event. Nothing is kept: what the views work out while drawing is what counts.
+		/// </summary>
+		public static void DisplayMarked ()
+		{
+			var views = new List<(NSView, CGRect)> ();
+			lock (Marked) {
+				foreach (var v in Marked) {
+					views.Add ((v, v.NeedsDisplayRect));
+					v.NeedsDisplayRect = CGRect.Empty;
+				}
+				Marked.Clear ();
+			}
+			foreach (var (v, dirty) in views) {
+				var w = v.Window;
+				if (w == null || !w.IsVisible)
+					continue;
+				var hidden = false;
+				for (var a = v.Superview; a != null; a = a.Superview)
+					hidden |= a.Hidden;
+				var r = CGRect.Intersect (v.VisibleRect (), dirty);
+				if (hidden || r.Width <= 0 || r.Height <= 0)
+					continue;
+				var windowToCanvas = CGContext.FlipBase (w.ContentView.Frame.Height);
+				var superToCanvas = v.Superview == null ? windowToCanvas : CGAffineTransform.Then (v.Superview.ToWindow (), windowToCanvas);
+				var clip = CGContext.SK (CGAffineTransform.Then (v.ToWindow (), windowToCanvas).Apply (r));
+				using (var recorder = new SKPictureRecorder ()) {
+					DrawTree (v, recorder.BeginRecording (clip), superToCanvas, clip);
+					recorder.EndRecording ().Dispose ();
+				}
+			}
+		}
+
 		const int ToolbarHeight = 40;
 
 		/// <summary>The window's toolbar (a strip of item labels) above its content view.</summary>
@@ -81,10 +120,9 @@ namespace AppKit
 			using (var f = font.ToSKFont ())
 			using (var paint = new SKPaint { Color = SKColors.Black, IsAntialias = true })
 			using (var sel = new SKPaint { Color = new SKColor (0xc8, 0xc8, 0xd8) }) {
-				var ix = x + 8;
-				foreach (var item in tb.Items) {
+				foreach (var (item, left, w) in ToolbarLayout (tb)) {
+					var ix = x + left;
 					var label = item.Label ?? "";
-					var w = Math.Max (44, font.Width (label) + 12);
 					if (item.Identifier != null && item.Identifier == tb.SelectedItemIdentifier)
 						canvas.DrawRoundRect (ix, y + 3, w, ToolbarHeight - 6, 4, 4, sel);
 					if (item.Image?.Image != null)
@@ -93,9 +131,31 @@ namespace AppKit
 						label = p.Menu.ItemAt (0)?.Title ?? label;
 					paint.Color = item.Enabled ? SKColors.Black : SKColors.Gray;
 					canvas.DrawText (label, ix + (w - font.Width (label)) / 2, y + ToolbarHeight - 6, f, paint);
-					ix += w + 6;
 				}
 			}
+		}
+
+		/// <summary>Each toolbar item with its left edge and width, as the toolbar is drawn.</summary>
+		static IEnumerable<(NSToolbarItem, float, float)> ToolbarLayout (NSToolbar tb)
+		{
+			var font = NSFont.SystemFontOfSize (11);
+			float ix = 8;
+			foreach (var item in tb.Items) {
+				var w = Math.Max (44, font.Width (item.Label ?? "") + 12);
+				yield return (item, ix, w);
+				ix += w + 6;
+			}
+		}
+
+		/// <summary>The toolbar item drawn at (x, y) of the window's picture, if any.</summary>
+		public static NSToolbarItem ToolbarItemAt (NSWindow w, double x, double y)
+		{
+			if (w.Toolbar == null || y < 0 || y >= ToolbarHeight)
+				return null;
+			foreach (var (item, left, width) in ToolbarLayout (w.Toolbar))
+				if (x >= left && x < left + width)
+					return item;
+			return null;
 		}
 
 		/// <summary>Writes the key window (and a sheet on it) to a PNG file.</summary>

@@ -86,6 +86,13 @@ namespace CoreGraphics
 			return r < x || bt < y ? Empty : new CGRect (x, y, r - x, bt - y);
 		}
 
+		internal static CGRect Union (CGRect a, CGRect b)
+		{
+			var x = (nfloat)Math.Min (a.X, b.X);
+			var y = (nfloat)Math.Min (a.Y, b.Y);
+			return new CGRect (x, y, (nfloat)Math.Max (a.Right, b.Right) - x, (nfloat)Math.Max (a.Bottom, b.Bottom) - y);
+		}
+
 		public static explicit operator CGRect (Rectangle r) => new CGRect (r.X, r.Y, r.Width, r.Height);
 
 		public static bool operator == (CGRect a, CGRect b) => a.X == b.X && a.Y == b.Y && a.Width == b.Width && a.Height == b.Height;

@@ -53,7 +53,8 @@ namespace Circuit.Tests
 		{
 			using (var app = new AppRunner ()) {
 				app.Write ("loop.cir", Loop);
-				app.Run ("# wait 800\ndisplay run.png\ntoggleSimulator:\ndisplay paused.png\nquit", "loop.cir");
+				// The toolbar's Simulate item pauses.
+				app.Run ("# wait 800\ndisplay run.png\nmouse down 138 25\nmouse up 138 25\ndisplay paused.png\nquit", "loop.cir");
 				Assert.Equal (0, app.ExitCode);
 				// Running, the wires show their voltage in colour; paused, the circuit is drawn plain.
 				Assert.True (Count (app.PathOf ("run.png"), Green) > 200);
@@ -68,11 +69,14 @@ namespace Circuit.Tests
 			using (var app = new AppRunner ()) {
 				app.Run ("quit");
 				app.Write (app.SupportPath ("NewCircuit.cir"), "$ 1 16 5e-6 10 5 50\nr 96 96 288 96 0 1000\n");
-				// Insert/Analog/Capacitor, placed with a click at canvas (533, 347): point 1 snaps to (528, 352).
-				app.Run ("menu Insert/Analog/Capacitor\nmouse down 400 300\nmouse up 400 300\nsaveDocument:\n" + app.PathOf ("saved.cir") + "\nquit");
+				// Insert/Analog/Capacitor, placed with a click at canvas (533, 347): point 1 snaps to (528, 352);
+				// an inductor from the toolbar's Analog pop-up at canvas (666, 347).
+				app.Run ("menu Insert/Analog/Capacitor\nmouse down 400 300\nmouse up 400 300\n" +
+					"mouse down 261 25\nInductor\nmouse down 500 300\nmouse up 500 300\nsaveDocument:\n" + app.PathOf ("saved.cir") + "\nquit");
 				var saved = app.Read ("saved.cir");
 				Assert.Contains ("\nr 96 96 288 96 0 1000", saved);
 				Assert.Contains ("\nc 528 352 ", saved);
+				Assert.Contains ("\nl 672 352 ", saved);
 
 				app.Run ("openDocument:\n" + app.PathOf ("saved.cir") + "\nselectAll:\ncopy:\npasteboard public.utf8-plain-text clip.txt\nquit");
 				Assert.StartsWith ("r 96 96 288 96 0 1000\nc 528 352 ", app.Read ("clip.txt"));

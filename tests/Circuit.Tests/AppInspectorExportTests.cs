@@ -32,9 +32,10 @@ namespace Circuit.Tests
 			using (var app = new AppRunner ()) {
 				app.Write ("a.cir", Divider);
 				app.Run (
-					// The top resistor: 2 kΩ named R1; the meter's Vd circle puts Vd on the scope.
+					// The top resistor: 2 kΩ named R1; the meter's Vd circle puts Vd on the scope,
+					// drawn as needed with no display before.
 					Click (144, 112) + Click (930, 259) + "type 2k\n" + Click (930, 229) + "type R1\n" +
-					"display meter.png\n" + Click (772, 106) +
+					Click (772, 106) + "display meter.png\n" +
 					// Nothing selected: the circuit's width, Show Values and theme (a pop-up's item).
 					Click (400, 400) + Click (930, 180) + "type 800\n" + Click (884, 283) +
 					"mouse down 930 440\nBlack\nmouse up 930 440\n" +
