@@ -210,9 +210,7 @@ namespace AppKit
 			if (i >= 0 && i < items.Length) {
 				selected = i;
 				// An item with its own handler or action sends that instead of the button's.
-				if (items [i].HasAction)
-					items [i].Click ();
-				else
+				if (!items [i].Click ())
 					SendAction ();
 			}
 		}

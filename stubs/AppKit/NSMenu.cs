@@ -56,15 +56,16 @@ namespace AppKit
 
 		public NSMenu Submenu { get; set; }
 
-		internal bool HasAction => Activated != null || Action != null;
-
-		/// <summary>What a click on the item does: its handler, else its action.</summary>
-		internal void Click ()
+		/// <summary>What a click on the item does: its handler, else its action; false when it has neither.</summary>
+		internal bool Click ()
 		{
 			if (Activated != null)
 				Activated (this, EventArgs.Empty);
 			else if (Action != null)
 				NSApplication.SharedApplication.SendAction (Action, Target, this);
+			else
+				return false;
+			return true;
 		}
 	}
 }

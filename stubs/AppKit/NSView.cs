@@ -117,10 +117,8 @@ namespace AppKit
 		/// <summary>Marks the rect to be drawn before the next event (see ViewDrawing.DisplayMarked).</summary>
 		public void SetNeedsDisplayInRect (CGRect invalidRect)
 		{
-			lock (ViewDrawing.Marked) {
-				NeedsDisplayRect = NeedsDisplayRect.Width > 0 && NeedsDisplayRect.Height > 0 ? CGRect.Union (NeedsDisplayRect, invalidRect) : invalidRect;
-				ViewDrawing.Marked.Add (this);
-			}
+			lock (ViewDrawing.Marked)
+				NeedsDisplayRect = ViewDrawing.Marked.Add (this) ? invalidRect : CGRect.Union (NeedsDisplayRect, invalidRect);
 		}
 
 		internal string[] DraggedTypes { get; private set; } = new string[0];
