@@ -114,15 +114,16 @@ namespace Circuit {
         }
 
         /// <summary>
-        /// Merges node a into b and removes a, renumbering every element's post indices above a
-        /// down by one. Callers must pass b &lt; a, or b becomes stale after the shift.
+        /// Merges node a into b and removes a, renumbering every element's post and internal node
+        /// indices above a down by one. Callers must pass b &lt; a, or b becomes stale after the
+        /// shift.
         /// </summary>
         void ReplaceNode(int a, int b)
         {
             _nodes[b].links.AddRange(_nodes[a].links);
             _nodes.RemoveAt(a);
             foreach (var elm in _elements) {
-                for (int j = elm.getPostCount(), k = 0; k < j; k++) {
+                for (int j = elm.getPostCount() + elm.getInternalNodeCount(), k = 0; k < j; k++) {
                     var n = elm.GetNode(k);
                     if (n < a)
                         continue;
@@ -150,7 +151,7 @@ namespace Circuit {
             int off = _nodes.Count;
             foreach (var elm in nl._elements)
             {
-                for (k = 0; k != elm.getPostCount(); k++) {
+                for (k = 0; k != elm.getPostCount() + elm.getInternalNodeCount(); k++) {
                     var nn = elm.GetNode(k);
                     elm.SetNode(k, nn + off);
                 }

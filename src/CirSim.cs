@@ -1857,7 +1857,7 @@ namespace Circuit
 					g.DrawLine(x0, y0, x0, y2, 1);
 					g.DrawLine(x0, y2, x2, y2, 1);
 					g.DrawLine(x2, y2, x2, y0, 1);
-					g.DrawLine(y0, y0, x0, y0, 1);
+					g.DrawLine(x2, y0, x0, y0, 1);
 					g.EndLines();
 				}
 			}
@@ -2897,7 +2897,8 @@ namespace Circuit
 		{
 			get 
 			{
-				return new Rectangle(MarginSize, MarginSize, CanvasSizeInPixels.Width, CanvasSizeInPixels.Height);
+				// The same points as PointInBounds, whose far edges are inclusive.
+				return new Rectangle(MarginSize, MarginSize, CanvasSizeInPixels.Width - 2 * MarginSize + 1, CanvasSizeInPixels.Height - 2 * MarginSize + 1);
 			}
 		}
 		/// <summary>

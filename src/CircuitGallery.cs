@@ -32,8 +32,9 @@ namespace Circuit
 				// An error status still carries a body, which is returned as the error text.
 				var response = ex.Response as HttpWebResponse;
 				if (response != null) {
-					var responseText = new StreamReader(response.GetResponseStream()).ReadToEnd();
-					return responseText;
+					using (response)
+					using (var reader = new StreamReader(response.GetResponseStream()))
+						return reader.ReadToEnd();
 				} else {
 					// With no HTTP reply, such as a connection failure, the WebException reaches
 					// the caller.

@@ -5,9 +5,8 @@ namespace Circuit
     {
         public static bool DumpContainsPorts(string dump)
         {
-            // Ports are lines starting with "O "; a match at index 0 is not counted because a
-            // newline must precede it.
-            return dump.IndexOf ("\nO ") > 0;
+            // Ports are lines starting with "O "; a newline must precede one.
+            return dump.IndexOf ("\nO ") >= 0;
         }
     }
 }

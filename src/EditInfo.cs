@@ -97,7 +97,6 @@ namespace Circuit
         throw new ArgumentNullException("name");
       Name = name;
       Section = "";
-      Value = val;
       IsPhysical = true;
       // Equal min and max mean no range; a range starting at zero or above also forces positive
       // values.
@@ -114,6 +113,7 @@ namespace Circuit
         if (FixedMin >= 0)
           IsPositive = true;
       }
+      Value = val;
     }
 
     public String Name { get; set; }

@@ -439,6 +439,7 @@ namespace Circuit
 				}
 
 				_movedPoint = false;
+				_moveContainer = null;
 				_selElmTouchHandle = IntPtr.Zero;
 				_hit = null;
 			} else if (selAreaTouch != null) {
@@ -504,6 +505,12 @@ namespace Circuit
 			if (_selCaptured && _selElm != null) {
 				_selElm.TouchesCancelled (touches);
 			}
+			// A drag that had begun its edit is undone.
+			if (_performedMove)
+				circuit.CancelEdit ();
+			_performedMove = false;
+			_movedPoint = false;
+			_hit = null;
 			CloseMoveContainer ();
 			Reset ();
 			View.RedrawInter ();

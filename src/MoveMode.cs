@@ -121,6 +121,7 @@ namespace Circuit
 				}
 
 				canScroll = false;
+				canZoom = false;
 				isScrolling = false;
 				isZooming = false;
 			} else if (activeTouches.Count == 1) {

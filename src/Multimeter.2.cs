@@ -106,6 +106,8 @@ namespace Circuit
 			{
 				if(_element != value){
 					_element = value;
+					// Regions of the previous element's lines no longer apply.
+					_hitRegions = null;
 					// Clearing the title stops the empty-element draw from showing the previous
 					// element's title.
 					if (_element == null) ElementTitle = "";

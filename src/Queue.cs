@@ -29,6 +29,10 @@ namespace Circuit
 						// _tail is left pointing at the removed node; Add resets both ends once
 						// _head is null.
 						_head = n.Next;
+						// Signals that arrived together collapse into one, so the next waiter
+						// is woken while items remain.
+						if (_head != null)
+							_newNodeEvent.Set ();
 					}
 				}
 

@@ -752,7 +752,7 @@ namespace Circuit
                 fftData = new ComplexData(npow);
                 fftSetup = Dsp.SetupFft(expt);
             }
-            for (int i = 0, h = hendcont; i < len; i++, h++) {
+            for (int i = 0, h = hendcont; i < len; i++, h--) {
                 var valh = Values[time.Index(h)];
                 fftData.Reals[i] = (float)valh;
                 fftData.Imags[i] = 0;

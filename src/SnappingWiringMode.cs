@@ -206,8 +206,9 @@ namespace Circuit
 
         public override void TouchesCancelled(CirSim circuit, CanvasTouch[] touches)
         {
-            // The open edit is not cancelled here, only the local stroke state is reset.
             base.TouchesCancelled(circuit, touches);
+            if (_wiring)
+                circuit.CancelEdit();
 
             _wiring = false;
             _strokes.Clear ();

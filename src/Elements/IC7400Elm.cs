@@ -1847,10 +1847,11 @@ namespace Circuit.Elements
 
 		        _a.Execute(true, true, pins[13].value, reset);
 		        _b.Execute(true, true, pins[0].value, reset);
-		        // Stage C is clocked from the QB pin value and stage D from QC. Those pins still
-		        // hold the values from the previous call, because they are rewritten only below.
-		        _c.Execute(true, true, pins[8].value, reset);
-		        _d.Execute(true, true, pins[7].value, reset);
+		        // Stage C toggles when QB falls and stage D when QC falls, so the chain counts up.
+		        // Those pins still hold the values from the previous call, because they are
+		        // rewritten only below.
+		        _c.Execute(true, true, !pins[8].value, reset);
+		        _d.Execute(true, true, !pins[7].value, reset);
 
                 // Stage outputs go to QA, QB, QC and QD, which sit at indices 11, 8, 7 and 10.
                 pins[11].value = _a.Q;  // out QA

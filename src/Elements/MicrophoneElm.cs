@@ -69,8 +69,8 @@ namespace Circuit.Elements
 					_recorderFailed = true;
 				}
 			} else if (_recorder != null && _recorder.SimFrequency != simFrequency) {
-				_recorder.Stop ();
-				_recorder = Circuit.NewAudioRecorder (simFrequency);
+				// The next step creates the new recorder, with the failure handling above.
+				KillRecorder ();
 			}
 			if (_recorder != null && _active) {
 				_lastSample = _peakAmplitude * _recorder.NextSample (Circuit);

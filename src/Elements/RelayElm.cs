@@ -484,6 +484,7 @@ namespace Circuit.Elements
 				SetOnCurrent ();
 			} else if (n == 5) {
 				CoilInductance = Math.Max (1E-12, ei.Value);
+				_ind.setup (CoilInductance, _ind.Current, true);
 			} else if (n == 4) {
 				CoilResistance = Math.Max (1E-12, ei.Value);
 				SetOnCurrent ();

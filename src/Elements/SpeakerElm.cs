@@ -18,6 +18,11 @@ namespace Circuit.Elements
             _peakAmplitude = st.NextDouble(2.192);
         }
 
+        public override string dump()
+        {
+            return base.dump() + " " + DV(_peakAmplitude);
+        }
+
         public override string DescriptionText => "Passive audio element that plays whatever signal it receives.";
 
         public override string WikipediaUrl => "http://en.wikipedia.org/wiki/Loudspeaker";

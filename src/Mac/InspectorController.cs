@@ -138,8 +138,8 @@ namespace Circuit.Mac
                     if (_selElements != null && _selElements.Count == 1) {
                         elm = _selElements[0];
                     }
+                    _meter.Element = elm;
                     if (elm != null) {
-                        _meter.Element = elm;
                         var infos = elm.GetEditValues();
                         var e = new Editor (infos, this);
                         _lastEditor = e;

@@ -126,26 +126,37 @@ namespace Circuit.Tests
 		}
 
 		/// <summary>
-		/// A 7400 (quad NAND, TTL) and a 4011 (quad NAND, CMOS at 10 V) from the chip tables.
+		/// A 7400 (quad NAND, TTL) and a 4011 (quad NAND, CMOS at 10 V) from the chip tables; a
+		/// 7493 clocked on INB counts up one a clock period on QB, QC and QD.
 		/// </summary>
 		[Fact]
 		public void ChipsFromTheTablesWork ()
 		{
 			var ttl = "276 96 96 96 160 0 7400\n";
 			var cmos = "275 352 96 352 160 0 4011\n";
+			var ripple = "276 608 96 608 160 0 7493\n";
 			var t = Posts (ttl);
 			var m = Posts (cmos);
+			var r = Posts (ripple);
 			var dump = Options +
 				ttl + Rail (t [13], 5) + "g " + t [6].X + " " + t [6].Y + " " + t [6].X + " " + (t [6].Y + 32) + " 0\n" +
 				Rail (t [0], 5) + Rail (t [1], 5) + Probe (t [2]) + Rail (t [3], 5) + Rail (t [4], 0) + Probe (t [5]) +
 				cmos + Rail (m [13], 10) + Rail (m [6], 0) +
-				Rail (m [0], 10) + Rail (m [1], 10) + Probe (m [2]) + Rail (m [4], 10) + Rail (m [5], 4) + Probe (m [3]);
+				Rail (m [0], 10) + Rail (m [1], 10) + Probe (m [2]) + Rail (m [4], 10) + Rail (m [5], 4) + Probe (m [3]) +
+				ripple + Rail (r [4], 5) + Rail (r [9], 0) + Rail (r [1], 0) + Rail (r [2], 0) + Clock (r [0]) +
+				Probe (r [8]) + Probe (r [7]) + Probe (r [10]);
 			var sim = Load (dump);
 			Run (sim, 3);
 			Assert.Equal (0, V (sim, t [2]), 6);
 			Assert.Equal (5, V (sim, t [5]), 6);
 			Assert.Equal (0, V (sim, m [2]), 6);
 			Assert.Equal (10, V (sim, m [3]), 6);
+			Func<int> count = () => new[] { 8, 7, 10 }.Select ((pin, bit) => V (sim, r [pin]) > 2.5 ? 1 << bit : 0).Sum ();
+			for (var i = 0; i < 10; i++) {
+				var before = count ();
+				Run (sim, 8);
+				Assert.Equal ((before + 1) % 8, count ());
+			}
 		}
 
 		/// <summary>

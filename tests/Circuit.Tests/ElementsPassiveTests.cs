@@ -180,6 +180,19 @@ namespace Circuit.Tests
 		}
 
 		[Fact]
+		public void RelayCoilTakesItsEditedInductance ()
+		{
+			var relay = "246 96 96 224 96 0 1 0.2 0.05 1000000 5 250";
+			var p = Posts (relay);
+			var sim = Load (Header + relay + $"\nv {p [3].X} {p [3].Y} {p [2].X} {p [2].Y} 0 0 40 5 0 0 0.5\n");
+			var coil = Elm<RelayElm> (sim);
+			// 20 H on 250 Ω: after 2 ms, 20 mA × (1 − e^(−2/80)) = 0.49 mA.
+			coil.setEditValue (5, new EditInfo ("Coil Inductance (H)", 20));
+			Run (sim, 0.002);
+			Assert.InRange (Math.Abs (coil.getCurrent ()), 0.00045, 0.00055);
+		}
+
+		[Fact]
 		public void BuzzerPlaysItsToneWhilePowered ()
 		{
 			var sim = Load ("$ 128 32 2.2675736961451248e-05 0 5 50\nv 96 224 96 96 0 0 40 5 0 0 0.5\n" +
@@ -204,7 +217,7 @@ namespace Circuit.Tests
 				"190 96 96 96 224 0 2000000 500 2000000 0", "192 96 96 96 224 0 4700 4700 3000 25",
 				"T 96 96 160 224 0 2 0.5 0.99", "169 96 96 160 224 0 2 0.5 0.99",
 				"171 96 96 352 96 0 0.002 50", "191 96 96 96 224 0 2 0.1 0.02 0.001 0.0001",
-				"193 96 96 96 224 0 100 1000 12",
+				"193 96 96 96 224 0 100 1000 12", "E 96 96 96 224 0 75 1.5",
 			};
 			foreach (var line in lines) {
 				var dump = Load (line).DumpCircuit ().Split ('\n').Select (l => l.TrimEnd ()).ToList ();

@@ -203,5 +203,29 @@ namespace Circuit.Tests
 			Assert.Equal (0.01, Get<VoltageElm> (sim).getCurrent (), 9);
 			Assert.Equal (10, sub.GetPostPort (0).Voltage - sub.GetPostPort (1).Voltage, 6);
 		}
+
+		/// <summary>
+		/// A crystal (three internal nodes) between the ports draws the same current as one placed
+		/// directly across the source.
+		/// </summary>
+		[Fact]
+		public void SubcircuitPartWithInternalNodesActsAsOnItsOwn ()
+		{
+			const string header = "$ 128 32 1e-5 0 5 50\n";
+			const string source = "v 96 224 96 96 0 1 40 10 0 0 0.5\n";
+			var repo = new SubcircuitRepo ();
+			repo.Save ("elm5-crystal", header + "O 288 96 352 96 0 2\nO 96 96 32 96 0 1\n254 96 96 288 96 0 32768 1.6e-12 3.5e-15 90000\n");
+			var sim = new CirSim (new NoCircuitRepo ()) { SubcircuitRepo = repo };
+			sim.ReadDump (header + "220 320 96 320 224 0 elm5-crystal\n", false);
+			var sub = Get<SubcircuitElm> (sim);
+			sim.ReadDump (source + Wire (new CircuitPoint (96, 96), sub.getPost (0)) + Wire (new CircuitPoint (96, 224), sub.getPost (1)), true);
+			var flat = Load (header + source + "254 96 96 96 224 0 32768 1.6e-12 3.5e-15 90000\n");
+			for (var i = 0; i < 10; i++) {
+				sim.Update (true);
+				flat.Update (true);
+				Assert.False (sim.HasError);
+				Assert.Equal (Get<VoltageElm> (flat).getCurrent (), Get<VoltageElm> (sim).getCurrent (), 15);
+			}
+		}
 	}
 }
