@@ -497,6 +497,9 @@ namespace Circuit
 			_selCaptured = false;
 			_wireStartHit = null;
 			_wireStartHitChanged = false;
+			_performedMove = false;
+			_movedPoint = false;
+			_hit = null;
 		}
 
 		public override void TouchesCancelled (CirSim circuit, CanvasTouch[] touches)
@@ -508,9 +511,6 @@ namespace Circuit
 			// A drag that had begun its edit is undone.
 			if (_performedMove)
 				circuit.CancelEdit ();
-			_performedMove = false;
-			_movedPoint = false;
-			_hit = null;
 			CloseMoveContainer ();
 			Reset ();
 			View.RedrawInter ();
