@@ -143,8 +143,9 @@ namespace Circuit.Mac
                     return;
                 cd.HandleLibraryElement(elm);
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                Log.Error(ex);
             }
         }
 

@@ -1042,6 +1042,7 @@ namespace Circuit.Mac
 				var s = BigScopeView.Scope;
 				var numPerm = s.GetTracks ().Count(t => t.RetentionPolicy == ScopeTrackRetentionPolicy.Permanent);
 				if (numPerm != _numPermanentTracks) {
+					_numPermanentTracks = numPerm;
 					UpdateChangeCount (NSDocumentChangeType.Done);
 				}
 			}

@@ -85,9 +85,13 @@ namespace Circuit.Mac
                         _updater.Run ();
                     }
 
-                    // Only one redraw timer is ever made; it repaints every 0.1 s only while a
-                    // circuit is set and running, and it survives later circuit changes.
-                    if (_drawTimer == null) {
+                    // One redraw timer repaints every 0.1 s while a circuit is set and running; it
+                    // survives later circuit changes and is let go when the circuit is cleared, as
+                    // on closing the window.
+                    if (_circuit == null) {
+                        _drawTimer?.Invalidate ();
+                        _drawTimer = null;
+                    } else if (_drawTimer == null) {
                         _drawTimer = NSTimer.CreateRepeatingScheduledTimer (0.1, delegate {
                             if (_circuit != null && !_circuit.IsStopped){
                                 SetNeedsDisplayInRect (Bounds);
@@ -152,10 +156,11 @@ namespace Circuit.Mac
                 Window.MakeKeyWindow ();
             } catch (Exception ex) {
                 Log.Error (ex);
+                // A failed drop puts the circuit back as it was and is reported as not done.
+                Circuit?.CancelEdit ();
+                return false;
             }
 
-            // The drop is reported as done even when reading or placing failed and was only
-            // logged.
             return true;
         }
 
@@ -522,9 +527,8 @@ namespace Circuit.Mac
 
         void ReallyDrawRect (CGRect dirtyRect)
         {
-            // Runs before the null check below, so a null circuit throws here and is only logged
-            // by DrawRect.
-            var bgColor = _circuit.Theme.BackgroundColor.GetNSColor();
+            // Without a circuit the view is filled with the background of a new circuit's theme.
+            var bgColor = (_circuit != null ? _circuit.Theme : new WhiteTheme ()).BackgroundColor.GetNSColor();
             bgColor.SetFill();
             NSGraphics.RectFill (dirtyRect);
             var currentContext = NSGraphicsContext.CurrentContext;

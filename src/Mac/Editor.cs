@@ -151,26 +151,30 @@ namespace Circuit.Mac
 				}
 			}
 			/// <summary>
-			/// Applies Info to the circuit as one undoable edit named after the setting. Any
-			/// exception from SetEditValue is swallowed, but EndEdit always runs so the edit is
+			/// Applies Info to the circuit as one undoable edit named after the setting. An
+			/// exception from SetEditValue is logged, and EndEdit always runs so the edit is
 			/// always closed. Without a circuit, nothing is applied but the follow-up below still
 			/// runs.
 			/// </summary>
 			protected virtual void Commit() {
 				var circuit = Info.Circuit;
+				var rejected = false;
 				if (circuit != null) {
 					circuit.BeginEdit("Edit " + Info.Name);
 					try {
 						circuit.SetEditValue(Info);
 					}
-					catch (Exception) {
+					catch (Exception ex) {
+						Log.Error (ex);
+						rejected = true;
 					} finally {
 						circuit.EndEdit ();
 					}
 				}
-				// A change that needs a new dialog rebuilds the whole inspector, which replaces
-				// this editor, so OnSetValue is skipped for it.
-				if (Info.NeedsNewDialog) {
+				// A change that needs a new dialog, or that the circuit rejected, rebuilds the whole
+				// inspector from the circuit, which replaces this editor, so OnSetValue is skipped
+				// for it.
+				if (rejected || Info.NeedsNewDialog) {
 					if (Inspector != null)
 						Inspector.Refresh();
 				} else {
@@ -515,8 +519,10 @@ namespace Circuit.Mac
 			protected override void OnSetValue() {
 				// The value is re-read from the circuit after the edit, because the circuit may
 				// change or reject what was set.
-				var newInfo = Info.Circuit.GetEditValue(Info.Element, Info.ValueIndex);
-				Info.Value = newInfo.Value;
+				if (Info.Circuit != null) {
+					var newInfo = Info.Circuit.GetEditValue(Info.Element, Info.ValueIndex);
+					Info.Value = newInfo.Value;
+				}
 				PrintValue();
 			}
 			public override void PerformLayout () {
@@ -553,7 +559,7 @@ namespace Circuit.Mac
 						Commit(Slider.DoubleValue);
 					PrintValue ();
 					// Focus goes back to the text field so typing can continue after a step.
-					Input.BecomeFirstResponder ();
+					Input.Window?.MakeFirstResponder (Input);
 				} catch (Exception ex) {
 					Log.Error (ex);
 				}

@@ -55,9 +55,10 @@ namespace AppKit
 		}
 
 		/// <summary>A responder that refuses leaves the window without one.</summary>
-		internal void MakeFirstResponder (NSResponder aResponder)
+		public bool MakeFirstResponder (NSResponder aResponder)
 		{
 			FirstResponder = aResponder != null && aResponder.AcceptsFirstResponder () ? aResponder : null;
+			return FirstResponder == aResponder;
 		}
 
 		public void InvalidateCursorRectsForView (NSView aView)
