@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using CrossGraphics;
-using Circuit;
 
 namespace Circuit
 {
@@ -42,7 +41,7 @@ namespace Circuit
 		}
 
 		public bool IsMoveMode {
-			get { return _inter != null && _inter is MoveMode; }
+			get { return _inter is MoveMode; }
 		}
 
 		public event EventHandler WiringModeEnded;
@@ -80,7 +79,7 @@ namespace Circuit
 						}
 					}
 					_inter = value;
-					if (_inter != null && _inter is EditingMode) {
+					if (_inter is EditingMode) {
 						((EditingMode)_inter).SelectionChanged += HandleSelectionChanged;
 					}
 				}

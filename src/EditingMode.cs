@@ -13,7 +13,7 @@ namespace Circuit
 	/// </summary>
 	public class EditingMode : InteractionMode
 	{
-		const float HitTestSize = 20f;
+		public const float HitTestSize = 20f;
 
 		public EditingMode (ICircuitView view) : base (view)
 		{
@@ -98,8 +98,8 @@ namespace Circuit
 
 		public override void TouchesBegan (CirSim circuit, CanvasTouch[] touches, CanvasKeys keys)
 		{
-			var projectFirst = touches [0];
-			var cp = projectFirst.CanvasLocation;
+			var firstTouch = touches [0];
+			var cp = firstTouch.CanvasLocation;
 
 			_lastGridPoint = circuit.Snap (cp);
 
@@ -107,7 +107,7 @@ namespace Circuit
 			_hit = circuit.HitTest (cp, HitTestSize);
 			_selCaptured = false;
 
-			if (projectFirst.TapCount == 2) {
+			if (firstTouch.TapCount == 2) {
 				// Double tap
 				if (_hit.Element is SwitchElm) {
 					// Switches that handle touches themselves are left alone; others toggle within
@@ -115,11 +115,11 @@ namespace Circuit
 					if (!_hit.Element.UserInteractionEnabled) {
 						// Let the running CirSim handle this
 						circuit.BeginEdit ("Toggle Switch");
-						circuit.DoSwitchDown ((SwitchElm)(object)_hit.Element);
+						circuit.DoSwitchDown ((SwitchElm)_hit.Element);
 						circuit.EndEdit ();
 					}
 				} else if (_hit.Element is SubcircuitElm) {
-					var opened = View.OpenSubcircuit (((SubcircuitElm)(object)_hit.Element).CircuitPath);
+					var opened = View.OpenSubcircuit (((SubcircuitElm)_hit.Element).CircuitPath);
 					if (!opened) {
 						View.ShowElementEditor (_hit.Element);
 					}
@@ -169,13 +169,12 @@ namespace Circuit
 				_numSel = circuit.NumSelectedElements;
 
 				_performedMove = false;
-				_selElmTouchHandle = projectFirst.Handle;
+				_selElmTouchHandle = firstTouch.Handle;
 
-				var csel = projectFirst.CanvasLocation;
 				// Offset from post 0 keeps the element at the same spot under the finger while
 				// snapping.
-				_selElmOffsetFromPost0.X = csel.X - _selElm.getPost (0).X;
-				_selElmOffsetFromPost0.Y = csel.Y - _selElm.getPost (0).Y;
+				_selElmOffsetFromPost0.X = cp.X - _selElm.getPost (0).X;
+				_selElmOffsetFromPost0.Y = cp.Y - _selElm.getPost (0).Y;
 				if (_selChanged) {
 					OnSelectionChanged (circuit.GetSelectedElements ());
 					View.RedrawCircuit ();
@@ -196,7 +195,7 @@ namespace Circuit
 				// Started drag on empty space, so start select sweep
 				//
 				if (_selAreaTouchHandle == IntPtr.Zero) {
-					_selAreaTouchHandle = projectFirst.Handle;
+					_selAreaTouchHandle = firstTouch.Handle;
 				}
 			}
 		}
@@ -568,11 +567,9 @@ namespace Circuit
 			if (_selAreaPoints.Count > 0) {
 				g.SetColor (circuit.Theme.SelectColor.WithAlpha (64));
 
-				var poly = _selAreaPoints;
-
-				g.FillPolygon (poly);
+				g.FillPolygon (_selAreaPoints);
 				g.SetColor (circuit.Theme.SelectColor);
-				g.DrawPolygon (poly, 2);
+				g.DrawPolygon (_selAreaPoints, 2);
 			}
 		}
 

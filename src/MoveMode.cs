@@ -46,7 +46,7 @@ namespace Circuit
 			// Shift forces element editing even on empty space, so a sweep selection can still be
 			// started.
 			if (activeTouches.Count == 1 && (keys & CanvasKeys.Shift) == CanvasKeys.None) {
-				var hit = circuit.HitTest (touches [0].CanvasLocation, 20f);
+				var hit = circuit.HitTest (touches [0].CanvasLocation, HitTestSize);
 				canScroll = hit.Element == null;
 				isScrolling = false;
 			} else if (activeTouches.Count == 2) {

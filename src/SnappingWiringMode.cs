@@ -119,12 +119,12 @@ namespace Circuit
         public override void TouchesBegan(CirSim circuit, CanvasTouch[] touches, CanvasKeys keys)
         {
             var t = touches[0];
-            var ur = t.CanvasLocation;
+            var cp = t.CanvasLocation;
             
-            var dest = circuit.HitTest (ur, 20f);
+            var hit = circuit.HitTest (cp, EditingMode.HitTestSize);
             // A touch on an element body starts no wire. Wires, posts and element points may still
             // be wired from.
-            if (dest.Element != null && !dest.Point.HasValue && !dest.Post.HasValue && !(dest.Element is WireElm)) {
+            if (hit.Element != null && !hit.Point.HasValue && !hit.Post.HasValue && !(hit.Element is WireElm)) {
                 return;
             }
 
@@ -145,8 +145,6 @@ namespace Circuit
         {
             if (!_wiring) return;
 
-            var r = false;
-
             var ourt = touches.FirstOrDefault (t => t.Handle == _wiringTouch);
             if (ourt == null) return;
 
@@ -155,8 +153,7 @@ namespace Circuit
             //
             // See if the point has changed
             //
-            r = r || OnEndPointMoved (circuit, nn);
-            if (r) View.RedrawInter ();
+            if (OnEndPointMoved (circuit, nn)) View.RedrawInter ();
         }
         
         public bool ContinueAfterTouchEnded { get; set; }
