@@ -42,7 +42,7 @@ namespace Circuit
 		public const double MaxSimBandwidth = 281474976710656.0;
 		public const double MinSimTimeStep = 3.552713678800501e-15;
 		public const double MaxSimTimeStep = 0.00390625;
-		const double pi = 3.141592653589793;
+		const double pi = Math.PI;
 
 		public const string MuString = "u";
 		public const string OhmString = "Ω";
@@ -70,10 +70,10 @@ namespace Circuit
 		/// LAPACK routines use the Fortran calling convention, so every argument, scalars included,
 		/// is passed by pointer.
 		/// </summary>
-		[DllImport("/System/Library/Frameworks/Accelerate.framework/Frameworks/vecLib.framework/vecLib", EntryPoint = "dgetrf_")]
+		[DllImport(VecLibPath, EntryPoint = "dgetrf_")]
 		private static extern unsafe int dgetrf(int* m, int* n, double* a, int* lda, int* ipiv, int* info);
 
-		[DllImport("/System/Library/Frameworks/Accelerate.framework/Frameworks/vecLib.framework/vecLib", EntryPoint = "dgetrs_")]
+		[DllImport(VecLibPath, EntryPoint = "dgetrs_")]
 		private static extern unsafe int dgetrs(byte* trans, int* n, int* nrhs, double* a, int* lda, int* ipiv, double* b, int* ldb, int* info);
 
 		#region Constructors
