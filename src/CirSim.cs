@@ -1361,7 +1361,7 @@ namespace Circuit
 			vImageBuffer src = new vImageBuffer();
 			vImageFlags flags = 0;
 
-			return vImage.MatrixMultiplyARGB8888 (ref dest, ref src, (short[])null, (int)0, (short[])null, (int[])null, flags);
+			return vImage.MatrixMultiplyARGB8888 (ref dest, ref src, (short[])null, 0, (short[])null, (int[])null, flags);
 		}
 		#endregion
 
@@ -2434,7 +2434,7 @@ namespace Circuit
 							}
 							else
 							{
-								newelm = this.ConstructElement(ctor, x1, y1, x2, y2, flags, st);
+								newelm = ConstructElement(ctor, x1, y1, x2, y2, flags, st);
 							}
 							if (newelm != null)
 							{
@@ -3371,7 +3371,7 @@ namespace Circuit
 					var eve = t.Expression as ElementValueExpression;
 					if (eve != null)
 					{
-						t.Scope.AddTrack((CircuitElm)wire, eve.ValueIndex, ScopeTrackRetentionPolicy.Permanent, t.Color);
+						t.Scope.AddTrack(wire, eve.ValueIndex, ScopeTrackRetentionPolicy.Permanent, t.Color);
 						wire.HighlightColor = t.Color;
 					}
 				}
