@@ -1759,8 +1759,7 @@ namespace Circuit
 			_listLock.EnterReadLock();
 			try
 			{
-				var list = new List<CircuitElm>(elmList);
-				return list;
+				return new List<CircuitElm>(elmList);
 			}
 			finally
 			{
@@ -2941,8 +2940,7 @@ namespace Circuit
 					}
 					foreach (var item in _postsKeepConnected)
 					{
-						var newAr = item.AutoRoute;
-						newAr.FromPoint = p[item.Post.Post];
+						item.AutoRoute.FromPoint = p[item.Post.Post];
 					}
 					DeleteAutoRouted();
 					PerformAutoRoutes(_postsKeepConnected.Select(x => x.AutoRoute));
@@ -3997,9 +3995,8 @@ namespace Circuit
 		{
 			var w = (int)(ceiling ? Math.Ceiling(width / GridSize) : Math.Floor(width / GridSize)) * GridSize;
 			var h = (int)(ceiling ? Math.Ceiling(height / GridSize) : Math.Floor(height / GridSize)) * GridSize;
-			const int MinSize = MinCanvasSize;
-			var bbW = Math.Max(MinSize, SnapGrid(CircuitBoundingBox.Right));
-			var bbH = Math.Max(MinSize, SnapGrid(CircuitBoundingBox.Bottom));
+			var bbW = Math.Max(MinCanvasSize, SnapGrid(CircuitBoundingBox.Right));
+			var bbH = Math.Max(MinCanvasSize, SnapGrid(CircuitBoundingBox.Bottom));
 			w = Math.Min(w, MaxCanvasSize);
 			h = Math.Min(h, MaxCanvasSize);
 
@@ -4918,32 +4915,31 @@ namespace Circuit
 		/// </summary>
 		private Rectangle ForceBoundingBoxInCircuit(Rectangle bb, ref int dx, ref int dy)
 		{
-			var bbb = bb;
-			if (bbb.Left < MarginSize)
+			if (bb.Left < MarginSize)
 			{
-				dx += (MarginSize - bbb.Left);
-				bbb.Offset(MarginSize - bbb.Left, 0);
+				dx += (MarginSize - bb.Left);
+				bb.Offset(MarginSize - bb.Left, 0);
 			}
-			if (bbb.Right > (CanvasSizeInPixels.Width - MarginSize))
+			if (bb.Right > (CanvasSizeInPixels.Width - MarginSize))
 			{
-				var dpixels = (CanvasSizeInPixels.Width - MarginSize) - bbb.Right;
+				var dpixels = (CanvasSizeInPixels.Width - MarginSize) - bb.Right;
 				dx += dpixels;
-				bbb.Offset(dpixels, 0);
+				bb.Offset(dpixels, 0);
 			}
-			if (bbb.Top < MarginSize)
+			if (bb.Top < MarginSize)
 			{
-				dy += (MarginSize - bbb.Top);
-				bbb.Offset(0, MarginSize - bbb.Top);
+				dy += (MarginSize - bb.Top);
+				bb.Offset(0, MarginSize - bb.Top);
 			}
-			if (bbb.Bottom > (CanvasSizeInPixels.Height - MarginSize))
+			if (bb.Bottom > (CanvasSizeInPixels.Height - MarginSize))
 			{
-				var dpixels = (CanvasSizeInPixels.Height - MarginSize) - bbb.Bottom;
+				var dpixels = (CanvasSizeInPixels.Height - MarginSize) - bb.Bottom;
 				dy += dpixels;
-				bbb.Offset(0, dpixels);
+				bb.Offset(0, dpixels);
 			}
 			dx = SnapGrid(dx);
 			dy = SnapGrid(dy);
-			return bbb;
+			return bb;
 		}
 
 		public int MarginSize
