@@ -1799,36 +1799,36 @@ namespace Circuit
 			{
 				if (drawGrid)
 				{
-					int h = cs.Width;
-					int w = cs.Height;
+					int w = cs.Width;
+					int h = cs.Height;
 					int gx1 = SnapGrid(0);
 					int gy1 = SnapGrid(0);
-					int gx2 = SnapGrid(h);
-					int gy2 = SnapGrid(w);
+					int gx2 = SnapGrid(w);
+					int gy2 = SnapGrid(h);
 					if (gx1 < 0)
 						gx1 = 0;
-					if (gx1 > h)
-						gx1 = h;
+					if (gx1 > w)
+						gx1 = w;
 					if (gx2 < 0)
 						gx2 = 0;
-					if (gx2 > h)
-						gx2 = h;
+					if (gx2 > w)
+						gx2 = w;
 					if (gy1 < 0)
 						gy1 = 0;
-					if (gy1 > w)
-						gy1 = w;
+					if (gy1 > h)
+						gy1 = h;
 					if (gy2 < 0)
 						gy2 = 0;
-					if (gy2 > w)
-						gy2 = w;
+					if (gy2 > h)
+						gy2 = h;
 					if (gx1 < 2 * GridSize)
 						gx1 = 2 * GridSize;
-					if (gx2 > h - 2 * GridSize)
-						gx2 = h - 2 * GridSize;
+					if (gx2 > w - 2 * GridSize)
+						gx2 = w - 2 * GridSize;
 					if (gy1 < 2 * GridSize)
 						gy1 = 2 * GridSize;
-					int x2 = h - GridSize;
-					int y2 = w - GridSize;
+					int x2 = w - GridSize;
+					int y2 = h - GridSize;
 					int x0 = GridSize;
 					int y0 = GridSize;
 					g.SetColor(Theme.GridLightLineColor);
@@ -2281,9 +2281,9 @@ namespace Circuit
 				{
 					if (scope.GetTracks().Count > 0)
 					{
-						var species = scope.Dump(elmList);
-						if (species != null)
-							b.AppendLine(species);
+						var dump = scope.Dump(elmList);
+						if (dump != null)
+							b.AppendLine(dump);
 					}
 				}
 			}
@@ -3085,10 +3085,10 @@ namespace Circuit
 			var tracksUsing = new List<ScopeTrack>();
 			foreach (var scope in _scopeList)
 			{
-				var elms = scope.GetElementRefs(elm);
-				if (elms.Count > 0)
+				var tracks = scope.GetElementRefs(elm);
+				if (tracks.Count > 0)
 				{
-					foreach (var t in elms)
+					foreach (var t in tracks)
 					{
 						if (t.RetentionPolicy == ScopeTrackRetentionPolicy.Permanent)
 							tracksUsing.Add(t);
@@ -5125,11 +5125,11 @@ namespace Circuit
 			{
 				foreach (var elm in elmList)
 				{
-					var portCount = elm.getPostCount();
+					var postCount = elm.getPostCount();
 					bool all = true;
-					if (portCount > 0)
+					if (postCount > 0)
 					{
-						for (int i = 0; all && i < portCount; i++)
+						for (int i = 0; all && i < postCount; i++)
 						{
 							all = PointInArea(elm.getPost(i), poly);
 						}

@@ -158,12 +158,12 @@ namespace Circuit {
             }
 
             // Inner nodes must not match outer coordinates in later FindNode calls.
-            foreach (var cn2 in nl._nodes) {
-                cn2.Unlocate();
+            foreach (var cn in nl._nodes) {
+                cn.Unlocate();
             }
 
-            foreach (var elm3 in nl._elements) {
-                elm3.Circuit = sub.Circuit;
+            foreach (var elm in nl._elements) {
+                elm.Circuit = sub.Circuit;
             }
 
             _nodes.AddRange(nl._nodes);
