@@ -73,14 +73,6 @@ namespace Circuit
 		#region Properties
 		public CirSim Circuit { get; set; }
 
-		/// <summary>
-		/// Another name for current, which most elements set under this name.
-		/// </summary>
-		protected double js {
-			get { return current; }
-			set { current = value; }
-		}
-
 		public Rectangle boundingBox { get; protected set; }
 
 		public bool Selected { get; set; }

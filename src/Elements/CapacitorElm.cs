@@ -63,7 +63,7 @@ namespace Circuit.Elements
 
 		public override void calculateCurrent ()
 		{
-			js = _cap.CalculateCurrent (volts [0], volts [1]);
+			current = _cap.CalculateCurrent (volts [0], volts [1]);
 		}
 
 		public override void UpdatePoints ()

@@ -130,7 +130,7 @@ namespace Circuit.Elements
             var cap0cur = cap0.CalculateCurrent(volts[0], volts[4]);
             // Post current is the sum of the two branches: the inductor carries the motional
             // current and C0 carries the shunt current.
-            js = indcur + cap0cur;
+            current = indcur + cap0cur;
         }
 
         public override void doStep()

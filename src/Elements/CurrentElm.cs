@@ -107,8 +107,8 @@ namespace Circuit.Elements
             }
             else
             {
-                js = GetWaveformValue();
-                Circuit.stampCurrentSource(nodes[0], nodes[1], js);
+                current = GetWaveformValue();
+                Circuit.stampCurrentSource(nodes[0], nodes[1], current);
             }
         }
 
@@ -116,8 +116,8 @@ namespace Circuit.Elements
         {
             if (waveform != (int)WaveType.DC)
             {
-                js = GetWaveformValue();
-                Circuit.stampCurrentSource(nodes[0], nodes[1], js);
+                current = GetWaveformValue();
+                Circuit.stampCurrentSource(nodes[0], nodes[1], current);
             }
         }
 

@@ -89,7 +89,7 @@ namespace Circuit.Elements
 
 		public override void calculateCurrent ()
 		{
-			js = _ind.calculateCurrent (volts [2] - volts [3]);
+			current = _ind.calculateCurrent (volts [2] - volts [3]);
 		}
 
 		/// <summary>

@@ -76,7 +76,7 @@ namespace Circuit.Elements
 
 		public override void calculateCurrent ()
 		{
-			js = _diode.calculateCurrent (volts [0] - volts [1]);
+			current = _diode.calculateCurrent (volts [0] - volts [1]);
 		}
 
 		public override void UpdatePoints ()

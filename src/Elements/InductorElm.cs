@@ -62,7 +62,7 @@ namespace Circuit.Elements
 
 		public override void calculateCurrent ()
 		{
-			js = _ind.calculateCurrent (volts [0] - volts [1]);
+			current = _ind.calculateCurrent (volts [0] - volts [1]);
 		}
 
 		public override void UpdatePoints ()

@@ -97,7 +97,7 @@ namespace Circuit.Elements
 
 		public override void calculateCurrent ()
 		{
-			js = (volts [0] - volts [1]) / _resistance;
+			current = (volts [0] - volts [1]) / _resistance;
 		}
 
 		public override void UpdatePoints ()

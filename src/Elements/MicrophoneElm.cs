@@ -153,7 +153,7 @@ namespace Circuit.Elements
 
 		public override double getPower ()
 		{
-			return getVoltageDiff () * js;
+			return getVoltageDiff () * current;
 		}
 
 		public override double getVoltageDiff ()

@@ -82,7 +82,7 @@ namespace Circuit.Elements
 			_current1 = (volts [0] - volts [2]) / _resistance1;
 			_current2 = (volts [1] - volts [2]) / _resistance2;
 			_current3 = -_current1 - _current2;
-			js = _current1;
+			current = _current1;
 		}
 
 		public override void UpdatePoints ()

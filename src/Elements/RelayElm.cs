@@ -126,7 +126,7 @@ namespace Circuit.Elements
 			// Coil current is taken across the inductor only, from the coil post to the internal
 			// node.
 			_coilCurrent = _ind.calculateCurrent (volts [_coilN] - volts [_coilN + 2]);
-			js = _coilCurrent;
+			current = _coilCurrent;
 			double baseR = !_energized ? OffResistance : OnResistance;
 			double otherR = !_energized ? OnResistance : OffResistance;
 			bool st = IsST;

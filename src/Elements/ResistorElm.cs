@@ -161,7 +161,7 @@ namespace Circuit.Elements
 		public override void calculateCurrent ()
 		{
 			// setEditValue ignores values <= 0.
-			js = (volts [0] - volts [1]) / Resistance;
+			current = (volts [0] - volts [1]) / Resistance;
 		}
 
 		public override void stamp ()

@@ -117,7 +117,7 @@ namespace Circuit.Elements
 			// Currents into the line at posts 0 and 2.
 			_currentA = (volts [0] - volts [1] - _inA) / _impedance;
 			_currentB = (volts [2] - volts [3] - _inB) / _impedance;
-			js = _currentA;
+			current = _currentA;
 		}
 
 		public override void UpdatePoints ()

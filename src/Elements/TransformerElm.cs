@@ -196,7 +196,7 @@ namespace Circuit.Elements
 					s += _g [i, j] * WindingVoltage (j);
 				_currents [i] = s;
 			}
-			js = _currents [0];
+			current = _currents [0];
 		}
 
 		public override double getVoltageDiff ()
