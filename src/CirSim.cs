@@ -748,20 +748,20 @@ namespace Circuit
 			private bool[] _used;
 			private int[] _result;
 
-			public FindPathInfo(FindPathType type, CircuitElm startElm, int d, CircuitNodeList nodeList)
+			public FindPathInfo(FindPathType type, CircuitElm startElm, int endNodeIndex, CircuitNodeList nodeList)
 			{
 				_nodeList = nodeList;
-				_endNodeIndex = d;
+				_endNodeIndex = endNodeIndex;
 				_type = type;
 				_startElm = startElm;
 				_used = new bool[_nodeList.Count];
 				_result = new int[_nodeList.Count];
 			}
 
-			public bool findPath(int n1)
+			public bool findPath(int startNodeIndex)
 			{
 				// A depth of -1 only ever decrements further, so the depth limit never triggers.
-				return findPath(n1, -1);
+				return findPath(startNodeIndex, -1);
 			}
 
 			public bool findPath(int startNodeIndex, int depth)
