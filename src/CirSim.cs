@@ -1526,7 +1526,7 @@ namespace Circuit
 			if (dumpTypes[t] == null)
 				dumpTypes[t] = elmType;
 			else
-				Log.WriteLine("Dupe dump type: " + t + ": " + dummyElm.GetType() + " and " + ConstructElement(dumpTypes[t]).GetType() + "");
+				Log.WriteLine("Dupe dump type: " + t + ": " + dummyElm.GetType() + " and " + ConstructElement(dumpTypes[t]).GetType());
 		}
 
 		private void SetDefaults()
