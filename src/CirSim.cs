@@ -2117,8 +2117,8 @@ namespace Circuit
 		}
 
 		/// <summary>
-		/// Same as AddScope, but you have to call down to CircuitList
-		/// and also fire the scope list changed event.
+		/// Same as AddScope, but the caller holds the write lock
+		/// and also fires the scope list changed event.
 		/// </summary>
 		/// <param name="scope">Scope.</param>
 		private bool InternalAddScope(Scope scope) {
