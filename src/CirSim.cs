@@ -42,7 +42,7 @@ namespace Circuit
 		public const double MaxSimBandwidth = 281474976710656.0;
 		public const double MinSimTimeStep = 3.552713678800501e-15;
 		public const double MaxSimTimeStep = 0.00390625;
-		const double pi = 3.141592653589793;
+		const double pi = Math.PI;
 
 		public const string MuString = "u";
 		public const string OhmString = "Ω";
@@ -70,10 +70,10 @@ namespace Circuit
 		/// LAPACK routines use the Fortran calling convention, so every argument, scalars included,
 		/// is passed by pointer.
 		/// </summary>
-		[DllImport("/System/Library/Frameworks/Accelerate.framework/Frameworks/vecLib.framework/vecLib", EntryPoint = "dgetrf_")]
+		[DllImport(VecLibPath, EntryPoint = "dgetrf_")]
 		private static extern unsafe int dgetrf(int* m, int* n, double* a, int* lda, int* ipiv, int* info);
 
-		[DllImport("/System/Library/Frameworks/Accelerate.framework/Frameworks/vecLib.framework/vecLib", EntryPoint = "dgetrs_")]
+		[DllImport(VecLibPath, EntryPoint = "dgetrs_")]
 		private static extern unsafe int dgetrs(byte* trans, int* n, int* nrhs, double* a, int* lda, int* ipiv, double* b, int* ldb, int* info);
 
 		#region Constructors
@@ -748,20 +748,20 @@ namespace Circuit
 			private bool[] _used;
 			private int[] _result;
 
-			public FindPathInfo(FindPathType type, CircuitElm startElm, int d, CircuitNodeList nodeList)
+			public FindPathInfo(FindPathType type, CircuitElm startElm, int endNodeIndex, CircuitNodeList nodeList)
 			{
 				_nodeList = nodeList;
-				_endNodeIndex = d;
+				_endNodeIndex = endNodeIndex;
 				_type = type;
 				_startElm = startElm;
 				_used = new bool[_nodeList.Count];
 				_result = new int[_nodeList.Count];
 			}
 
-			public bool findPath(int n1)
+			public bool findPath(int startNodeIndex)
 			{
 				// A depth of -1 only ever decrements further, so the depth limit never triggers.
-				return findPath(n1, -1);
+				return findPath(startNodeIndex, -1);
 			}
 
 			public bool findPath(int startNodeIndex, int depth)
@@ -1361,7 +1361,7 @@ namespace Circuit
 			vImageBuffer src = new vImageBuffer();
 			vImageFlags flags = 0;
 
-			return vImage.MatrixMultiplyARGB8888 (ref dest, ref src, (short[])null, (int)0, (short[])null, (int[])null, flags);
+			return vImage.MatrixMultiplyARGB8888 (ref dest, ref src, (short[])null, 0, (short[])null, (int[])null, flags);
 		}
 		#endregion
 
@@ -1526,7 +1526,7 @@ namespace Circuit
 			if (dumpTypes[t] == null)
 				dumpTypes[t] = elmType;
 			else
-				Log.WriteLine("Dupe dump type: " + t + ": " + dummyElm.GetType() + " and " + ConstructElement(dumpTypes[t]).GetType() + "");
+				Log.WriteLine("Dupe dump type: " + t + ": " + dummyElm.GetType() + " and " + ConstructElement(dumpTypes[t]).GetType());
 		}
 
 		private void SetDefaults()
@@ -1759,8 +1759,7 @@ namespace Circuit
 			_listLock.EnterReadLock();
 			try
 			{
-				var list = new List<CircuitElm>(elmList);
-				return list;
+				return new List<CircuitElm>(elmList);
 			}
 			finally
 			{
@@ -1800,36 +1799,36 @@ namespace Circuit
 			{
 				if (drawGrid)
 				{
-					int h = cs.Width;
-					int w = cs.Height;
+					int w = cs.Width;
+					int h = cs.Height;
 					int gx1 = SnapGrid(0);
 					int gy1 = SnapGrid(0);
-					int gx2 = SnapGrid(h);
-					int gy2 = SnapGrid(w);
+					int gx2 = SnapGrid(w);
+					int gy2 = SnapGrid(h);
 					if (gx1 < 0)
 						gx1 = 0;
-					if (gx1 > h)
-						gx1 = h;
+					if (gx1 > w)
+						gx1 = w;
 					if (gx2 < 0)
 						gx2 = 0;
-					if (gx2 > h)
-						gx2 = h;
+					if (gx2 > w)
+						gx2 = w;
 					if (gy1 < 0)
 						gy1 = 0;
-					if (gy1 > w)
-						gy1 = w;
+					if (gy1 > h)
+						gy1 = h;
 					if (gy2 < 0)
 						gy2 = 0;
-					if (gy2 > w)
-						gy2 = w;
+					if (gy2 > h)
+						gy2 = h;
 					if (gx1 < 2 * GridSize)
 						gx1 = 2 * GridSize;
-					if (gx2 > h - 2 * GridSize)
-						gx2 = h - 2 * GridSize;
+					if (gx2 > w - 2 * GridSize)
+						gx2 = w - 2 * GridSize;
 					if (gy1 < 2 * GridSize)
 						gy1 = 2 * GridSize;
-					int x2 = h - GridSize;
-					int y2 = w - GridSize;
+					int x2 = w - GridSize;
+					int y2 = h - GridSize;
 					int x0 = GridSize;
 					int y0 = GridSize;
 					g.SetColor(Theme.GridLightLineColor);
@@ -2118,8 +2117,8 @@ namespace Circuit
 		}
 
 		/// <summary>
-		/// Same as AddScope, but you have to call down to CircuitList
-		/// and also fire the scope list changed event.
+		/// Same as AddScope, but the caller holds the write lock
+		/// and also fires the scope list changed event.
 		/// </summary>
 		/// <param name="scope">Scope.</param>
 		private bool InternalAddScope(Scope scope) {
@@ -2282,9 +2281,9 @@ namespace Circuit
 				{
 					if (scope.GetTracks().Count > 0)
 					{
-						var species = scope.Dump(elmList);
-						if (species != null)
-							b.AppendLine(species);
+						var dump = scope.Dump(elmList);
+						if (dump != null)
+							b.AppendLine(dump);
 					}
 				}
 			}
@@ -2434,7 +2433,7 @@ namespace Circuit
 							}
 							else
 							{
-								newelm = this.ConstructElement(ctor, x1, y1, x2, y2, flags, st);
+								newelm = ConstructElement(ctor, x1, y1, x2, y2, flags, st);
 							}
 							if (newelm != null)
 							{
@@ -2941,8 +2940,7 @@ namespace Circuit
 					}
 					foreach (var item in _postsKeepConnected)
 					{
-						var newAr = item.AutoRoute;
-						newAr.FromPoint = p[item.Post.Post];
+						item.AutoRoute.FromPoint = p[item.Post.Post];
 					}
 					DeleteAutoRouted();
 					PerformAutoRoutes(_postsKeepConnected.Select(x => x.AutoRoute));
@@ -3087,10 +3085,10 @@ namespace Circuit
 			var tracksUsing = new List<ScopeTrack>();
 			foreach (var scope in _scopeList)
 			{
-				var elms = scope.GetElementRefs(elm);
-				if (elms.Count > 0)
+				var tracks = scope.GetElementRefs(elm);
+				if (tracks.Count > 0)
 				{
-					foreach (var t in elms)
+					foreach (var t in tracks)
 					{
 						if (t.RetentionPolicy == ScopeTrackRetentionPolicy.Permanent)
 							tracksUsing.Add(t);
@@ -3371,7 +3369,7 @@ namespace Circuit
 					var eve = t.Expression as ElementValueExpression;
 					if (eve != null)
 					{
-						t.Scope.AddTrack((CircuitElm)wire, eve.ValueIndex, ScopeTrackRetentionPolicy.Permanent, t.Color);
+						t.Scope.AddTrack(wire, eve.ValueIndex, ScopeTrackRetentionPolicy.Permanent, t.Color);
 						wire.HighlightColor = t.Color;
 					}
 				}
@@ -3997,9 +3995,8 @@ namespace Circuit
 		{
 			var w = (int)(ceiling ? Math.Ceiling(width / GridSize) : Math.Floor(width / GridSize)) * GridSize;
 			var h = (int)(ceiling ? Math.Ceiling(height / GridSize) : Math.Floor(height / GridSize)) * GridSize;
-			const int MinSize = MinCanvasSize;
-			var bbW = Math.Max(MinSize, SnapGrid(CircuitBoundingBox.Right));
-			var bbH = Math.Max(MinSize, SnapGrid(CircuitBoundingBox.Bottom));
+			var bbW = Math.Max(MinCanvasSize, SnapGrid(CircuitBoundingBox.Right));
+			var bbH = Math.Max(MinCanvasSize, SnapGrid(CircuitBoundingBox.Bottom));
 			w = Math.Min(w, MaxCanvasSize);
 			h = Math.Min(h, MaxCanvasSize);
 
@@ -4918,32 +4915,31 @@ namespace Circuit
 		/// </summary>
 		private Rectangle ForceBoundingBoxInCircuit(Rectangle bb, ref int dx, ref int dy)
 		{
-			var bbb = bb;
-			if (bbb.Left < MarginSize)
+			if (bb.Left < MarginSize)
 			{
-				dx += (MarginSize - bbb.Left);
-				bbb.Offset(MarginSize - bbb.Left, 0);
+				dx += (MarginSize - bb.Left);
+				bb.Offset(MarginSize - bb.Left, 0);
 			}
-			if (bbb.Right > (CanvasSizeInPixels.Width - MarginSize))
+			if (bb.Right > (CanvasSizeInPixels.Width - MarginSize))
 			{
-				var dpixels = (CanvasSizeInPixels.Width - MarginSize) - bbb.Right;
+				var dpixels = (CanvasSizeInPixels.Width - MarginSize) - bb.Right;
 				dx += dpixels;
-				bbb.Offset(dpixels, 0);
+				bb.Offset(dpixels, 0);
 			}
-			if (bbb.Top < MarginSize)
+			if (bb.Top < MarginSize)
 			{
-				dy += (MarginSize - bbb.Top);
-				bbb.Offset(0, MarginSize - bbb.Top);
+				dy += (MarginSize - bb.Top);
+				bb.Offset(0, MarginSize - bb.Top);
 			}
-			if (bbb.Bottom > (CanvasSizeInPixels.Height - MarginSize))
+			if (bb.Bottom > (CanvasSizeInPixels.Height - MarginSize))
 			{
-				var dpixels = (CanvasSizeInPixels.Height - MarginSize) - bbb.Bottom;
+				var dpixels = (CanvasSizeInPixels.Height - MarginSize) - bb.Bottom;
 				dy += dpixels;
-				bbb.Offset(0, dpixels);
+				bb.Offset(0, dpixels);
 			}
 			dx = SnapGrid(dx);
 			dy = SnapGrid(dy);
-			return bbb;
+			return bb;
 		}
 
 		public int MarginSize
@@ -5129,11 +5125,11 @@ namespace Circuit
 			{
 				foreach (var elm in elmList)
 				{
-					var portCount = elm.getPostCount();
+					var postCount = elm.getPostCount();
 					bool all = true;
-					if (portCount > 0)
+					if (postCount > 0)
 					{
-						for (int i = 0; all && i < portCount; i++)
+						for (int i = 0; all && i < postCount; i++)
 						{
 							all = PointInArea(elm.getPost(i), poly);
 						}
