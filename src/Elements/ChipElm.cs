@@ -333,7 +333,7 @@ namespace Circuit.Elements
 				if (string.IsNullOrEmpty (p.text))
 					continue;
 				int w = fm.StringWidth (p.text);
-				int h = (int)fm.Height;
+				int h = fm.Height;
 				int tx, ty;
 				switch (p.drawSide) {
 				case SIDE_W:

@@ -114,13 +114,13 @@ namespace Circuit.Elements
 			_recvrBottom = new CircuitPoint ();
 			interpPoint (lead1, lead2, _recvrTop, 0.25);
 			interpPoint (lead1, lead2, _recvrBottom, 0.45);
-			_activePoint = interpPoint (lead1, lead2, 0.1, -(double)offx);
+			_activePoint = interpPoint (lead1, lead2, 0.1, -offx);
 			_standTop = interpPoint (lead1, lead2, 0.7);
 			_standBotCenter = interpPoint (lead1, lead2, 0.9);
 			_standBotLeft = new CircuitPoint ();
 			_standBotRight = new CircuitPoint ();
-			interpPoint2 (lead1, lead2, _standBotLeft, _standBotRight, 0.9, (double)(offx / 2));
-			setBbox (point1, point2, (double)(offx * 1.3f));
+			interpPoint2 (lead1, lead2, _standBotLeft, _standBotRight, 0.9, offx / 2);
+			setBbox (point1, point2, offx * 1.3f);
 		}
 
 		protected override void draw (IGraphics g)

@@ -112,12 +112,12 @@ namespace Circuit.Elements
             interpPoint2(lead1, lead2, neg, center, .1, ww * .7);
             interpPoint2(lead1, lead2, end, center, .9, ww * .7);
 
-            _shape.AddPoint((float)after.X, (float)after.Y);
-            _shape.AddPoint((float)tri.X, (float)tri.Y);
-            _shape.AddPoint((float)pos.X, (float)pos.Y);
-            _shape.AddPoint((float)end.X, (float)end.Y);
-            _shape.AddPoint((float)neg.X, (float)neg.Y);
-            _shape.AddPoint((float)tri2.X, (float)tri2.Y);
+            _shape.AddPoint(after.X, after.Y);
+            _shape.AddPoint(tri.X, tri.Y);
+            _shape.AddPoint(pos.X, pos.Y);
+            _shape.AddPoint(end.X, end.Y);
+            _shape.AddPoint(neg.X, neg.Y);
+            _shape.AddPoint(tri2.X, tri2.Y);
 
             // Margin is 16 * 1.3 = 20.8 so the cone drawn out to ww from the axis stays inside the
             // box.

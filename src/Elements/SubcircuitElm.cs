@@ -155,7 +155,7 @@ namespace Circuit.Elements
                 PortElm sortedPinElm = sortedList[0];
                 // If there is no pin in the subcircuit with this index      
                 if (sortedPinElm.PinNumber > i)
-                    portTempList.Add((PortElm)null);
+                    portTempList.Add(null);
                 else
                 {
                     portTempList.Add(sortedPinElm);
@@ -166,7 +166,7 @@ namespace Circuit.Elements
             var numberOfPorts = portTempList.Count;
             // An odd slot count gets one null pad, so the slots split evenly over two sides.
             if ((numberOfPorts & 1) != 0)
-                portTempList.Add((PortElm)null);
+                portTempList.Add(null);
 
             this.sizeX = 4;
             // Half the slots per side. With no ports the chip still gets height 2.
