@@ -90,8 +90,7 @@ namespace Circuit.Elements
             // Edit index 2 is taken over for the amplitude; every other index goes to ChipElm.
             if (n == 2)
             {
-                var ei = new EditInfo("Voltage @ 1g", _peakAmplitude);
-                return ei;
+                return new EditInfo("Voltage @ 1g", _peakAmplitude);
             }
             return base.getEditInfo(n);
         }

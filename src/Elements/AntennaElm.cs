@@ -98,15 +98,13 @@ namespace Circuit.Elements {
             {
                 // The envelope carrierAmplitude × (1 + sig) swings from 0 to twice the amplitude.
                 // With 1 V, peaks reach ±2 V.
-                var output = (carrierAmplitude * (1 + sigVoltage) * Math.Sin(2 * Math.PI * carrierFrequency * Circuit.SimTime));
-                return output;
+                return carrierAmplitude * (1 + sigVoltage) * Math.Sin(2 * Math.PI * carrierFrequency * Circuit.SimTime);
             }
             // The phase is summed step by step, so a changing frequency never makes the output
             // jump. Defaults sweep 1900 to 2100 Hz. Each call advances the phase, so getVoltage
             // must run once per time step.
             fmphase += 2 * Math.PI * (carrierFrequency + frequencyDeviation * sigVoltage) * Circuit.SimTimeStep;
-            var v = carrierAmplitude * Math.Sin(fmphase);
-            return v;
+            return carrierAmplitude * Math.Sin(fmphase);
         }
 
         protected override string GetTitle()

@@ -168,8 +168,7 @@ namespace Circuit.Elements
         {
             // set outputs
             int i;
-            int pc = _postCount;
-            for (i = 0; i != pc; i++)
+            for (i = 0; i != _postCount; i++)
             {
                 Pin pin = pins[i];
                 if (pin != null && !pin.output)

@@ -22,15 +22,14 @@ namespace Circuit.Elements
             Type[] types = parent.Assembly.GetTypes();
             foreach (Type t in types)
             {
-                Type temp = t;
                 // The abstract IC class itself is excluded, since it cannot be created.
-                if (parent.IsAssignableFrom(temp) && temp != parent)
+                if (parent.IsAssignableFrom(t) && t != parent)
                 {
                     // The key drops the first two characters of the class name, so IC4017 is
                     // stored as 4017. Class names must keep that prefix. Two names with the same
                     // remainder make Add throw, which fails the type initializer.
-                    string id = temp.Name.Substring(2);
-                    _icTypes.Add(id, temp);
+                    string id = t.Name.Substring(2);
+                    _icTypes.Add(id, t);
                 }
             }
         }

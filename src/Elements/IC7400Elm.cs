@@ -32,21 +32,18 @@ namespace Circuit.Elements
 
 			foreach (var t in allTypes)
 			{
-				Type type1 = t;
-				Type type2 = t;
-
 				// The abstract base itself is excluded; every other IC-derived class, abstract or
 				// not, becomes an entry.
-				if (icBaseType.IsAssignableFrom(type1) && type1 != icBaseType)
+				if (icBaseType.IsAssignableFrom(t) && t != icBaseType)
 				{
 					// Substring(2) drops the "IC" prefix, so IC74HC... style names must keep
 					// exactly two leading characters before the number. A class name shorter than
 					// two characters would throw here.
-					string name = type1.Name.Substring(2);
+					string name = t.Name.Substring(2);
 					// Dictionary.Add throws on a duplicate key, and inside a static constructor
 					// that surfaces as a TypeInitializationException, so two classes must never
 					// reduce to the same part number.
-					_icTypes.Add(name, type2);
+					_icTypes.Add(name, t);
 				}
 			}
 		}

@@ -329,26 +329,24 @@ namespace Circuit.Elements
 			if (IsST) {
 				for (var i = 0; i != n; i++) {
 					int o = i * 2;
-					int p = i * 2;
 					setVoltageColor (g, volts [o]);
-					drawThickLine (g, _postPoints [p], _basePoints [p]);
+					drawThickLine (g, _postPoints [o], _basePoints [o]);
 					setVoltageColor (g, volts [o + 1]);
-					drawThickLine (g, _postPoints [p + 1], _basePoints [p + 1]);
+					drawThickLine (g, _postPoints [o + 1], _basePoints [o + 1]);
 					SetElementColor (g);
-					drawThickLine (g, _basePoints [p], !_drawEnergized ? _offPoints [i] : _onPoints [i]);
+					drawThickLine (g, _basePoints [o], !_drawEnergized ? _offPoints [i] : _onPoints [i]);
 				}
 			} else {
 				for (var i = 0; i != n; i++) {
 					int o = i * 3;
-					int p = i * 3;
 					setVoltageColor (g, volts [o]);
-					drawThickLine (g, _postPoints [p], _basePoints [p]);
+					drawThickLine (g, _postPoints [o], _basePoints [o]);
 					setVoltageColor (g, volts [o + 1]);
-					drawThickLine (g, _postPoints [p + 1], _basePoints [p + 1]);
+					drawThickLine (g, _postPoints [o + 1], _basePoints [o + 1]);
 					setVoltageColor (g, volts [o + 2]);
-					drawThickLine (g, _postPoints [p + 2], _basePoints [p + 2]);
+					drawThickLine (g, _postPoints [o + 2], _basePoints [o + 2]);
 					SetElementColor (g);
-					drawThickLine (g, _basePoints [p], !_drawEnergized ? _offPoints [i] : _onPoints [i]);
+					drawThickLine (g, _basePoints [o], !_drawEnergized ? _offPoints [i] : _onPoints [i]);
 				}
 			}
 

@@ -154,8 +154,7 @@ namespace Circuit.Elements
             // ResistorElm.
             if (n == 1)
             {
-                EditInfo ei = new EditInfo("Peak Amplitude (V)", _peakAmplitude);
-                return ei;
+                return new EditInfo("Peak Amplitude (V)", _peakAmplitude);
             }
             return base.getEditInfo(n);
         }
