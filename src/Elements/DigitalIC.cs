@@ -64,12 +64,10 @@ namespace Circuit.Elements
         /// </summary>
         protected static int Read4BitBinary(int a, int b, int c, int d, ChipElm.Pin[] pins)
         {
-            var val =
-                ((!pins[d].value ? 0 : 8) |
-                 (!pins[c].value ? 0 : 4) |
-                 (!pins[b].value ? 0 : 2) |
-                 (!pins[a].value ? 0 : 1));
-            return val;
+            return (pins[d].value ? 8 : 0) |
+                   (pins[c].value ? 4 : 0) |
+                   (pins[b].value ? 2 : 0) |
+                   (pins[a].value ? 1 : 0);
         }
 
         /// <summary>

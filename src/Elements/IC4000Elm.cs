@@ -449,7 +449,7 @@ namespace Circuit.Elements
                 bool cp1 = pins[12].value;
                 // cp0e marks a rising edge of CP0 and cp1e a falling edge of CP1, each compared
                 // with the level seen in the previous step.
-                bool cp0e = lcp0 ? false : cp0;
+                bool cp0e = !lcp0 && cp0;
                 bool cp1e = lcp1 && !cp1;
                 // Previous levels are stored even while MR is high, so a clock that is already
                 // high when MR drops does not count as an edge.
@@ -459,7 +459,7 @@ namespace Circuit.Elements
                 {
                     // The count advances on a rising CP0 while CP1 is low, or on a falling CP1
                     // while CP0 is high.
-                    if ((cp0 && cp1e != false) || (cp0e && !cp1))
+                    if ((cp0 && cp1e) || (cp0e && !cp1))
                     {
                         count++;
                         // Wraps from 9 back to 0, giving ten states.

@@ -408,7 +408,7 @@ namespace Circuit.Elements
 		        // Both expander pins high forces output 1 high regardless of the AND terms.
 		        if (x1 && x2) // open circuit but connected high through pullup
 		            pins[7].value = true;
-		        else if (!x1 && (x2 == false))
+		        else if (!x1 && !x2)
 		            pins[7].value = !(and1 || and2);
 		        else // x1 low and x2 high, or both unconnected but pulled low, or unconnected but pulled high
 		            pins[7].value = !(and1 || and2 || x1);
@@ -1540,7 +1540,7 @@ namespace Circuit.Elements
 		        if (SetOff(13, 6, pins)) return;
 		        bool c = pins[7].value;
 		        // cp is true only on a rising edge: previous level low, current level high.
-		        bool cp = _lastCp ? false : c;
+		        bool cp = !_lastCp && c;
 		        // Reset is checked before the clock, so a low MR clears the register even on a
 		        // clock edge.
 		        if (!pins[8].value)
@@ -2101,9 +2101,9 @@ namespace Circuit.Elements
 
 		        bool shcp = pins[10].value;
 		        // cp1 and cp2 are true only on rising edges of SHCP and STCP.
-		        bool cp1 = _lastShcp ? false : shcp;
+		        bool cp1 = !_lastShcp && shcp;
 		        bool scp = pins[11].value;
-		        bool cp2 = _lastStcp ? false : scp;
+		        bool cp2 = !_lastStcp && scp;
 		        bool oe = pins[12].value;
 		        bool mr = pins[9].value;
 		        bool ds = pins[13].value;
