@@ -19,7 +19,7 @@ namespace Circuit.Elements {
         /// </summary>
         public AntennaElm(CirSim sim, int xa, int ya, int xb, int yb, int f, StringTokenizer st) : base(sim, xa, ya, xb, yb, f, st)
         {
-            waveform = 0;
+            waveform = (int)WaveType.DC;
             modeIndex = st.NextInt(0);
             signalFrequency = st.NextDouble(10);
             carrierFrequency = st.NextDouble(2000);

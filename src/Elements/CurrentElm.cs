@@ -65,13 +65,12 @@ namespace Circuit.Elements
 
         protected override void DrawDC(IGraphics g)
         {
-            const int circleSize = 17;
             g.SetColor(Circuit.Theme.ElementFillColor);
-            FillCircle(g, center.X, center.Y, circleSize);
+            FillCircle(g, center.X, center.Y, CircleSize);
             var beforeVoltage = (volts[0] + volts[1]) / 2;
             setVoltageColor(g, beforeVoltage);
             setPowerColor(g, false);
-            drawThickCircle(g, center.X, center.Y, circleSize);
+            drawThickCircle(g, center.X, center.Y, CircleSize);
             DrawWaveformInterior(g);
 
             if (Circuit.ShowValues)
@@ -80,7 +79,7 @@ namespace Circuit.Elements
                 // The value label is drawn only when the element lies horizontally or vertically.
                 if (dx == 0 || dy == 0)
                 {
-                    drawValues(g, s, circleSize);
+                    drawValues(g, s, CircleSize);
                 }
             }
         }

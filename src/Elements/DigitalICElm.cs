@@ -124,13 +124,13 @@ namespace Circuit.Elements
                     if (i < sizeY)
                     {
                         // pins on left
-                        p.side = 2;
+                        p.side = SIDE_W;
                         p.pos = i;
                     }
                     else
                     {
                         // pins on right
-                        p.side = 3;
+                        p.side = SIDE_E;
                         // Right-hand pins count back up from the bottom. With 14 pins, slot 7 is
                         // at row 6 and slot 13 at row 0, following the counter-clockwise numbering
                         // of a dual in-line package.
