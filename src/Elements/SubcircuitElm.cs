@@ -66,14 +66,14 @@ namespace Circuit.Elements
 
         private void SetLabels()
         {
-            this._pathLabel = System.IO.Path.GetFileNameWithoutExtension(_circuitPath);
-            if (string.IsNullOrEmpty(this._pathLabel))
-                this._pathLabel = "Subcircuit";
+            _pathLabel = System.IO.Path.GetFileNameWithoutExtension(_circuitPath);
+            if (string.IsNullOrEmpty(_pathLabel))
+                _pathLabel = "Subcircuit";
             // With Name "U1" and path "lib/adder.txt" this gives "U1 (adder)".
             if (string.IsNullOrEmpty(Name))
-                this._chipLabel = _pathLabel;
+                _chipLabel = _pathLabel;
             else
-                this._chipLabel = Name + " (" + _pathLabel + ")";
+                _chipLabel = Name + " (" + _pathLabel + ")";
         }
 
         private void LoadElements()
@@ -85,9 +85,9 @@ namespace Circuit.Elements
             // Old elements are deleted before a reload replaces them.
             foreach (var elm in _elements)
                 elm.delete();
-            this._elements = new List<CircuitElm>();
+            _elements = new List<CircuitElm>();
 
-            if (this.Circuit != null && this.Circuit.SubcircuitRepo != null)
+            if (Circuit != null && Circuit.SubcircuitRepo != null)
             {
                 // Load
                 try
@@ -108,14 +108,14 @@ namespace Circuit.Elements
                             AppId = subcircuitDump.RepositoryAppId,
                             GetSubcircuitDumpFunc = Circuit.SubcircuitRepo.Find
                         };
-                        CirSim sim = new CirSim(repo) { ParentCircuit = this.Circuit };
+                        CirSim sim = new CirSim(repo) { ParentCircuit = Circuit };
                         {
-                            this.SubcircuitRepositoryAppId = subcircuitDump.RepositoryAppId;
+                            SubcircuitRepositoryAppId = subcircuitDump.RepositoryAppId;
                             sim.ReadDump(subcircuitDump.Dump, false, false);
                             // Scopes from the embedded circuit are dropped.
                             foreach (var scope in sim.GetScopes())
                                 sim.RemoveScope(scope);
-                            this._elements = sim.GetAllElements();
+                            _elements = sim.GetAllElements();
 
                             // Use the parent circuit as this circuit's circuit, this circuit is just providing the element type
                             foreach (var elm in _elements)
@@ -130,12 +130,12 @@ namespace Circuit.Elements
                     Log.Error(ex);
 
                     // Reset
-                    this._elements = new List<CircuitElm>();
+                    _elements = new List<CircuitElm>();
                 }
             }
             // Ports are recomputed after every load, even when it failed or was skipped; pins are
             // built before the geometry.
-            this._portElements = _elements.OfType<PortElm>().ToList();
+            _portElements = _elements.OfType<PortElm>().ToList();
             SetupPins();
             UpdatePoints();
         }
@@ -168,11 +168,11 @@ namespace Circuit.Elements
             if ((numberOfPorts & 1) != 0)
                 portTempList.Add(null);
 
-            this.sizeX = 4;
+            sizeX = 4;
             // Half the slots per side. With no ports the chip still gets height 2.
-            this.sizeY = portTempList.Count < 1 ? 2 : Math.Max(1, portTempList.Count / 2);
-            this.pins = new ChipElm.Pin[_portElements.Count];
-            this._portFromPost = new PortElm[this.pins.Length];
+            sizeY = portTempList.Count < 1 ? 2 : Math.Max(1, portTempList.Count / 2);
+            pins = new ChipElm.Pin[_portElements.Count];
+            _portFromPost = new PortElm[pins.Length];
             var x0 = 0;
             var ys = 1;
             var x = 2;
@@ -231,9 +231,9 @@ namespace Circuit.Elements
 
         public override double getScopeValue(int x)
         {
-            var portElementCount = this._portFromPost.Length;
+            var portElementCount = _portFromPost.Length;
             // Scope index x shows the voltage of port x-1; anything out of range gives 0.
-            return 1 <= x && x <= portElementCount ? this._portFromPost[x - 1].Voltage : 0.0;
+            return 1 <= x && x <= portElementCount ? _portFromPost[x - 1].Voltage : 0.0;
         }
 
         public override string getScopeUnits(int x) => "V";
