@@ -560,12 +560,12 @@ namespace Circuit.Elements
                 }
                 else
                 {
-                    int f = pins[8].value ? 1 : 0;
-                    int e = pins[9].value ? 1 : 0;
-                    int d = pins[10].value ? 1 : 0;
+                    int s3 = pins[8].value ? 1 : 0;
+                    int s2 = pins[9].value ? 1 : 0;
+                    int s1 = pins[10].value ? 1 : 0;
                     // S3 is the high bit and S1 the low bit. S3=1, S2=0, S1=1 gives 5, which
                     // selects Y5.
-                    state = f * 4 + e * 2 + d;
+                    state = s3 * 4 + s2 * 2 + s1;
                 }
 
                 // Each call pairs a Y pin slot with its channel number. All eight run every step,

@@ -90,10 +90,10 @@ namespace Circuit.Elements
             Circuit.stampResistor(nodes[2], nodes[1], _rs);
             // Photocurrent scales with the cosine of the tilt: 0° gives the full 8.94 A, 60° gives
             // 4.47 A. Past 90° the cosine goes negative and is clamped to 0.
-            double temp = System.Math.Cos(_tiltDegrees * pi / 180) * _ish;
-            if (temp < 0)
-                temp = 0;
-            Circuit.stampCurrentSource(nodes[0], nodes[2], temp);
+            double photoCurrent = System.Math.Cos(_tiltDegrees * pi / 180) * _ish;
+            if (photoCurrent < 0)
+                photoCurrent = 0;
+            Circuit.stampCurrentSource(nodes[0], nodes[2], photoCurrent);
             _diode.stamp(Circuit, nodes[0], nodes[2]);
         }
 
@@ -132,9 +132,9 @@ namespace Circuit.Elements
             var ps4 = ps2;
 
             SetElementColor(g);
-            const int extra = GapSize + 15;
+            const int radius = GapSize + 15;
             // draw circle
-            drawThickCircle(g, _center.X, _center.Y, extra);
+            drawThickCircle(g, _center.X, _center.Y, radius);
             DrawArrow(g, _arrow0);
             DrawArrow(g, _arrow1);
             updateDotCount();

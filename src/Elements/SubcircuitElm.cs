@@ -173,9 +173,9 @@ namespace Circuit.Elements
             sizeY = portTempList.Count < 1 ? 2 : Math.Max(1, portTempList.Count / 2);
             pins = new ChipElm.Pin[_portElements.Count];
             _portFromPost = new PortElm[pins.Length];
-            var x0 = 0;
-            var ys = 1;
-            var x = 2;
+            var pos = 0;
+            var step = 1;
+            var side = SIDE_W;
             var k = 0;
             var index = 1;
             // The first sizeY slots run along one side at positions 0, 1, …, and the rest run back
@@ -186,7 +186,7 @@ namespace Circuit.Elements
                 if (portElm != null)
                 {
                     // Unnamed ports are labelled with their slot number.
-                    var pin = new Pin(x0, x, !string.IsNullOrWhiteSpace(portElm.Name) ? portElm.Name : index.ToString())
+                    var pin = new Pin(pos, side, !string.IsNullOrWhiteSpace(portElm.Name) ? portElm.Name : index.ToString())
                     {
                         bubble = portElm.HasBubble,
                         lineOver = portElm.HasLineOver
@@ -197,12 +197,12 @@ namespace Circuit.Elements
                     k++;
                 }
                 index++;
-                x0 += ys;
+                pos += step;
                 if (index - 1 == sizeY)
                 {
-                    x0 = sizeY - 1;
-                    ys = -1;
-                    x = 3;
+                    pos = sizeY - 1;
+                    step = -1;
+                    side = SIDE_E;
                 }
             }
         }
