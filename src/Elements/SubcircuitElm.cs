@@ -231,9 +231,8 @@ namespace Circuit.Elements
 
         public override double getScopeValue(int x)
         {
-            var portElementCount = _portFromPost.Length;
             // Scope index x shows the voltage of port x-1; anything out of range gives 0.
-            return 1 <= x && x <= portElementCount ? _portFromPost[x - 1].Voltage : 0.0;
+            return 1 <= x && x <= _portFromPost.Length ? _portFromPost[x - 1].Voltage : 0.0;
         }
 
         public override string getScopeUnits(int x) => "V";
