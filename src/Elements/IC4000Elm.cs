@@ -4,73 +4,6 @@ namespace Circuit.Elements
     using System;
 
     /// <summary>
-    /// Represents an XOR logic gate
-    /// </summary>
-    public class XorGateElm : OrGateElm
-    {
-        /// <summary>
-        /// Construct a new <see cref="XorGateElm"/>
-        /// </summary>
-        public XorGateElm(CirSim sim, int xa, int ya, int xb, int yb, int f,
-            StringTokenizer st)
-            : base(sim, xa, ya, xb, yb, f, st)
-        {
-        }
-
-        /// <summary>
-        /// Get the desctiption text
-        /// </summary>
-        public override string DescriptionText
-        {
-            get
-            {
-                return "Logic gate which implements logical exclusive disjunction.";
-            }
-        }
-
-        /// <summary>
-        /// Gets the URL for wikipedia
-        /// </summary>
-        public override string WikipediaUrl
-        {
-            get { return "http://en.wikipedia.org/wiki/Xor_gate"; }
-        }
-
-        /// <summary>
-        /// Get the name of the chip
-        /// </summary>
-        protected override string getGateName()
-        {
-            return "XOR Gate";
-        }
-
-        /// <summary>
-        /// Do the primary logic function
-        /// </summary>
-        protected override bool calcFunction()
-        {
-            int i;
-            // Chains XOR over every input, so the result is true when an odd number of inputs are
-            // true. Inputs 1,1,1 give true and 1,1 give false. With no inputs the result stays
-            // false.
-            bool f = false;
-            for (i = 0; i != inputCount; i++)
-            {
-                f ^= getInput(i);
-            }
-            return f;
-        }
-
-        /// <summary>
-        /// Gets the type ID
-        /// </summary>
-        public override int GetTypeId()
-        {
-            return 154;
-        }
-    }
-
-    /// <summary>
     /// Chip element whose selectable chips are the nested subclasses of IC. The base class holds
     /// the chosen one in _ic.
     /// </summary>
@@ -89,15 +22,14 @@ namespace Circuit.Elements
             Type[] types = parent.Assembly.GetTypes();
             foreach (Type t in types)
             {
-                Type temp = t;
                 // The abstract IC class itself is excluded, since it cannot be created.
-                if (parent.IsAssignableFrom(temp) && temp != parent)
+                if (parent.IsAssignableFrom(t) && t != parent)
                 {
                     // The key drops the first two characters of the class name, so IC4017 is
                     // stored as 4017. Class names must keep that prefix. Two names with the same
                     // remainder make Add throw, which fails the type initializer.
-                    string id = temp.Name.Substring(2);
-                    _icTypes.Add(id, temp);
+                    string id = t.Name.Substring(2);
+                    _icTypes.Add(id, t);
                 }
             }
         }
@@ -517,7 +449,7 @@ namespace Circuit.Elements
                 bool cp1 = pins[12].value;
                 // cp0e marks a rising edge of CP0 and cp1e a falling edge of CP1, each compared
                 // with the level seen in the previous step.
-                bool cp0e = lcp0 ? false : cp0;
+                bool cp0e = !lcp0 && cp0;
                 bool cp1e = lcp1 && !cp1;
                 // Previous levels are stored even while MR is high, so a clock that is already
                 // high when MR drops does not count as an edge.
@@ -527,7 +459,7 @@ namespace Circuit.Elements
                 {
                     // The count advances on a rising CP0 while CP1 is low, or on a falling CP1
                     // while CP0 is high.
-                    if ((cp0 && cp1e != false) || (cp0e && !cp1))
+                    if ((cp0 && cp1e) || (cp0e && !cp1))
                     {
                         count++;
                         // Wraps from 9 back to 0, giving ten states.
@@ -628,12 +560,12 @@ namespace Circuit.Elements
                 }
                 else
                 {
-                    int f = pins[8].value ? 1 : 0;
-                    int e = pins[9].value ? 1 : 0;
-                    int d = pins[10].value ? 1 : 0;
+                    int s3 = pins[8].value ? 1 : 0;
+                    int s2 = pins[9].value ? 1 : 0;
+                    int s1 = pins[10].value ? 1 : 0;
                     // S3 is the high bit and S1 the low bit. S3=1, S2=0, S1=1 gives 5, which
                     // selects Y5.
-                    state = f * 4 + e * 2 + d;
+                    state = s3 * 4 + s2 * 2 + s1;
                 }
 
                 // Each call pairs a Y pin slot with its channel number. All eight run every step,
