@@ -13,13 +13,4 @@ namespace Circuit
         // An auto-added track kept, drawn grey, until its delay after DeactivationTime passes.
         ReleaseAfterDelay = 3
     }
-
-    public enum ScopeTriggerEvent
-    {
-        /// <summary>
-        /// Starts at 1, so a zero value matches no event.
-        /// </summary>
-        RisingEdge = 1,
-        FallingEdge = 2
-    }
 }

@@ -4,17 +4,6 @@ using System.Globalization;
 
 namespace Circuit
 {
-    public class SpiceReader
-    {
-        public SpiceReader()
-        {
-        }
-
-        public void Read(string text, CirSim circuit)
-        {
-        }
-    }
-        
     #region StringTokenizer
 
     /// <summary>
