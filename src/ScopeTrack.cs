@@ -245,20 +245,19 @@ namespace Circuit
 
         public void Draw(IGraphics g, float frameTop)
         {
-            TimeGraph timeGraph = this;
             g.SetFont(_timeFont);
             int h = g.GetFontMetrics().Height;
             float barh = h * 1.4f;
             float top = frameTop + (ControlPanelHeight - barh) / 2;
 
-            string dspStr = Evaluator.PrintString(timeGraph.DisplayDuration, 1, true) + "s";
+            string dspStr = Evaluator.PrintString(DisplayDuration, 1, true) + "s";
 
-            float width = timeGraph.Right - 6 - (timeGraph.Left + TimeCommandAreaWidth);
-            float barx = timeGraph.Left + TimeCommandAreaWidth;
+            float width = Right - 6 - (Left + TimeCommandAreaWidth);
+            float barx = Left + TimeCommandAreaWidth;
             float barw = width;
             double prop = width;
-            if (timeGraph.TotalRecordDuration > 0) {
-                prop /= timeGraph.TotalRecordDuration;
+            if (TotalRecordDuration > 0) {
+                prop /= TotalRecordDuration;
             }
 
             g.SetFont(_timeSmallFont);
@@ -267,19 +266,19 @@ namespace Circuit
             // The nub width is the bar width times display/record duration, at least the label
             // width + 11 and at most the bar width. Example: bar 400, display 1 s, record 4 s
             // gives 100.
-            float nubw = (float)((barw) * ((double)timeGraph.DisplayDuration / timeGraph.RecordDuration));
+            float nubw = (float)(barw * (DisplayDuration / RecordDuration));
             if (nubw < dsprw + 11) nubw = dsprw + 11;
             if(nubw > barw) nubw = barw;
             // At offset 0 the nub ends at the bar's right end; the most negative offset puts it at
             // barx. Continuing the example: proportion = -300 / -3 = 100 px/s, and offset -3 moves
             // the nub 300 px left.
-            double proportion = (nubw - barw) / (timeGraph.DisplayDuration - timeGraph.RecordDuration);
-            float nubx = (float)(proportion * TimeOffset + ((timeGraph.Right - 6) - nubw));
+            double proportion = (nubw - barw) / (DisplayDuration - RecordDuration);
+            float nubx = (float)(proportion * TimeOffset + ((Right - 6) - nubw));
             if (nubx < barx) nubx = barx;
             _timeBarNubRect = new RectangleF(nubx, top, nubw, ControlPanelHeight);
             _timeBarRect = new RectangleF(barx, top, barw, ControlPanelHeight);
-            _timeBarDuration = timeGraph.RecordDuration;
-            _timeBarStartTime = timeGraph.TotalRecordDuration - timeGraph.RecordDuration;
+            _timeBarDuration = RecordDuration;
+            _timeBarStartTime = TotalRecordDuration - RecordDuration;
             g.SetColor(Colors.Gray);
             g.FillRoundedRect(nubx, top, nubw, barh, 3);
             g.DrawRoundedRect(barx - 2, top - 2, barw + 4, barh + 4, 5, 1);
@@ -492,7 +491,7 @@ namespace Circuit
             {
                 // RMS covers only the samples accumulated since the last full recompute in Sample.
                 return _numSamples <= 0 ? 0 :
-                        Math.Sqrt(_rmsSum / (double)(_numSamples));
+                        Math.Sqrt(_rmsSum / _numSamples);
             }
         }
 
@@ -526,8 +525,7 @@ namespace Circuit
         /// </summary>
         public string Dump(System.Globalization.CultureInfo cult)
         {
-            string s = "";
-            s = "" + ColorIndex;
+            string s = "" + ColorIndex;
             ScopeTrigger ut = UserTrigger;
             if (ut != null) {
                 s += string.Format(cult, "&TriggerLevel={0}&TriggerEvent={1}", ut.Level, (int)ut.Event);
