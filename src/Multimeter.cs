@@ -146,20 +146,20 @@ namespace Circuit
 				// been drawn.
 				var hitRegions = _hitRegions;
 				if (hitRegions != null) {
-					var housing =
+					var hitRegion =
 					    _hitRegions.FirstOrDefault (x => x.ContainsPoint (loc));
-					if (housing == null)
+					if (hitRegion == null)
 						return;
 
 					// Only lines with a scope state toggle. Scope state is re-read after the
 					// handler so the circles reflect the change.
-					if (housing.InfoIndex >= 0 && _scopeStates [housing.InfoIndex] != null) {
+					if (hitRegion.InfoIndex >= 0 && _scopeStates [hitRegion.InfoIndex] != null) {
 						if (ToggleScopeValue != null) {
-							ToggleScopeValue (Element, housing.InfoIndex);
+							ToggleScopeValue (Element, hitRegion.InfoIndex);
 							UpdateScopeState ();
 							SetNeedsDisplay ();
 						}
-					} else if (housing.InfoIndex == -1 && Element != null) {
+					} else if (hitRegion.InfoIndex == -1 && Element != null) {
 						Element.IsPolarityReversed = !Element.IsPolarityReversed;
 						SetNeedsDisplay ();
 					}

@@ -18,12 +18,12 @@ namespace Circuit
 		public PartsList (IEnumerable<CircuitElm> elms)
 		{
 			// Elements are added in type-name order; wires, grounds and text labels are excluded.
-			var groupedElms =
+			var sortedElms =
 				from e in elms
 				orderby e.ElementTypeName
 				select e;
 
-			var relevantElements = groupedElms.ToList ();
+			var relevantElements = sortedElms.ToList ();
 			foreach (CircuitElm ce in relevantElements) {
 				if (ce is WireElm)
 					continue;
@@ -74,8 +74,8 @@ namespace Circuit
 
 		public void Add (CircuitElm elm)
 		{
-			var maybeItem = new PartsListItem (elm);
-			Add (maybeItem);
+			var item = new PartsListItem (elm);
+			Add (item);
 		}
 
 		private void Add (PartsListItem item)
@@ -147,11 +147,11 @@ namespace Circuit
 				}
 
 				var builder = new StringBuilder ();
-				var t = "";
+				var separator = "";
 				foreach (var kv in Properties) {
-					builder.Append (t);
+					builder.Append (separator);
 					builder.AppendFormat ("{0}: {1}", kv.Key, kv.Value);
-					t = ", ";
+					separator = ", ";
 				}
 				return builder.ToString ();
 			}

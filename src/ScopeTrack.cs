@@ -662,18 +662,18 @@ namespace Circuit
             }
 
             // update timetrigger
-            var blur = false;
+            var triggered = false;
             ScopeTrigger v = UserTrigger;
             if (v != null) {
                 // The trigger is reset after firing, so each crossing is reported once. The return
                 // value tells the caller it fired.
                 v.Sample(val);
-                blur = v.IsTriggered;
-                if (blur) {
+                triggered = v.IsTriggered;
+                if (triggered) {
                     v.Reset();
                 }
             }
-            return blur;
+            return triggered;
         }
 
   

@@ -23,9 +23,9 @@ namespace Circuit
 
 		public bool Wired { get; private set; }
 		
-		protected override bool OnEndPointMoved (CirSim circuit, CircuitPoint nn)
+		protected override bool OnEndPointMoved (CirSim circuit, CircuitPoint endPoint)
 		{
-			var moved = base.OnEndPointMoved (circuit, nn);
+			var moved = base.OnEndPointMoved (circuit, endPoint);
 
 			if (_strokes.Count > 0 && _strokes [0].Points.Count > 1) {
 				var path = _strokes [0].Points;
@@ -89,10 +89,10 @@ namespace Circuit
 			if ( _lastPoint != null) {
 				CrossGraphics.Color color = (!_goodHit) ? circuit.Theme.ReticleBadColor : circuit.Theme.ReticleOnNodeColor;
 
-				var s6 = 0.666f * pointsPerInch;
+				var twoThirdsInch = 0.666f * pointsPerInch;
 				// Reticle radius in whole grid cells, at least one, from about two thirds of an
 				// inch of screen.
-				var gs = (int)(s6 / circuit.GridSize / 2f + 0.5f); // Half + 0.5 to round
+				var gs = (int)(twoThirdsInch / circuit.GridSize / 2f + 0.5f); // Half + 0.5 to round
 				if (gs < 1)
 					gs = 1;
 				var r = gs * circuit.GridSize;
