@@ -17,6 +17,6 @@ namespace Circuit
         /// Builds five set bits, 31, covering every category flag from Source to Circuit; a new
         /// flag must also be added here.
         /// </summary>
-        All = ((((((1 << 1) | 1) << 1) | 1) << 1) | 1) << 1 | 1
+        All = Source | Analog | Silicon | Digital | Circuit
     }
 }
