@@ -233,13 +233,13 @@ namespace Circuit
             // Trigger Icon
             if (track.UserTrigger != null) {
                 g.SetColor(_triggerIconColor);
-                g.DrawLine(frm.X + boxPad, frm.Y + 11, frm.X + 10 + boxPad, frm.Y + 11, 2);
+                g.DrawLine(frm.X + boxPad, frm.Y + 11, frm.X + TriggerIconWidth + boxPad, frm.Y + 11, 2);
                 g.SetColor(col);
                 if (track.UserTrigger.Event == ScopeTriggerEvent.RisingEdge) {
-                    g.DrawLine(frm.X + boxPad, frm.Bottom - 6, frm.X + 10 + boxPad, frm.Top + 6, 3);
+                    g.DrawLine(frm.X + boxPad, frm.Bottom - 6, frm.X + TriggerIconWidth + boxPad, frm.Top + 6, 3);
                 }
                 else {
-                    g.DrawLine(frm.X + boxPad, frm.Top + 6, frm.X + 10 + boxPad, frm.Bottom - 6, 3);
+                    g.DrawLine(frm.X + boxPad, frm.Top + 6, frm.X + TriggerIconWidth + boxPad, frm.Bottom - 6, 3);
                 }
             }
         }
