@@ -2,8 +2,6 @@ using System;
 
 namespace CrossGraphics
 {
-    using System;
-
     [Flags]
     public enum CanvasKeys
     {
