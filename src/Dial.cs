@@ -556,14 +556,14 @@ namespace Circuit
       var mag = GetMagnitude(CurrentValue);
       var normalValue = CurrentValue / mag;
       // Same rounding as SetValue so the highlighted digit matches the stored value.
-      var b = Round(normalValue, _largeChanges ? 0 : 1);
+      var reading = Round(normalValue, _largeChanges ? 0 : 1);
       for (var i = 1; i <= 9; i++)
       {
         var pt = GetLocationOf(i, m);
         valueText = i.ToString();
         w = vfm.StringWidth(valueText);
         // Marks the digit only when the rounded reading lands on it exactly, within float error.
-        if (Math.Abs(b - i) < 0.05)
+        if (Math.Abs(reading - i) < 0.05)
         {
           g.SetColor(_theme.TextColor);
         }
@@ -588,7 +588,7 @@ namespace Circuit
       //
       g.SetColor(_arrowColor);
       // While dragging the arrow follows the finger; otherwise it shows the stored value.
-      var arrowA = (_dragging ? _lastDialValue.Angle : DialValue.GetAngleFromUnscaledValue(b)) - Math.PI / 2;
+      var arrowA = (_dragging ? _lastDialValue.Angle : DialValue.GetAngleFromUnscaledValue(reading)) - Math.PI / 2;
       g.FillArc(_center.X, _center.Y, _radius, (float)(-arrowA - HalfArrowAngle), (float)(-arrowA + HalfArrowAngle));
 
       // The polygon is rebuilt only when the angle changes noticeably, to avoid reallocating on
