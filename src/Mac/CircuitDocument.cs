@@ -1239,7 +1239,7 @@ namespace Circuit.Mac
 				var um = _doc.UndoManager;
 
 				um.RegisterUndoWithTarget(_doc, new ObjCRuntime.Selector("setDump:"), new Foundation.NSString(previousState));
-				um.SetActionname(editTitle);
+				um.SetActionName(editTitle);
 			}
 
 			public IEnumerable<RevisionHistoryItem> GetUndoHistory (int maxItems)

@@ -35,7 +35,7 @@ namespace Foundation
 		}
 
 		/// <summary>The stand-in's menus show no action names, so the name is not kept.</summary>
-		public void SetActionname (string actionName)
+		public void SetActionName (string actionName)
 		{
 		}
 
