@@ -202,7 +202,7 @@ namespace Circuit.Mac
 			}
 
 			[Export ("linkClicked:")]
-			void HandleBrowseClicked (NSObject sender) {
+			void HandleLinkClicked (NSObject sender) {
 				try {
 					NSWorkspace.SharedWorkspace.OpenUrl (NSUrl.FromString (Info.Link));
 				}
@@ -325,13 +325,13 @@ namespace Circuit.Mac
 					Target = this,
 					Action = new Selector("handleInputChanged:"),
 				};
-				int posy = 0;
+				int index = 0;
 				foreach (var choice in Info.Choice.Items) {
 					Input.AddItem(choice);
 					// The tag stores the item's index, so the selection is read back as a position
 					// even when two items share the same title.
-					Input.LastItem.Tag = posy;
-					posy++;
+					Input.LastItem.Tag = index;
+					index++;
 				}
 				Input.SelectItem(Info.Choice.SelectedIndex);
 
@@ -551,7 +551,7 @@ namespace Circuit.Mac
 				AddSubview(Slider);
 			}
 			[Export("sliderChanged:")]
-			void HandlerSliderChanged(NSObject sender) {
+			void HandleSliderChanged(NSObject sender) {
 				try {
 					if (Info.IsIntegral)
 						Commit (Slider.IntValue);
