@@ -774,12 +774,12 @@ namespace Circuit.Mac
 				Circuit.ShowVoltage = oldShowVoltage;
 
 				var cgimage = c.ToImage ();
-				var output2 = ImageIO.CGImageDestination.Create (baseUrl, "public.png", 1);
+				var destination = ImageIO.CGImageDestination.Create (baseUrl, "public.png", 1);
 				var frameProperties = new NSDictionary ();
 
-				output2.AddImage (cgimage, frameProperties);
+				destination.AddImage (cgimage, frameProperties);
 
-				output2.Close ();
+				destination.Close ();
 			}
 			return output;
 		}
