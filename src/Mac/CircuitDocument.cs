@@ -222,7 +222,7 @@ namespace Circuit.Mac
 
 		public double EditorZoomScale {
 			get {
-				return (double)(View == null ? 1f : View.ZoomScale);
+				return View == null ? 1f : View.ZoomScale;
 			}
 		}
 
@@ -507,7 +507,7 @@ namespace Circuit.Mac
 		{
 			try {
 				sheet.OrderOut (this);
-				if (returnCode == (int)1) {
+				if (returnCode == 1) {
 					var uti = _exportC.SelectedUti;
 					ShowExportSavePanel (uti);
 				}

@@ -107,12 +107,12 @@ namespace Circuit.Mac
 				// the editor.
 				if (showSection) {
 					var box = _boxes [ei.Section];
-					box.Frame = new CGRect ((nfloat)x + 8f, (nfloat)y, w - 8, 1);
+					box.Frame = new CGRect ((nfloat)x + 8f, y, w - 8, 1);
 					y += gap;
 				}
 				// Editors lay themselves out at a nominal width of 200; here only the height is
 				// kept and the width is stretched to the panel.
-				ed.Frame = new CGRect ((nfloat)x, (nfloat)y, w, (nfloat)h);
+				ed.Frame = new CGRect ((nfloat)x, y, w, h);
 				y += h + (nfloat)gap;
 				i++;
 			}
@@ -448,17 +448,17 @@ namespace Circuit.Mac
 			}
 			public override void PerformLayout () {
 				var h = SingleInput == null ? 90 : EntryHeight;
-				this.Frame = new CGRect (0, 0, 200, (nfloat)h);
-				Label.Frame = new CGRect (0, LabelTop, LabelWidth, (nfloat)h);
+				this.Frame = new CGRect (0, 0, 200, h);
+				Label.Frame = new CGRect (0, LabelTop, LabelWidth, h);
 				if (SingleInput != null) {
-					SingleInput.Frame = new CGRect (LabelWidth + 8, 0, 200 - LabelWidth - 8, (nfloat)h);
+					SingleInput.Frame = new CGRect (LabelWidth + 8, 0, 200 - LabelWidth - 8, h);
 					SingleInput.AutoresizingMask = NSViewResizingMask.WidthSizable;
 				} else {
 					var z = 80;
 					var h2 = EntryHeight;
-					MultiScroller.Frame = new CGRect (LabelWidth + 8, (nfloat)(h2+4), 200 - LabelWidth - 8, (nfloat)(h-h2-4));
+					MultiScroller.Frame = new CGRect (LabelWidth + 8, h2+4, 200 - LabelWidth - 8, h-h2-4);
 					MultiScroller.AutoresizingMask = NSViewResizingMask.WidthSizable;
-					MultiSave.Frame = new CGRect (200 - z, 0, z, (nfloat)h2);
+					MultiSave.Frame = new CGRect (200 - z, 0, z, h2);
 					MultiSave.AutoresizingMask = NSViewResizingMask.MinXMargin;
 				}
 			}
@@ -526,9 +526,9 @@ namespace Circuit.Mac
 				PrintValue();
 			}
 			public override void PerformLayout () {
-				this.Frame = new CGRect (0, 0, 200, (nfloat)EntryHeight);
-				Label.Frame = new CGRect (0, LabelTop, LabelWidth, (nfloat)EntryHeight);
-				Input.Frame = new CGRect (LabelWidth + 8, 0, 200 - LabelWidth - 8, (nfloat)EntryHeight);
+				this.Frame = new CGRect (0, 0, 200, EntryHeight);
+				Label.Frame = new CGRect (0, LabelTop, LabelWidth, EntryHeight);
+				Input.Frame = new CGRect (LabelWidth + 8, 0, 200 - LabelWidth - 8, EntryHeight);
 				Input.AutoresizingMask = NSViewResizingMask.WidthSizable;
 			}
 		}
@@ -572,11 +572,11 @@ namespace Circuit.Mac
 					Slider.DoubleValue = Info.Value;
 			}
 			public override void PerformLayout () {
-				this.Frame = new CGRect (0, 0, 200, (nfloat)EntryHeight);
-				Label.Frame = new CGRect (0, LabelTop, LabelWidth, (nfloat)EntryHeight);
-				Input.Frame = new CGRect (LabelWidth + 8, 0, 200 - LabelWidth - 10 - SliderWidth, (nfloat)EntryHeight);
+				this.Frame = new CGRect (0, 0, 200, EntryHeight);
+				Label.Frame = new CGRect (0, LabelTop, LabelWidth, EntryHeight);
+				Input.Frame = new CGRect (LabelWidth + 8, 0, 200 - LabelWidth - 10 - SliderWidth, EntryHeight);
 				Input.AutoresizingMask = NSViewResizingMask.WidthSizable;
-				Slider.Frame = new CGRect (Input.Frame.Right + 2, 0, SliderWidth, (nfloat)EntryHeight);
+				Slider.Frame = new CGRect (Input.Frame.Right + 2, 0, SliderWidth, EntryHeight);
 				Slider.AutoresizingMask = NSViewResizingMask.MinXMargin;
 			}
 		}
@@ -614,9 +614,9 @@ namespace Circuit.Mac
 				}
 			}
 			public override void PerformLayout () {
-				this.Frame = new CGRect (0, 0, 200, (nfloat)EntryHeight);
-				Label.Frame = new CGRect (0, (nfloat)LabelTop + 1, LabelWidth, (nfloat)EntryHeight);
-				Input.Frame = new CGRect (LabelWidth + 6, 0, 200 - LabelWidth - 8, (nfloat)EntryHeight);
+				this.Frame = new CGRect (0, 0, 200, EntryHeight);
+				Label.Frame = new CGRect (0, LabelTop + 1, LabelWidth, EntryHeight);
+				Input.Frame = new CGRect (LabelWidth + 6, 0, 200 - LabelWidth - 8, EntryHeight);
 				Input.AutoresizingMask = NSViewResizingMask.WidthSizable;
 			}
 		}
