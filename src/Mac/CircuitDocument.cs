@@ -306,7 +306,6 @@ namespace Circuit.Mac
 		{
 			try 
 			{
-				var paperSize = newPrintInfo.PaperSize;
 				SetPageSize();
 			} catch(Exception e) {
 				Log.Error(e);

@@ -107,8 +107,7 @@ namespace Circuit.Mac
 
         public override NSDragOperation DraggingEntered (NSDraggingInfo sender)
         {
-            var op = NSDragOperation.Copy;
-            return op;
+            return NSDragOperation.Copy;
         }
 
         public override void DraggingExited (NSDraggingInfo sender)
@@ -117,8 +116,7 @@ namespace Circuit.Mac
 
         public override NSDragOperation DraggingUpdated (NSDraggingInfo sender)
         {
-            var op = NSDragOperation.Copy;
-            return op;
+            return NSDragOperation.Copy;
         }
 
         public override bool PerformDragOperation (NSDraggingInfo sender)
@@ -418,8 +416,7 @@ namespace Circuit.Mac
         CGPoint GetCanvasLocation (NSEvent theEvent)
         {
             var loc = theEvent.LocationInWindow;
-            var canv = ConvertPointFromView (loc, null);
-            return canv;
+            return ConvertPointFromView (loc, null);
         }
 
         public event EventHandler DoubleClicked = delegate {};
@@ -582,7 +579,7 @@ namespace Circuit.Mac
                 }
                 
                 var mode = CurrentMode;
-                mode.Draw (this.Circuit, g, 100);
+                mode.Draw (Circuit, g, 100);
             }
         }
 

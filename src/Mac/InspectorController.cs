@@ -48,7 +48,7 @@ namespace Circuit.Mac
         [Export ("setUserInterfaceItemIdentifier:")]
         void SetUserInterfaceItemIdentifier_SnowLeopard_Hack (NSObject obj)
         {
-            this.ident = obj;
+            ident = obj;
         }
 
         [Export ("identifier")]
