@@ -222,7 +222,7 @@ namespace Circuit.Mac
 
 		public double EditorZoomScale {
 			get {
-				return (double)(View == null ? 1f : View.ZoomScale);
+				return View == null ? 1f : View.ZoomScale;
 			}
 		}
 
@@ -306,7 +306,6 @@ namespace Circuit.Mac
 		{
 			try 
 			{
-				var paperSize = newPrintInfo.PaperSize;
 				SetPageSize();
 			} catch(Exception e) {
 				Log.Error(e);
@@ -507,7 +506,7 @@ namespace Circuit.Mac
 		{
 			try {
 				sheet.OrderOut (this);
-				if (returnCode == (int)1) {
+				if (returnCode == 1) {
 					var uti = _exportC.SelectedUti;
 					ShowExportSavePanel (uti);
 				}
@@ -774,12 +773,12 @@ namespace Circuit.Mac
 				Circuit.ShowVoltage = oldShowVoltage;
 
 				var cgimage = c.ToImage ();
-				var output2 = ImageIO.CGImageDestination.Create (baseUrl, "public.png", 1);
+				var destination = ImageIO.CGImageDestination.Create (baseUrl, "public.png", 1);
 				var frameProperties = new NSDictionary ();
 
-				output2.AddImage (cgimage, frameProperties);
+				destination.AddImage (cgimage, frameProperties);
 
-				output2.Close ();
+				destination.Close ();
 			}
 			return output;
 		}
@@ -1239,7 +1238,7 @@ namespace Circuit.Mac
 				var um = _doc.UndoManager;
 
 				um.RegisterUndoWithTarget(_doc, new ObjCRuntime.Selector("setDump:"), new Foundation.NSString(previousState));
-				um.SetActionname(editTitle);
+				um.SetActionName(editTitle);
 			}
 
 			public IEnumerable<RevisionHistoryItem> GetUndoHistory (int maxItems)
